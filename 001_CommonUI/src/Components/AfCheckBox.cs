@@ -1,0 +1,10 @@
+using Krypton.Toolkit;
+
+namespace CommonUI.Components;
+
+public class AfCheckBox : KryptonCheckBox
+{
+    public AfCheckBox()
+    {
+    }
+}

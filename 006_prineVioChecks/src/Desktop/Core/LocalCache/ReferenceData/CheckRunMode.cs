@@ -1,0 +1,22 @@
+namespace Desktop.Core.LocalCache.ReferenceData;
+
+/// <summary>
+/// Defines when a check type is eligible to run.
+/// </summary>
+public enum CheckRunMode
+{
+    /// <summary>
+    /// Runs in all check sessions.
+    /// </summary>
+    Automatic,
+
+    /// <summary>
+    /// Runs only when manually requested.
+    /// </summary>
+    Manual,
+
+    /// <summary>
+    /// Runs only during a trigger batch marker check.
+    /// </summary>
+    TriggeredByMarker,
+}

@@ -1,0 +1,25 @@
+namespace prineVio.Collector.Core.Change;
+
+/// <summary>
+/// Outcome of an XE session install attempt.
+/// </summary>
+public enum SessionInstallOutcome
+{
+    /// <summary>The requested session is already present in its current form.</summary>
+    AlreadyCurrent,
+
+    /// <summary>
+    /// The session was created or altered by this attempt and succeeded.
+    /// </summary>
+    Installed,
+
+    /// <summary>
+    /// The login lacks the permission to create or alter the event session, so the install cannot succeed.
+    /// </summary>
+    NotPossible,
+
+    /// <summary>
+    /// Install was attempted and did not succeed; unlike NotPossible, a later cycle may retry it.
+    /// </summary>
+    Failed
+}

@@ -1,0 +1,13 @@
+namespace prineVio.Core.Models;
+
+/// <summary>
+/// Values are numbered by declaration order, so reordering changes any stored number.
+/// </summary>
+public enum AlertStateFilter
+{
+    All,
+    Firing,
+    Cleared,
+    NeverFired,
+    Disabled,
+}
