@@ -10,6 +10,11 @@ public class InternetHelper
     private const int TIMEOUT_MS = 1500;
     private static bool? connected = null;
 
+    // The address the connectivity probe asks; a run or a test points it elsewhere (e.g. 127.0.0.1)
+    // with the PRINEVIO_CONNECTIVITY_PROBE_URL environment variable or by setting this property.
+    public static string ProbeUrl { get; set; } =
+        Environment.GetEnvironmentVariable("PRINEVIO_CONNECTIVITY_PROBE_URL") ?? "http://clients3.google.com/generate_204";
+
     public static bool CheckForInternetConnection()
     {
         // The result is cached for the process lifetime, so a connection gained or lost later is
@@ -28,7 +33,7 @@ public class InternetHelper
         {
             using var client = new HttpClient();
             client.Timeout = TimeSpan.FromMilliseconds(TIMEOUT_MS);
-            using Stream? result = client.GetStreamAsync("http://clients3.google.com/generate_204").Result;
+            using Stream? result = client.GetStreamAsync(ProbeUrl).Result;
             return true; // If we can reach the connectivity check URL
         }
         catch
