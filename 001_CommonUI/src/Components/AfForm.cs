@@ -79,7 +79,7 @@ public class AfForm : KryptonForm
                 // SuppressKeyPress stops the key from reaching the focused control too; KeyPreview
                 // makes the form see it first.
                 e.SuppressKeyPress = true;
-                Logger.LogEvent("Current screen: " + GetType().Name);
+                SharedLogger.LogEvent("Current screen: " + GetType().Name);
             }
 
             // F5 refresh

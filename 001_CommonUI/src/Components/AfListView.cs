@@ -112,7 +112,7 @@ public class AfListView : ListView
         // Find the clicked column
         ColumnHeader col = Columns[e.Column];
 
-        Logger.LogDebug("Image index = " + col.ImageIndex.ToString());
+        SharedLogger.LogDebug("Image index = " + col.ImageIndex.ToString());
 
         // A new column, or the same column after descending, starts ascending; a second click on
         // the same column switches to descending.

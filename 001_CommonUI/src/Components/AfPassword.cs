@@ -116,7 +116,7 @@ namespace CommonUI.Components
                     aaLabelStrength.BackColor = Color.FromArgb(0, 168, 89);
                     break;
                 default:
-                    Logger.LogError("Unhandled password score " + score.ToString());
+                    SharedLogger.LogError("Unhandled password score " + score.ToString());
                     break;
             }
         }

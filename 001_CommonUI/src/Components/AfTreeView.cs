@@ -425,7 +425,7 @@ namespace CommonUI.Components
                     EndUpdate();
                 }
 
-                Logger.LogEvent($"{nameof(AfTreeView)}: clearing the nodes left {unmatched - barriers} unmatched " +
+                SharedLogger.LogEvent($"{nameof(AfTreeView)}: clearing the nodes left {unmatched - barriers} unmatched " +
                     $"redraw suspension(s) (depth {barriers} to {unmatched}); resumed drawing. This is the " +
                     $"toolkit pairing BeginUpdate in OnTreeViewBeforeSelect with EndUpdate in " +
                     $"OnTreeViewAfterSelect, which the deleted selection never reaches.");

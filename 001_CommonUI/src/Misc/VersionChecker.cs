@@ -95,7 +95,7 @@ public class VersionChecker
                     HttpResponseMessage response = httpClient.Send(request);
                     if (!response.IsSuccessStatusCode)
                     {
-                        Logger.LogEvent($"HTTP request failed with status code: {response.StatusCode} for URL: {url}");
+                        SharedLogger.LogEvent($"HTTP request failed with status code: {response.StatusCode} for URL: {url}");
                         return null!;
                     }
 
@@ -119,13 +119,13 @@ public class VersionChecker
                             
                             if (new System.Version(versionInfo.version ?? "0.0.0.0") > currentVersion)
                             {
-                                Logger.LogEvent("A new version is available.");
+                                SharedLogger.LogEvent("A new version is available.");
                                 
                                 return versionInfo;
                             }
                             else
                             {
-                                Logger.LogEvent("You are up to date.");
+                                SharedLogger.LogEvent("You are up to date.");
                                 return versionInfo;
                             }
                             
@@ -134,7 +134,7 @@ public class VersionChecker
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogError("Error checking for updates: " + ex.Message);
+                    SharedLogger.LogError("Error checking for updates: " + ex.Message);
                     return null!;
                 }
             }
@@ -217,7 +217,7 @@ public class VersionChecker
         }
         catch (Exception ex)
         {
-            Logger.LogError("Failed to download installer: " + ex.Message);
+            SharedLogger.LogError("Failed to download installer: " + ex.Message);
 
             // Clean up partial download if it exists
             try
@@ -242,18 +242,18 @@ public class VersionChecker
         var version = GetLatestVersionInfo();
         if (!version.HasValue)
         {
-            Logger.LogEvent("Failed to retrieve latest version from web");
+            SharedLogger.LogEvent("Failed to retrieve latest version from web");
             return;
         }
         string changeLogURL = version.Value.fullReleaseNotesUrl;
         
         if (string.IsNullOrEmpty(changeLogURL))
         {
-            Logger.LogEvent("No change log URL available");
+            SharedLogger.LogEvent("No change log URL available");
             return;
         }
         
-        Logger.LogEvent("Opening change log page " + changeLogURL);
+        SharedLogger.LogEvent("Opening change log page " + changeLogURL);
         Alvavan.Shared.Utility.ProcessUtil.StartUsingShell(changeLogURL);
     }
 }

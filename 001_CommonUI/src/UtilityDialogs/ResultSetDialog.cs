@@ -81,8 +81,8 @@ namespace CommonUI.UtilityDialogs
             }
             else
             {
-                Logger.LogError("DataGridView doesn't support values of type " + val?.GetType());
-                Logger.LogException(e.Exception, true);
+                SharedLogger.LogError("DataGridView doesn't support values of type " + val?.GetType());
+                SharedLogger.LogException(e.Exception, true);
             }
         }
 
