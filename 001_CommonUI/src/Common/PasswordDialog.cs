@@ -59,7 +59,7 @@ namespace Common
                 if (validateStrength)
                 {
                     // Any rating below medium is rejected. Medium and above are accepted.
-                    if (aaPassword1.CheckPasswordStrength() < PasswordStrength.medium)
+                    if (aaPassword1.CheckPasswordStrength() < AfPassword.PasswordScore.Medium)
                     {
                         errorProvider1.SetError(aaPassword1, "You must enter a stronger password");
                         e.Cancel = true;

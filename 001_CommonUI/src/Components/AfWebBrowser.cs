@@ -437,8 +437,9 @@ namespace CommonUI.Components
                 // back.
                 return !string.IsNullOrEmpty(versionInfo);
             }
-            catch (WebView2RuntimeNotFoundException)
+            catch (Exception)
             {
+                // No runtime, or no loader for it (WebView2Loader.dll exists only on Windows).
                 return false;
             }
         }

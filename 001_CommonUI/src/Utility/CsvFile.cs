@@ -112,7 +112,7 @@ namespace CommonUI.Utility
 			try
 			{
 				// Header row
-				foreach (OLVColumn col in grid.Columns)
+				foreach (ColumnHeader col in grid.Columns)
 					csvFile.WriteCell(col.Text);
 
 				csvFile.NewLine();
@@ -124,7 +124,7 @@ namespace CommonUI.Utility
 					// Rows the list view cannot supply are skipped without writing a line.
 					if (item == null) continue;
 
-					foreach (OLVColumn col in grid.Columns)
+					foreach (ColumnHeader col in grid.Columns)
 					{
 						// A column with no matching subitem is written as an empty cell, so every
 						// row keeps the header's column count.

@@ -13,7 +13,14 @@ namespace CommonUI.Utility
 		/// Registered by name, so every running copy gets the same message number and can recognise
 		/// the signal from another copy.
 		/// </summary>
-		public static readonly int WM_BRING_TO_FRONT = NativeMethods.RegisterWindowMessage("WM_SHOWME");
+		public static readonly int WM_BRING_TO_FRONT = RegisterOrNone("WM_SHOWME");
+
+		// Where user32 is absent (Mono on Linux) no copy can send the message; -1 matches no message.
+		private static int RegisterOrNone(string message)
+		{
+			try { return RegisterWindowMessage(message); }
+			catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { return -1; }
+		}
 		private struct COPYDATASTRUCT
 		{
 			public IntPtr dwData;

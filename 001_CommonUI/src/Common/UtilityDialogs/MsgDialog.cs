@@ -68,13 +68,23 @@ namespace Common.UtilityDialogs
 		#region Shared bits
 
 		/// <summary>
+		/// Logical pixels in the control's DPI, as Control.LogicalToDeviceUnits gives them; Mono's
+		/// Windows Forms lacks that method, so the DPI is read from the control's graphics.
+		/// </summary>
+		private static int DeviceUnits(Control control, int logical)
+		{
+			using Graphics graphics = control.CreateGraphics();
+			return (int)Math.Round(logical * graphics.DpiX / 96f);
+		}
+
+		/// <summary>
 		/// Scales the text width bounds for the label's DPI; the 0 height leaves the label free to
 		/// grow downward as it wraps.
 		/// </summary>
 		private static void ApplyTextWidth(Control label)
 		{
-			label.MaximumSize = new Size(label.LogicalToDeviceUnits(MAX_TEXT_WIDTH), 0);
-			label.MinimumSize = new Size(label.LogicalToDeviceUnits(MIN_TEXT_WIDTH), 0);
+			label.MaximumSize = new Size(DeviceUnits(label, MAX_TEXT_WIDTH), 0);
+			label.MinimumSize = new Size(DeviceUnits(label, MIN_TEXT_WIDTH), 0);
 		}
 
 		private static AfButton NewDialogButton(string text, DialogResult result, AfButtonSize size)
@@ -117,7 +127,7 @@ namespace Common.UtilityDialogs
 				Size buttonSize = button.ButtonSize.ToSize();
 				if (!buttonSize.IsEmpty)
 				{
-					Size sized = new Size(button.LogicalToDeviceUnits(buttonSize.Width), button.LogicalToDeviceUnits(buttonSize.Height));
+					Size sized = new Size(DeviceUnits(button, buttonSize.Width), DeviceUnits(button, buttonSize.Height));
 					button.MinimumSize = sized;
 					button.Size = sized;
 				}
@@ -129,7 +139,7 @@ namespace Common.UtilityDialogs
 		/// </summary>
 		private static int WidestItemWidth(AfListBox list, IReadOnlyList<string> names)
 		{
-			int allowance = list.LogicalToDeviceUnits(ITEM_PADDING_ALLOWANCE);
+			int allowance = DeviceUnits(list, ITEM_PADDING_ALLOWANCE);
 			// Max throws on an empty list; the only caller is reached only with at least one name.
 			return names.Max(name => TextRenderer.MeasureText(name, list.ListBox.Font).Width) + allowance;
 		}
@@ -418,14 +428,14 @@ namespace Common.UtilityDialogs
 					// The list is at least as wide as the heading and the widest item, kept within
 					// the DPI-scaled text bounds. Items wider than the maximum scroll
 					// horizontally.
-					listBox.Width = Math.Clamp(Math.Max(heading.PreferredSize.Width, contentWidth), listBox.LogicalToDeviceUnits(MIN_TEXT_WIDTH), listBox.LogicalToDeviceUnits(MAX_TEXT_WIDTH));
+					listBox.Width = Math.Clamp(Math.Max(heading.PreferredSize.Width, contentWidth), DeviceUnits(listBox, MIN_TEXT_WIDTH), DeviceUnits(listBox, MAX_TEXT_WIDTH));
 					listBox.HorizontalExtent = contentWidth;
 					// GetItemHeight(0) is safe because the list always holds at least one name.
-					int itemHeight = Math.Max(listBox.GetItemHeight(0), listBox.LogicalToDeviceUnits(ESTIMATED_ROW_HEIGHT));
+					int itemHeight = Math.Max(listBox.GetItemHeight(0), DeviceUnits(listBox, ESTIMATED_ROW_HEIGHT));
 					// The horizontal scroll bar's height is added only when it will appear, so it
 					// never covers the last visible row.
 					int hScrollBar = contentWidth > listBox.Width ? SystemInformation.HorizontalScrollBarHeight : 0;
-					listBox.Height = (VisibleRows(names.Count) * itemHeight) + listBox.LogicalToDeviceUnits(LIST_CHROME) + hScrollBar;
+					listBox.Height = (VisibleRows(names.Count) * itemHeight) + DeviceUnits(listBox, LIST_CHROME) + hScrollBar;
 					ApplyButtonSizes(btnRow);
 					table.PerformLayout();
 					Size preferred = table.PreferredSize;
