@@ -32,6 +32,10 @@ public class VersionChecker
     }
 
     private const string PRODUCT_INFO_URL = "https://www.alvavan.com/api/GetReleaseInfo?productName=prinevio";
+    // The release-info address; a run or a test points it elsewhere (e.g. 127.0.0.1) with the
+    // PRINEVIO_RELEASE_INFO_URL environment variable or by setting this property.
+    public static string ProductInfoUrl { get; set; } =
+        Environment.GetEnvironmentVariable("PRINEVIO_RELEASE_INFO_URL") ?? PRODUCT_INFO_URL;
     private static readonly int WEBTIMEOUT = 5000; // 5 seconds for version check
     private static UpdateInfo? cachedVersionInfo = null;
     private static bool haveCheckedForVersionInfo = false;
@@ -85,7 +89,7 @@ public class VersionChecker
     private static UpdateInfo? MakeAPICallForVersionInfo(string? version = null)
     {
         ServicePointManager.Expect100Continue = false;
-        string url = PRODUCT_INFO_URL + (version != null ? $"&Version={version}" : "");
+        string url = ProductInfoUrl + (version != null ? $"&Version={version}" : "");
         using (HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromMilliseconds(WEBTIMEOUT) })
         {
             using (var request = new HttpRequestMessage(HttpMethod.Get, url))
