@@ -13,5 +13,7 @@ public enum OTelLogLevel
     Information = 2,
     Warning = 3,
     Error = 4,
-    Critical = 5
+    Critical = 5,
+    Info = Information,
+    Warn = Warning
 }

@@ -11,5 +11,7 @@ public enum ResourceStatus
     Healthy = 0,
     Warning = 1,
     Critical = 2,
-    Unknown = 3
+    Unknown = 3,
+    Online = Healthy,
+    Degraded = Warning
 }

@@ -5,7 +5,9 @@ public enum WarningState
     Ok = 0,
     DueSoon = 1,
     MissingDate = 2,
-    Expired = 3
+    Expired = 3,
+    Missing = MissingDate,
+    Healthy = Ok
 }
 
 public static class WarningStateExtensions

@@ -88,7 +88,7 @@ public interface IEstateService
     /// resource count rather than HasNext.
     /// resourceTypeId null means every containable type.
     /// </summary>
-    Task<(List<Resource> Resources, bool HasNext)> GetResourcesPageAsync(
+    Task<(List<Resource> Items, bool Truncated)> GetResourcesPageAsync(
         string? search,
         int? resourceTypeId,
         bool sparesOnly,
@@ -101,7 +101,7 @@ public interface IEstateService
     /// Total and spare counts across every containable type, for the Resources toolbar
     /// (issue #590); (0, 0) on failure (swallowed).
     /// </summary>
-    Task<(long total, long spare)> GetResourceCountsAsync(
+    Task<(long Total, long UnmappedLeaves)> GetResourceCountsAsync(
         IReadOnlyCollection<int> containableTypeIds,
         CancellationToken ct = default);
 
@@ -136,7 +136,7 @@ public interface IEstateService
     /// Takes the same paging arguments as GetChildrenAsync but also reports HasNext; ct sits before
     /// the optional paging arguments, so callers pass those by name.
     /// </summary>
-    Task<(List<Resource> Resources, bool HasNext)> GetChildrenPageAsync(
+    Task<(List<Resource> Items, bool Truncated)> GetChildrenPageAsync(
         Guid parentGuid,
         bool includeRemoved = false,
         CancellationToken ct = default,

@@ -7,5 +7,8 @@ public enum CompareCellState
 {
     Match = 0,
     Different = 1,
-    Missing = 2
+    Missing = 2,
+    None = Match,
+    Difference = Missing,
+    Neutral = Different
 }

@@ -8,5 +8,9 @@ public enum DiffType
     Same,         // Identical on all comparable resources
     Different,    // Differs across comparable resources
     Partial,      // Present on some, missing on others
-    NotCompared   // Not compared (mixed resource types, etc)
+    NotCompared,  // Not compared (mixed resource types, etc)
+    Full,
+    ValuesOnly,
+    Sequence,
+    SequenceWithNulls
 }

@@ -9,4 +9,5 @@ public enum FindingStatus
     Healthy,
     WorthWatching,
     FixNow,
+    Ok = Healthy,
 }

@@ -21,4 +21,6 @@ public enum FormOutputKind
     Metric = 3,
     Event = 4,
     Mapping = 5,
+    Detail = 6,
+    Config = 7,
 }

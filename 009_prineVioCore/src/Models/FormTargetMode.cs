@@ -15,5 +15,11 @@ public enum FormTargetMode
     NewResource,
 
     /// <summary>Output goes on the resource that triggered the rule (event forms).</summary>
-    ContextResource
+    ContextResource,
+    Ambient,
+    CreateNew,
+    FieldBased,
+    ContainingResource,
+    ResourceScoped,
+    SelfResource
 }

@@ -46,14 +46,14 @@ public readonly record struct TreeRowBadge(
         {
             // The pill counts the whole branch, so a resource with a clean tally of its own but
             // failing descendants still gets a pill.
-            int total = count.Total(includeDescendants: true);
+            int total = count.Total(includeChildren: true);
             // Resources with nothing open get no entry at all, so ResolveFor's missing-key path
             // covers the zero case too.
             if (total <= 0)
                 continue;
 
-            string band = count.Band(includeDescendants: true);
-            int own = count.Total(includeDescendants: false);
+            string band = count.Band(includeChildren: true);
+            int own = count.Total(includeChildren: false);
 
             string tooltip;
             // Equal totals mean no descendant issues, so the tooltip speaks of this resource

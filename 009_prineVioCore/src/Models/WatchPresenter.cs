@@ -26,17 +26,14 @@ public static class WatchPresenter
             : FindingStatus.Healthy;
 
         return FindingListRow.Health(
-            key: alert.AlertTypeName + ":" + alert.ResourceGuid,
-            title: Nonempty(alert.DisplayName) ?? alert.AlertTypeName,
+            id: alert.AlertTypeName + ":" + alert.ResourceGuid,
+            thing: Nonempty(alert.DisplayName) ?? alert.AlertTypeName,
             status: status,
-            scopeName: alert.ResourceName,
-            detail: alert.IsActive ? DescribeAlert(alert) : null,
-            occurredAtUtc: alert.IsActive ? alert.FirstActiveUtc : alert.LastActiveUtc,
-            statusText: null,
-            actionVerb: verb,
-            count: 0,
-            faded: false,
-            severe: false);
+            typeName: alert.ResourceName,
+            sentence: alert.IsActive ? DescribeAlert(alert) : null,
+            since: alert.IsActive ? alert.FirstActiveUtc : alert.LastActiveUtc,
+            sinceDetail: null,
+            verb: verb);
     }
 
     /// <summary>
@@ -47,14 +44,14 @@ public static class WatchPresenter
         ArgumentNullException.ThrowIfNull(problem);
 
         return FindingListRow.Health(
-            key: problem.CheckTypeKey + ":" + problem.ScopeId,
-            title: problem.Title,
+            id: problem.CheckTypeKey + ":" + problem.ScopeId,
+            thing: problem.Title,
             status: problem.Status,
-            scopeName: problem.ScopeName,
-            detail: null,
-            occurredAtUtc: problem.OldestOccurrenceUtc,
-            statusText: ProblemSummaryPresenter.FindingCountText(problem.Count),
-            actionVerb: verb ?? problem.ActionVerb);
+            typeName: problem.ScopeName,
+            sentence: null,
+            since: problem.OldestOccurrenceUtc,
+            sinceDetail: ProblemSummaryPresenter.FindingCountText(problem.Count),
+            verb: verb ?? problem.ActionVerb);
     }
 
     /// <summary>
@@ -66,14 +63,14 @@ public static class WatchPresenter
         ArgumentNullException.ThrowIfNull(warning);
 
         return FindingListRow.Health(
-            key: $"warning:{warning.Kind}:{warning.ResourceGuid}",
-            title: warning.ResourceName,
+            id: $"warning:{warning.Kind}:{warning.ResourceGuid}",
+            thing: warning.ResourceName,
             status: WarningPresenter.StatusOf(warning.State),
-            scopeName: warning.ResourceTypeName,
-            detail: DescribeWarning(warning),
-            occurredAtUtc: warning.DueDateUtc,
-            statusText: null,
-            actionVerb: verb ?? WarningPresenter.ActionVerb(warning));
+            typeName: warning.ResourceTypeName,
+            sentence: DescribeWarning(warning),
+            since: warning.DueDateUtc,
+            sinceDetail: null,
+            verb: verb ?? WarningPresenter.ActionVerb(warning));
     }
 
     private static string DescribeWarning(ExpiryWarning warning)

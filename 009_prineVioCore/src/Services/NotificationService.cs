@@ -98,7 +98,7 @@ public class NotificationService
         {
             // Pulls at most 100 rows, read and unread, so older server items beyond that drop out
             // of the bell on refresh.
-            serverRows = await _api.GetInboxAsync(unreadOnly: false, limit: 100, ct);
+            serverRows = await _api.GetInboxAsync(unreadOnly: false, take: 100, ct: ct);
         }
         catch
         {

@@ -1,0 +1,4 @@
+namespace prineVio.Contracts;
+
+/// <summary>A stored file, as the API returns it.</summary>
+public class ApiFileDto { }

@@ -1,0 +1,4 @@
+namespace prineVio.Contracts;
+
+/// <summary>The evidence behind a finding.</summary>
+public class FindingEvidence { }

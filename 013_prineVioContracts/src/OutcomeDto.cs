@@ -1,0 +1,4 @@
+namespace prineVio.Contracts;
+
+/// <summary>The outcome classification of a change request's window.</summary>
+public class OutcomeDto { }

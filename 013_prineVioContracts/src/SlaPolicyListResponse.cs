@@ -1,0 +1,4 @@
+namespace prineVio.Contracts;
+
+/// <summary>The SLA policies, as the API returns them.</summary>
+public class SlaPolicyListResponse { }
