@@ -4,8 +4,8 @@ namespace prineVio.Contracts;
 
 /// <summary>
 /// An attribute value read from text into the one typed slot its data type names. With no data
-/// type the slot is inferred: int, then long, decimal, bool, date-time, else text. Text that does
-/// not parse as the named type is kept as text.
+/// type the slot is inferred: int, then decimal, bool, date-time, else text; long only when the
+/// data type names it. Text that does not parse as the named type is kept as text.
 /// </summary>
 public sealed class TypedAttributeValue
 {
@@ -26,7 +26,7 @@ public sealed class TypedAttributeValue
 
         if ((infer || type is "int" or "integer") && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i))
             return new TypedAttributeValue { ValueInt = i };
-        if ((infer || type is "long" or "bigint") && long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l))
+        if (type is "long" or "bigint" && long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var l))
             return new TypedAttributeValue { ValueLong = l };
         if ((infer || type is "decimal" or "double" or "float") && decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
             return new TypedAttributeValue { ValueDecimal = d };
