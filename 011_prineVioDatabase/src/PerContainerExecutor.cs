@@ -85,7 +85,7 @@ public static class PerContainerExecutor
                         // MSSQL is database-scoped: redirect the open with the Initial Catalog
                         // strategy.
                         var scopedCs = isMssql
-                            ? DbScopeCatalogQuery.EffectiveMultiConnectionString(connectionString, captured)
+                            ? ConnectionStringHelper.WithDatabase(dbType, connectionString, captured)
                             : connectionString;
 
                         // A scoped table name replaces the caller's sql entirely for every

@@ -94,7 +94,7 @@ public static class PerIndexExecutor
                     {
                         // The scoping is applied for every engine here, unlike the container
                         // executor which applies it only for MSSQL.
-                        var dbScopedCs = DbScopeCatalogQuery.EffectiveMultiConnectionString(connectionString, capturedDb);
+                        var dbScopedCs = ConnectionStringHelper.WithDatabase(dbType, connectionString, capturedDb);
                         var tables = await PerTableExecutor.ListUserTablesAsync(dbType, dbScopedCs, ct);
 
                         // One session per database is reused for index listing and every index

@@ -106,7 +106,7 @@ public static class PerTableExecutor
                 {
                     try
                     {
-                        var dbScopedCs = DbScopeCatalogQuery.EffectiveMultiConnectionString(connectionString, capturedDb);
+                        var dbScopedCs = ConnectionStringHelper.WithDatabase(dbType, connectionString, capturedDb);
                         var tables = await ListUserTablesAsync(dbType, dbScopedCs, ct);
 
                         // Filtering happens before onDatabaseEnumerated, so the callback sees only

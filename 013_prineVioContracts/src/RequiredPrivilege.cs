@@ -1,0 +1,14 @@
+namespace prineVio.Contracts;
+
+/// <summary>A grant a script or check needs; any one of <see cref="AcceptedNames"/> satisfies it.</summary>
+public class RequiredPrivilege
+{
+    /// <summary>Null or "any" for every engine.</summary>
+    public string? Engine { get; set; }
+    /// <summary>"server" or "database"; null means server.</summary>
+    public string? Scope { get; set; }
+    /// <summary>"role" or "permission"; null means permission.</summary>
+    public string? Type { get; set; }
+    public string? Database { get; set; }
+    public List<string> AcceptedNames { get; set; } = [];
+}
