@@ -29,6 +29,7 @@ public static class CloudApiHost
         CollectorRoutes.Map(api, app);
         ReferenceRoutes.Map(api);
         StoreRoutes.Map(api);
+        ReleaseRoutes.Map(app);
         return app;
     }
 }

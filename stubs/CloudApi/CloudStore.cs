@@ -38,6 +38,10 @@ public sealed class CloudStore
     /// <summary>A seeded reference list (connector-scripts, resource-defaults, ...), or null.</summary>
     public JsonArray? Reference(string name) => _seed["reference"]?[name]?.AsArray();
 
+    /// <summary>A product's seeded releases: version, date and the three addresses.</summary>
+    public IEnumerable<JsonObject> Releases(string product)
+        => _seed["releases"]?[product]?.AsArray().OfType<JsonObject>() ?? [];
+
     public bool IsRemoved(string agentInstanceId)
         => _seed["removedCollectors"]?.AsArray().Any(n => (string?)n == agentInstanceId) == true;
 
