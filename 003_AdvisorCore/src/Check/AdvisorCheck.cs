@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using Advisor.Core.AdvisorProperties;
 using Advisor.Core.Options;
-using Aireforge.Shared.Check;
-using Aireforge.Shared.Enums;
-using Aireforge.Shared.Estate.Resources;
+using Alvavan.Shared.Check;
+using Alvavan.Shared.Enums;
+using Alvavan.Shared.Estate.Resources;
 
 namespace Advisor.Core.Check
 {

@@ -1,10 +1,8 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using Advisor.Core.AdvisorProperties;
-using Advisor.Core.AdvisorProperties.Thresholds;
 using Alvavan.Shared.Check;
 using Alvavan.Shared.Enums;
 using Alvavan.Shared.Estate.Resources;
-using Alvavan.Shared.Extensions;
 using Alvavan.Shared.Models;
 
 namespace Advisor.Core.Check;

@@ -1,17 +1,11 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Text.Json.Serialization;
-using Advisor.Core.AdvisorProperties.Thresholds;
-using Advisor.Core.Check.Report;
 using Advisor.Core.Reporting;
-using Advisor.Core.Thresholds.Dapper;
-using Advisor.Core.Utils;
 using Alvavan.Shared.Cache;
 using Alvavan.Shared.Check;
-using Alvavan.Shared.Dapper.AlvavanDb;
 using Alvavan.Shared.Enums;
 using Alvavan.Shared.Estate.Resources;
 using Alvavan.Shared.Estate.Resources.DataTransferObjects;
-using Alvavan.Shared.Exceptions;
 using Alvavan.Shared.Logging;
 using Alvavan.Shared.Models;
 using Index = Alvavan.Shared.Estate.Resources.Index;

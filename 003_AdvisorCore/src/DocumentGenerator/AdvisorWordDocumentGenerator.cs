@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Advisor.Core.Snapshots;
 using Advisor.Core.AdvisorProperties;
+using Alvavan.Shared.Utility;
 
 namespace Advisor.Core.DocumentGenerator
 {
@@ -34,9 +34,9 @@ namespace Advisor.Core.DocumentGenerator
 
 						var color = Advisor.Core.AdvisorProperties.AdviseSeverityUtils.GetColorForSeverity (item.Severity);
 						AddParagraphWithTextAndColor (body, "Severity: ", item.GetSeverityDesc (), color);
-						// Open is the expected state, so the status line appears only when it
+						// NotDone is the expected state, so the status line appears only when it
 						// differs.
-						if (item.Status != AdvisorProperties.AdviseStatus.Open) {
+						if (item.Status != Reporting.AdviseReportItem.DoneStatus.NotDone) {
 							AddParagraphWithText (body, "Status: ", item.Status.ToString ());
 						}
 						AddParagraphWithText (body, "Suggestions: ", item.SuggestionSummary);
@@ -55,10 +55,9 @@ namespace Advisor.Core.DocumentGenerator
 				}
 
 				mainPart.Document.Save ();
-				// Runs only after Save and while the package is still open; UseShellExecute lets
-				// the shell pick the default viewer for the file's extension rather than trying to
-				// execute the path.
-				Process.Start (new ProcessStartInfo (filePath) { UseShellExecute = true });
+				// Runs only after Save and while the package is still open; the shell picks the
+				// default viewer for the file's extension rather than trying to execute the path.
+				ProcessUtil.StartUsingShell (filePath);
 			}
 		}
 

@@ -1,4 +1,5 @@
 using Alvavan.Shared.Estate.Resources;
+using Index = Alvavan.Shared.Estate.Resources.Index;
 using Alvavan.Shared.Utility;
 using Advisor.Core.Options;
 using Advisor.Core.Runner;

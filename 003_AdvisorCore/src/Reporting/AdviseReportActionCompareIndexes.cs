@@ -1,4 +1,5 @@
 using Alvavan.Shared.Estate.Resources;
+using Index = Alvavan.Shared.Estate.Resources.Index;
 using Alvavan.Shared.Logging;
 using System.Collections.Generic;
 

@@ -71,7 +71,7 @@ public class AdviseRunner
         // telemetry or any view is touched.
         if (!ServerType.ONWARDS_FROM_2008.Contains(serverType) && !ServerType.AZURE_ONLY.Contains(serverType))
         {
-            _ = DialogManagerFactory.Create().ShowError("Alvavan Advisor doesn't support this SQL Server version.");
+            DialogManagerFactory.Create().ShowError("Alvavan Advisor doesn't support this SQL Server version.");
 
             return false;
         }
@@ -117,7 +117,7 @@ public class AdviseRunner
             // (ordinal compare).
             if (!ProfileManager.GetApplicationSetting("SendLogsAutomatically").Equals("Ask each time", StringComparison.Ordinal))
             {
-                _ = DialogManagerFactory.Create().ShowError("Analysis encountered an error:\n" + ex.Message + "\n\nFull stack trace written to the log file.");
+                DialogManagerFactory.Create().ShowError("Analysis encountered an error:\n" + ex.Message + "\n\nFull stack trace written to the log file.");
             }
         }
 

@@ -5,6 +5,7 @@ using Alvavan.Shared.Enums;
 using Alvavan.Shared.Estate.Resources;
 using Alvavan.Shared.Logging;
 using Alvavan.Shared.Sql;
+using ConnectionState = Alvavan.Shared.Sql.ConnectionState;
 using Alvavan.Shared.Utility;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,6 @@ using System.Data;
 using Advisor.Core.Check;
 using Alvavan.Shared.Estate.Resources;
 using Advisor.Core.SettingManager;
-using Alvavan.Shared.Exceptions;
 using Microsoft.Data.SqlClient;
 using Advisor.Core.Reporting;
 using Advisor.Core.Options;
@@ -1894,8 +1893,8 @@ public class AdviseRunnerTaskTable : IAdviseRunnerTask
             builder.WithTitleParameter("Reorganise");
             
             
-            string msg2 = "Consider reorganising the index [" + index.Name + "] to reduce fragmentation and improve performance.";
-            builder.WithFinding(msg).WithSuggestion(msg2).WithAction(reorganiseScriptAction).IsMediumSeverity();
+            string reorganiseSuggestion = "Consider reorganising the index [" + index.Name + "] to reduce fragmentation and improve performance.";
+            builder.WithFinding(msg).WithSuggestion(reorganiseSuggestion).WithAction(reorganiseScriptAction).IsMediumSeverity();
             report.AddFinding(builder);
             foundAny = true;
         }

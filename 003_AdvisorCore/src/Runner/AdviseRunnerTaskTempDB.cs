@@ -1,12 +1,12 @@
 using Advisor.Core.AdvisorProperties;
 using Advisor.Core.Check;
-using Advisor.Core.Enums;
 using Advisor.Core.Reporting;
 using Advisor.Core.SettingManager;
 using Alvavan.Shared.Enums;
 using Alvavan.Shared.Estate.Resources;
 using Alvavan.Shared.Logging;
 using Alvavan.Shared.Sql;
+using ConnectionState = Alvavan.Shared.Sql.ConnectionState;
 using Alvavan.Shared.Utility;
 using System;
 using System.Collections.Generic;

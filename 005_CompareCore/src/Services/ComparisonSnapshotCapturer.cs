@@ -1,6 +1,7 @@
-using Aireforge.Shared.Estate.Resources;
-using Aireforge.Shared.Logging;
-using Aireforge.Shared.Sql;
+using Alvavan.Shared.Estate.Resources;
+using Alvavan.Shared.Logging;
+using Alvavan.Shared.Sql;
+using ConnectionState = Alvavan.Shared.Sql.ConnectionState;
 using Compare.Core.Enums;
 using Compare.Core.Models;
 using System;
@@ -274,7 +275,7 @@ public class ComparisonSnapshotCapturer
             else
             {
                 //Capture databases on current connection
-                databasesToQuery = SqlUtil.SelectListOfDatabases(connection, true, out err);
+                databasesToQuery = SqlUtil.SelectListOfDatabases(connection, true, ref err);
 
                 // Failure is detected by a non-empty error string, not by the returned list.
                 if (!string.IsNullOrEmpty(err))

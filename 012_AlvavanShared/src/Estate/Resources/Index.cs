@@ -87,7 +87,7 @@ public class Index : ResourceBase, IDatabaseObject, IServerObject, ICloneable
         var copy = (Index)MemberwiseClone();
         copy.Columns = Columns.Select(c => new IndexedColumn { Name = c.Name, IsDescending = c.IsDescending }).ToList();
         copy.IncludedColumns = new List<string>(IncludedColumns);
-        copy.ChildResources = null;
+        copy.ChildResources = new List<IResource>();
         return copy;
     }
 

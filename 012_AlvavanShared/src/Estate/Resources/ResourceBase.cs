@@ -7,7 +7,7 @@ public abstract class ResourceBase : IResource
 {
     public string Name { get; set; } = "";
     public abstract ResourceTypeEnum ResourceType { get; }
-    public List<IResource>? ChildResources { get; set; }
+    public List<IResource>? ChildResources { get; set; } = new();
     public int ResourceId { get; private set; } = -1;
 
     public virtual string GetResourceName() => Name;
