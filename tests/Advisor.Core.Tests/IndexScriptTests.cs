@@ -1,6 +1,10 @@
+using System.Drawing;
+using Advisor.Core.Check;
+using Advisor.Core.Options;
 using Advisor.Core.Reporting;
 using Advisor.Core.Runner;
-using Alvavan.Shared.Estate.Resources;
+using Advisor.Core.SettingManager;
+using Alvavan.Shared.Configuration;
 using Xunit;
 using Index = Alvavan.Shared.Estate.Resources.Index;
 
@@ -44,5 +48,39 @@ public class IndexScriptTests
         key.IsDisabled = true;
         Assert.Throws<Exception>(() => AdviseReportSqlHelper.GetCreateSql(key, estate.Table, Report(estate)));
         Assert.Throws<Exception>(() => AdviseReportSqlHelper.GetCreateSql(estate.AddIndex("h", Index.Types.HEAP, []), estate.Table, Report(estate)));
+    }
+
+    /// <summary>The profile settings the naming reads: the chosen policy and the custom script.</summary>
+    private sealed class NamingProfile(string policy, string custom = "") : ISettingManager
+    {
+        public string GetProfileSetting(string setting) => setting == "AdviseIndexNameChecking2" ? policy : custom;
+        public object GetDefaultFromSettings(IAdviseOptionParameter adviseOptionParameter) => throw new NotSupportedException();
+        public void SaveValueToSettings(object value, string profileSetting) => throw new NotSupportedException();
+        public HashSet<AdvisorCheck> FilterChecksRemoveDisabled(HashSet<AdvisorCheck> checks) => checks;
+        public string GetApplicationSetting(string setting) => "";
+        public void HandleSettingChange(EventHandler<SettingChangedArgs> settingChangedHandler) { }
+        public bool IsDebug() => false;
+    }
+
+    [Fact]
+    public void Expected_index_names_follow_the_chosen_naming_policy()
+    {
+        var estate = new Estate();
+        Index index = estate.AddIndex("whatever", Index.Types.NONCLUSTERED, ["OrderDate", "CustomerId"], "Total");
+        Index key = estate.AddIndex("pk", Index.Types.CLUSTERED, ["OrderId"]);
+        key.IsPrimaryKey = true;
+
+        IndexNameGenerator generator = IndexNameGenerator.Instance(new NamingProfile(IndexNameGenerator.DEFAULT_2));
+        Assert.Equal("IX_Orders_OrderDate_CustomerId_INC_Total", generator.GenerateExpectedName(index, new NamingProfile(IndexNameGenerator.DEFAULT_2)));
+        Assert.Equal("IX_Orders_OrderDate_CustomerId", generator.GenerateExpectedName(index, new NamingProfile(IndexNameGenerator.DEFAULT_1)));
+        Assert.Equal("PK_Orders", generator.GenerateExpectedName(key, new NamingProfile(IndexNameGenerator.DEFAULT_1)));
+        Assert.Equal("N_Orders", generator.GenerateExpectedName(index, new NamingProfile(IndexNameGenerator.CUSTOM, "else \"N_\" + TableName")));
+
+        var preview = new List<string>();
+        IndexNameGenerator.ValidateAndPreviewIndex("if then", (text, _) => preview.Add(text), new NamingProfile(IndexNameGenerator.DEFAULT_1));
+        Assert.Equal("Parsing error:", preview[0]);
+        preview.Clear();
+        IndexNameGenerator.ValidateAndPreviewIndex(IndexNameGenerator.GetDefaultScript1(), (text, colour) => preview.Add(colour == Color.ForestGreen ? text.Trim() : ""), new NamingProfile(IndexNameGenerator.DEFAULT_1));
+        Assert.Contains(preview, name => name.StartsWith("PK_"));
     }
 }
