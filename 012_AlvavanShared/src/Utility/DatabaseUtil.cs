@@ -25,12 +25,13 @@ public static class DatabaseUtil
         + "FROM sys.database_files f LEFT JOIN sys.filegroups fg ON fg.data_space_id = f.data_space_id "
         + "WHERE f.type IN (0, 1) ORDER BY f.file_id;";
 
+    // {0} is the bracketed database name, so the catalog is read without changing the connection's database.
     private const string TablesSql =
         "SELECT t.object_id, s.name AS schema_name, t.name, t.create_date, "
-        + "(SELECT SUM(p.rows) FROM sys.partitions p WHERE p.object_id = t.object_id AND p.index_id IN (0, 1)) AS row_count, "
-        + "(SELECT SUM(a.total_pages) FROM sys.partitions p JOIN sys.allocation_units a ON a.container_id = p.partition_id "
+        + "(SELECT SUM(p.rows) FROM {0}.sys.partitions p WHERE p.object_id = t.object_id AND p.index_id IN (0, 1)) AS row_count, "
+        + "(SELECT SUM(a.total_pages) FROM {0}.sys.partitions p JOIN {0}.sys.allocation_units a ON a.container_id = p.partition_id "
         + "WHERE p.object_id = t.object_id) * 8192 AS size_bytes "
-        + "FROM sys.tables t JOIN sys.schemas s ON s.schema_id = t.schema_id "
+        + "FROM {0}.sys.tables t JOIN {0}.sys.schemas s ON s.schema_id = t.schema_id "
         + "WHERE t.is_ms_shipped = 0 ORDER BY s.name, t.name;";
 
     /// <summary>Reads whatever of the database's properties, backup dates, files and tables is not read yet.</summary>
@@ -91,7 +92,7 @@ public static class DatabaseUtil
 
             if (database.Files == null)
             {
-                using var command = CommandInDatabase(database.Name, FilesSql, null);
+                using var command = CommandInDatabase(database.Name, FilesSql);
                 DataTable? table = SqlUtil.executeQuerySingleResultSet(connection, command, ref err);
                 if (table == null)
                     return;
@@ -100,8 +101,7 @@ public static class DatabaseUtil
 
             if (database.Tables == null && !database.IsTempDb)
             {
-                using var command = CommandInDatabase(database.Name, TablesSql, null);
-                DataTable? table = SqlUtil.executeQuerySingleResultSet(connection, command, ref err);
+                DataTable? table = SqlUtil.executeQuerySingleResultSet(connection, InDatabase(database.Name, TablesSql), ref err);
                 if (table == null)
                     return;
                 database.Tables = table.Rows.Cast<DataRow>().Select(row => new Table(database, (string)row["schema_name"], (string)row["name"])
@@ -120,19 +120,20 @@ public static class DatabaseUtil
 
     /// <summary>
     /// A command that runs <paramref name="statement"/> in the named database (through that
-    /// database's sp_executesql), so the connection's own database does not change. The statement
-    /// may use @object_id, whose value is then given.
+    /// database's sp_executesql, as FILEPROPERTY reads the current database), so the connection's
+    /// own database does not change.
     /// </summary>
-    internal static SqlCommand CommandInDatabase(string databaseName, string statement, int? objectId)
+    private static SqlCommand CommandInDatabase(string databaseName, string statement)
     {
-        string exec = "EXEC [" + databaseName.Replace("]", "]]") + "].sys.sp_executesql @stmt"
-            + (objectId == null ? ";" : ", N'@object_id int', @object_id = @object_id;");
-        var command = new SqlCommand(exec);
+        var command = new SqlCommand("EXEC " + Bracket(databaseName) + ".sys.sp_executesql @stmt;");
         command.Parameters.Add("@stmt", SqlDbType.NVarChar, -1).Value = statement;
-        if (objectId != null)
-            command.Parameters.Add("@object_id", SqlDbType.Int).Value = objectId.Value;
         return command;
     }
+
+    /// <summary>A catalog query with its {0} replaced by the bracketed database name.</summary>
+    internal static string InDatabase(string databaseName, string sql) => string.Format(sql, Bracket(databaseName));
+
+    private static string Bracket(string name) => "[" + name.Replace("]", "]]") + "]";
 
     private static DatabaseFile ReadFile(Database database, DataRow row)
     {

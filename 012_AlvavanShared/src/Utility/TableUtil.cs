@@ -1,6 +1,7 @@
 using System.Data;
 using Alvavan.Shared.Estate.Resources;
 using Alvavan.Shared.Sql;
+using Microsoft.Data.SqlClient;
 using ConnectionState = Alvavan.Shared.Sql.ConnectionState;
 
 namespace Alvavan.Shared.Utility;
@@ -9,9 +10,9 @@ namespace Alvavan.Shared.Utility;
 public static class TableUtil
 {
     private const string ColumnsSql =
-        "SELECT c.name, TYPE_NAME(c.user_type_id) AS type_name, c.max_length, c.is_nullable FROM sys.columns c "
-        + "WHERE c.object_id = @object_id ORDER BY c.column_id; "
-        + "SELECT ic.name, ic.max_length, ic.last_value FROM sys.identity_columns ic WHERE ic.object_id = @object_id;";
+        "SELECT c.name, ty.name AS type_name, c.max_length, c.is_nullable FROM {0}.sys.columns c "
+        + "JOIN {0}.sys.types ty ON ty.user_type_id = c.user_type_id WHERE c.object_id = @object_id ORDER BY c.column_id; "
+        + "SELECT ic.name, ic.max_length, ic.last_value FROM {0}.sys.identity_columns ic WHERE ic.object_id = @object_id;";
 
     /// <summary>Reads the columns and the identity column, unless they are read already.</summary>
     public static void EnsureAllTableDataPopulated(ConnectionState connection, Table table, ref string? err)
@@ -21,8 +22,8 @@ public static class TableUtil
             if (table.Columns != null)
                 return;
 
-            using var command = DatabaseUtil.CommandInDatabase(table.OwningDatabase.Name, ColumnsSql, table.TableId);
-            command.Connection = connection.Connection;
+            using var command = new SqlCommand(DatabaseUtil.InDatabase(table.OwningDatabase.Name, ColumnsSql));
+            command.Parameters.Add("@object_id", SqlDbType.Int).Value = table.TableId;
             DataSet result;
             try
             {
