@@ -45,11 +45,19 @@ public static class SqlUtil
         return Fill(connection, command);
     }
 
-    /// <summary>All the result sets of a command (with its parameters); throws on error.</summary>
-    public static DataSet ExecuteQuery(SqlCommand command, ConnectionState connection)
+    /// <summary>All the result sets of a command (with its parameters), run on this connection.</summary>
+    public static DataSet? ExecuteQuery(SqlCommand command, ConnectionState connection, ref string? err)
     {
-        command.Connection = connection.Connection;
-        return Fill(connection, command);
+        try
+        {
+            command.Connection = connection.Connection;
+            return Fill(connection, command);
+        }
+        catch (Exception ex)
+        {
+            err = ex.Message;
+            return null;
+        }
     }
 
     public static DataTable? executeQuerySingleResultSet(ConnectionState connection, string sql, ref string? err)
@@ -61,17 +69,10 @@ public static class SqlUtil
     /// <summary>The first result set of a command (with its parameters), run on this connection.</summary>
     public static DataTable? executeQuerySingleResultSet(ConnectionState connection, SqlCommand command, ref string? err)
     {
-        try
-        {
-            command.Connection = connection.Connection;
-            DataSet dataSet = Fill(connection, command);
-            return dataSet.Tables.Count > 0 ? dataSet.Tables[0] : new DataTable();
-        }
-        catch (Exception ex)
-        {
-            err = ex.Message;
+        DataSet? dataSet = ExecuteQuery(command, connection, ref err);
+        if (dataSet == null)
             return null;
-        }
+        return dataSet.Tables.Count > 0 ? dataSet.Tables[0] : new DataTable();
     }
 
     /// <summary>The first cell as an int; 0 when there is no row or the cell is NULL.</summary>

@@ -36,16 +36,9 @@ public static class IndexUtil
         using var command = new SqlCommand(DatabaseUtil.InDatabase(table.OwningDatabase.Name, IndexesSql));
         command.Parameters.Add("@database", SqlDbType.NVarChar, 128).Value = table.OwningDatabase.Name;
         command.Parameters.Add("@object_id", SqlDbType.Int).Value = table.TableId;
-        DataSet result;
-        try
-        {
-            result = SqlUtil.ExecuteQuery(command, connection);
-        }
-        catch (Exception ex)
-        {
-            err = ex.Message;
+        DataSet? result = SqlUtil.ExecuteQuery(command, connection, ref err);
+        if (result == null)
             return null;
-        }
 
         var indexes = new Dictionary<int, Index>();
         foreach (DataRow row in result.Tables[0].Rows)

@@ -24,16 +24,9 @@ public static class TableUtil
 
             using var command = new SqlCommand(DatabaseUtil.InDatabase(table.OwningDatabase.Name, ColumnsSql));
             command.Parameters.Add("@object_id", SqlDbType.Int).Value = table.TableId;
-            DataSet result;
-            try
-            {
-                result = SqlUtil.ExecuteQuery(command, connection);
-            }
-            catch (Exception ex)
-            {
-                err = ex.Message;
+            DataSet? result = SqlUtil.ExecuteQuery(command, connection, ref err);
+            if (result == null)
                 return;
-            }
 
             table.Columns = result.Tables[0].Rows.Cast<DataRow>().Select(row => new TableColumn
             {
