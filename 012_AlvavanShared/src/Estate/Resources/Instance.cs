@@ -56,7 +56,7 @@ public class Instance : ResourceBase, IDatabaseObject, IServerObject
     /// <summary>The value in use, boxed as int; null for an unknown name.</summary>
     public object? GetConfigurationValueInUse(string name) => _configuration.TryGetValue(name, out var v) ? v.ValueInUse : null;
 
-    public ServerType GetServerType() => Server.ServerType;
+    public ServerType GetServerType() => Server.ServerType!;
 
     /// <summary>How long the instance has run, e.g. "3 days".</summary>
     public string GetStartDatePeriodDesc() => DateTimeUtil.FormatDifferenceFromNow(StartDateTime);

@@ -23,7 +23,8 @@ public class Server : ResourceBase, IServerObject
     /// <summary>The name the user gave it.</summary>
     public string? Alias { get; set; }
 
-    public ServerType ServerType { get; set; } = ServerType.SqlServer2019;
+    /// <summary>The server's kind; null until the program or <see cref="Utility.InstanceUtil"/> sets it.</summary>
+    public ServerType? ServerType { get; set; }
 
     public Server GetServer() => this;
 }
