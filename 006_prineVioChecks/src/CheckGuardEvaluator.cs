@@ -1,4 +1,3 @@
-using Aireforge.Shared.LittlerL;
 using prineVio.Checks.Usage;
 
 namespace prineVio.Checks;
@@ -70,7 +69,7 @@ public static class CheckGuardEvaluator
 
         // Names the catalogue cannot resolve make it impossible to know what the
         // guard reads, so neither evaluate nor silently decide.
-        CelTypeReferences references = CelTypeReferenceExtractor.Extract(guardExpression, attributeIdByName, metricIdByName);
+        CelTypeReferences references = CelTypeReferenceExtractor.Extract([guardExpression], attributeIdByName, metricIdByName);
         if (references.UnresolvedNames.Count > 0)
         {
             // The exception argument is null here and in the other early exits because nothing
@@ -159,7 +158,7 @@ public static class CheckGuardEvaluator
         // Matches Decide, where a blank guard is Applies.
         if (string.IsNullOrWhiteSpace(guardExpression)) return true;
 
-        CelTypeReferences references = CelTypeReferenceExtractor.Extract(guardExpression, attributeIdByName, metricIdByName);
+        CelTypeReferences references = CelTypeReferenceExtractor.Extract([guardExpression], attributeIdByName, metricIdByName);
         // Decide reports the unresolved names as its reason for Undecided.
         if (references.UnresolvedNames.Count > 0) return false;
 

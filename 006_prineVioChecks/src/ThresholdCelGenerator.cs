@@ -254,7 +254,7 @@ public static class ThresholdCelGenerator
     {
         ArgumentNullException.ThrowIfNull(config);
         var spec = new BasicCheckSpec(
-            AttributeId: 0,
+            AttributeTypeId: 0,
             AttributeDisplayPath: config.AttributePath ?? string.Empty,
             HigherIsWorse: config.HigherIsWorse,
             WarningThreshold: config.WarningThreshold,

@@ -114,15 +114,15 @@ public static class AdvancedCheckRegistry
         // The expected value is null and requiresCompatLevelHelper is set, so the target level is
         // not fixed in the catalogue, and no script is supplied here.
         yield return new TempDbSettingCheck("db.mssql.tempdb_compatibility_level", "db.mssql.database.compatibility_level", "Compatibility Level", null, 16,
-            "TempDB compatibility level does not match the server version.", requiresCompatLevelHelper: true);
+            "TempDB compatibility level does not match the server version.", compareToServerVersion: true);
         yield return new TempDbSettingCheck("db.mssql.tempdb_delayed_durability", "db.mssql.database.delayed_durability_desc", "Delayed Durability", "DISABLED", 16,
             "TempDB delayed durability is not disabled.", "ALTER DATABASE [tempdb] SET DELAYED_DURABILITY = DISABLED;");
-        // For the bool settings the expected text is null and defaultBool: true gives the wanted
+        // For the bool settings the expected text is null and expectedBool: true gives the wanted
         // state.
         yield return new TempDbSettingCheck("db.mssql.tempdb_auto_create_stats", "db.mssql.database.is_auto_create_stats_on", "Auto Create Statistics", null, 18,
-            "TempDB auto-create statistics is disabled.", "ALTER DATABASE [tempdb] SET AUTO_CREATE_STATISTICS ON;", defaultBool: true);
+            "TempDB auto-create statistics is disabled.", "ALTER DATABASE [tempdb] SET AUTO_CREATE_STATISTICS ON;", expectedBool: true);
         yield return new TempDbSettingCheck("db.mssql.tempdb_auto_update_stats", "db.mssql.database.is_auto_update_stats_on", "Auto Update Statistics", null, 18,
-            "TempDB auto-update statistics is disabled.", "ALTER DATABASE [tempdb] SET AUTO_UPDATE_STATISTICS ON;", defaultBool: true);
+            "TempDB auto-update statistics is disabled.", "ALTER DATABASE [tempdb] SET AUTO_UPDATE_STATISTICS ON;", expectedBool: true);
         yield return new TempDbSettingCheck("db.mssql.tempdb_recovery_model", "db.mssql.database.recovery_model_desc", "Recovery Model", "SIMPLE", 20,
             "TempDB recovery model is not SIMPLE. TempDB should always use SIMPLE recovery.", "ALTER DATABASE [tempdb] SET RECOVERY SIMPLE;");
         yield return new TempDbOwnerCheck();

@@ -2,7 +2,6 @@ using System.Drawing;
 using Desktop.Core;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using Desktop.Core.Constants;
 using prineVio.Contracts;
 
 namespace prineVio.Checks.Advanced

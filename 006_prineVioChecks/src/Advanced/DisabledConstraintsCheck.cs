@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using Desktop.Core.Resources;
 
 namespace prineVio.Checks.Advanced;
 

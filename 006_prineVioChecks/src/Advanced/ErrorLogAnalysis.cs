@@ -4,7 +4,6 @@ using System.Linq;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache;
 using Desktop.Core.LocalCache.ReferenceData;
-using prineVio.Contracts.Nodes;
 
 namespace prineVio.Checks.Advanced;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache;
 using Desktop.Core.LocalCache.ReferenceData;
-using prineVio.Contracts.Nodes;
 
 namespace prineVio.Checks.Advanced;
 

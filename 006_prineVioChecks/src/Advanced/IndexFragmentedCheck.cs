@@ -51,7 +51,7 @@ public sealed class IndexFragmentedCheck : IAdvancedCheck
             policy: policy);
 
         // Nothing is reported when metrics are missing or the policy decides to skip.
-        if (decision.Action is IndexAction.NotCollected or IndexAction.Skip)
+        if (decision.Action is IndexAction.None or IndexAction.Skip)
             return results;
 
         var isRebuild = decision.Action == IndexAction.Rebuild;
@@ -98,7 +98,7 @@ public sealed class IndexFragmentedCheck : IAdvancedCheck
             // what the rebuild applies.
             foreach (var explanation in IndexRebuildExplainer.Explain(
                          targetResource,
-                         capabilities: sqlServerCapabilities,
+                         caps: sqlServerCapabilities,
                          options: options))
                 result.AddFinding($"{explanation.Option}: {explanation.Reason}");
 

@@ -1,21 +1,5 @@
 namespace prineVio.Checks.Advanced;
 
-/// <summary>What we would do about a fragmented index if it were ours to change.</summary>
-public enum IndexAction
-{
-    /// <summary>Nothing. The index is either healthy or not worth the cost of maintaining.</summary>
-    None,
-
-    /// <summary><c>ALTER INDEX ... REORGANIZE</c> — online, cheap, and enough at moderate fragmentation.</summary>
-    Reorganize,
-
-    /// <summary><c>ALTER INDEX ... REBUILD</c> — the only thing that defragments properly.</summary>
-    Rebuild,
-
-    /// <summary>Left alone: the index is disabled, or too large to maintain automatically.</summary>
-    Skip,
-}
-
 /// <summary>
 /// The tuning knobs behind the index maintenance decision.
 /// </summary>

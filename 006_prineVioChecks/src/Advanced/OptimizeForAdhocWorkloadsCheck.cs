@@ -1,10 +1,8 @@
 using System.Drawing;
 using System.Globalization;
-using Alvavan.Shared.Security;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
 using prineVio.Contracts;
-using prineVio.Contracts.Extensions;
 
 namespace prineVio.Checks.Advanced;
 

@@ -1,9 +1,7 @@
 using System.Drawing;
-using Alvavan.Shared.Security;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
 using prineVio.Contracts;
-using prineVio.Contracts.Extensions;
 
 namespace prineVio.Checks.Advanced;
 

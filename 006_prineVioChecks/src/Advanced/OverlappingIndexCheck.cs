@@ -1,9 +1,7 @@
 using System.Drawing;
-using Alvavan.Utils;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache;
 using Desktop.Core.LocalCache.ReferenceData;
-using prineVio.Checks.Advanced.Base;
 
 namespace prineVio.Checks.Advanced;
 
@@ -301,7 +299,7 @@ public sealed class OverlappingIndexCheck : IAdvancedCheck
         // The tenant's naming setting wins; otherwise a generated name is used.
         string mergedName = IndexNamingSettings.FromTenantSettingsJson(checkType.TenantSettingsJson)
                                                .ProposedIndexName(tableName, merged.Keys, merged.Includes)
-                            ?? IndexComparison.GenerateIndexName("IX_", tableName, merged.Keys, maxColumns: 2);
+                            ?? IndexComparison.GenerateIndexName("IX_", tableName, merged.Keys, namedColumns: 2);
 
         var result = new CheckResult(checkType)
         {

@@ -1,9 +1,7 @@
 using System.Drawing;
-using Alvavan.Utils;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache;
 using Desktop.Core.LocalCache.ReferenceData;
-using prineVio.Checks.Advanced.Base;
 
 namespace prineVio.Checks.Advanced;
 

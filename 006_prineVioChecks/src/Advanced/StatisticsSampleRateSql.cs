@@ -22,8 +22,8 @@ public static class StatisticsSampleRateSql
         // that the persisted rate can be cleared. Every other combination adds nothing.
         return (treatment.SampleMode, treatment.PersistSamplePercent) switch
         {
-            (SampleMode.FullScan, PersistSampleDecision.On) => " WITH FULLSCAN, PERSIST_SAMPLE_PERCENT = ON",
-            (SampleMode.FullScan, _) => " WITH FULLSCAN",
+            (StatisticsSampleMode.FullScan, PersistSampleDecision.On) => " WITH FULLSCAN, PERSIST_SAMPLE_PERCENT = ON",
+            (StatisticsSampleMode.FullScan, _) => " WITH FULLSCAN",
             (_, PersistSampleDecision.Off) => " WITH SAMPLE 100 PERCENT, PERSIST_SAMPLE_PERCENT = OFF",
             _ => string.Empty,
         };

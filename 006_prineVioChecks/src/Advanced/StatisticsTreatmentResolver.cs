@@ -2,7 +2,6 @@ namespace prineVio.Checks.Advanced;
 
 using System;
 using System.Globalization;
-using Desktop.Core.Resource;
 
 /// <summary>
 /// Turns a statistic's row count, modification counter and last-updated time into a

@@ -7,7 +7,6 @@ using Desktop.Core;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache;
 using Desktop.Core.LocalCache.ReferenceData;
-using Desktop.Core.Resource;
 
 /// <summary>
 /// Reports each missing-index suggestion on a table that no usable existing index already covers,

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using IResourceNode = Alvavan.Shared.IResourceNode;
 
 namespace prineVio.Checks.Advanced;
 
@@ -72,7 +71,7 @@ public sealed class SuggestedIndexCoveredByExistingCheck : IAdvancedCheck
                 ResourceId = targetResource.ResourceId,
                 ResourceName = targetResource.Name,
                 ObjectIdentifier = suggestion.FullPath,
-                Severity = widen ? WidenSeverity : ServedSeverity,
+                Severity = (int)(widen ? WidenSeverity : ServedSeverity),
                 Inactive = false,
                 Foreground = Color.White,
                 Background = widen

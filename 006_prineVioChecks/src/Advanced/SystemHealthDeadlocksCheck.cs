@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using IResourceNode = Alvavan.Shared.IResourceNode;
 
 namespace prineVio.Checks.Advanced;
 
@@ -30,7 +29,7 @@ public sealed class SystemHealthDeadlocksCheck : IAdvancedCheck
             ResourceId = targetResource.ResourceId,
             ResourceName = targetResource.Name,
             ObjectIdentifier = targetResource.FullPath,
-            Severity = 21.0,
+            Severity = 21,
             Inactive = false,
             Foreground = Color.White,
             Background = Color.FromArgb(240, 84, 30)

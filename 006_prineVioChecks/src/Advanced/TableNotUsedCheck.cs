@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using IResourceNode = Alvavan.Shared.IResourceNode;
 
 namespace prineVio.Checks.Advanced;
 
@@ -41,7 +40,7 @@ public sealed class TableNotUsedCheck : IAdvancedCheck
                 ResourceId = targetResource.ResourceId,
                 ResourceName = targetResource.Name,
                 ObjectIdentifier = targetResource.FullPath,
-                Severity = 8.0,
+                Severity = 8,
                 Inactive = false,
                 Foreground = Color.White,
                 Background = Color.FromArgb(99, 192, 223)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using IResourceNode = Alvavan.Shared.IResourceNode;
 
 namespace prineVio.Checks.Advanced;
 
@@ -30,7 +29,7 @@ public sealed class TempDbAutoCloseCheck : IAdvancedCheck
             ResourceId = targetResource.ResourceId,
             ResourceName = targetResource.Name,
             ObjectIdentifier = targetResource.FullPath,
-            Severity = 24.0,
+            Severity = 24,
             Inactive = false,
             Foreground = Color.White,
             Background = Color.FromArgb(207, 0, 15)

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using IResourceNode = Alvavan.Shared.IResourceNode;
 
 namespace prineVio.Checks.Advanced;
 
@@ -37,7 +36,7 @@ public sealed class TempDbAutoGrowthDisabledCheck : IAdvancedCheck
             ResourceId = targetResource.ResourceId,
             ResourceName = targetResource.Name,
             ObjectIdentifier = targetResource.FullPath,
-            Severity = 24.0,
+            Severity = 24,
             Inactive = false,
             Foreground = Color.White,
             Background = Color.FromArgb(207, 0, 15)

@@ -84,7 +84,7 @@ public sealed class TempDbContentionCheck : IAdvancedCheck
 
         // The version capability decides whether the script suggests trace flags 1117/1118 or only
         // notes that they are not needed.
-        var sqlCapability = prineVio.Checks.SqlServerCapabilities.For(serverResource).TempDbUniformExtentAllocationByDefault;
+        var sqlCapability = SqlServerCapabilities.For(serverResource).TempDbUniformExtentAllocationByDefault;
         var script = string.Empty;
         if (!sqlCapability.Supported)
         {

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Text;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using Desktop.Core.Server;
 
 namespace prineVio.Checks.Advanced;
 

@@ -1,7 +1,6 @@
 using System.Drawing;
 using Desktop.Core.Check;
 using Desktop.Core.LocalCache.ReferenceData;
-using Desktop.Core.Server;
 
 namespace prineVio.Checks.Advanced;
 

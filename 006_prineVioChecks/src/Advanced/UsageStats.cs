@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 
+using prineVio.Contracts;
+
 namespace prineVio.Checks.Advanced;
 
 /// <summary>

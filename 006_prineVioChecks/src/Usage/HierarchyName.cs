@@ -49,7 +49,7 @@ public static class HierarchyName
 
         if (string.IsNullOrWhiteSpace(storedName))
         {
-            return new HierarchyNameResult(Comparable: null, SuggestedName: null, Reason: "The type has no stored name.");
+            return new HierarchyNameResult(Matches: null, SuggestedName: null, Reason: "The type has no stored name.");
         }
 
         // An empty scope is checked before the name is parsed, so a type at every level is never
@@ -57,7 +57,7 @@ public static class HierarchyName
         if (appliesToResourceTypeNames.Count == 0)
         {
             return new HierarchyNameResult(
-                Comparable: null,
+                Matches: null,
                 SuggestedName: null,
                 Reason: "Applies to every resource type, so its name cannot disagree.");
         }
@@ -68,7 +68,7 @@ public static class HierarchyName
         if (claimed is null)
         {
             return new HierarchyNameResult(
-                Comparable: null,
+                Matches: null,
                 SuggestedName: null,
                 Reason: "The stored name starts with no known resource type, so it claims no level.");
         }
@@ -82,7 +82,7 @@ public static class HierarchyName
         // never satisfy the match.
         if (scopes.Any(n => string.Equals(n, claimed, StringComparison.OrdinalIgnoreCase)))
         {
-            return new HierarchyNameResult(Comparable: true, SuggestedName: null, Reason: null);
+            return new HierarchyNameResult(Matches: true, SuggestedName: null, Reason: null);
         }
 
         // The name begins with the claimed level's brand followed by a dot, so the remainder is exact — whatever case the
@@ -92,14 +92,14 @@ public static class HierarchyName
         // scope "OnlineGameServer" and rest "Players" suggest "OnlineGameServer.Players".
         if (scopes.Count == 1)
         {
-            return new HierarchyNameResult(Comparable: false, SuggestedName: $"{scopes[0]}.{rest}", Reason: null);
+            return new HierarchyNameResult(Matches: false, SuggestedName: $"{scopes[0]}.{rest}", Reason: null);
         }
 
         // Scopes are sorted case-insensitively so the reason text is the same whatever order the
         // mappings arrived in.
         string pair = string.Join(", ", scopes.OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
         return new HierarchyNameResult(
-            Comparable: false,
+            Matches: false,
             SuggestedName: null,
             Reason: $"Named for {claimed}, but applies to {pair} — several could own it, so no single correction follows.");
     }

@@ -1,4 +1,3 @@
-using prineVio.Checks.Engine;
 
 namespace prineVio.Checks.Usage;
 

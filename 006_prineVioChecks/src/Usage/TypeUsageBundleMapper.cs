@@ -80,7 +80,7 @@ public static class TypeUsageBundleMapper
                 DataType: GetString(attr, "dataType"),
                 IsActive: GetBool(attr, "isActive", defaultValue: true),
                 RetentionDays: GetInt(attr, "retentionDays"),
-                DefaultRefreshIntervalSeconds: GetInt(attr, "defaultRefreshIntervalSeconds"),
+                RefreshIntervalSeconds: GetInt(attr, "defaultRefreshIntervalSeconds"),
                 CompareRule: GetString(attr, "compareRule"),
                 CompareRationale: GetString(attr, "compareRationale"),
                 AppliesToResourceTypeNames: attrApplicable.GetValueOrDefault(id.Value, []),
@@ -102,7 +102,7 @@ public static class TypeUsageBundleMapper
                 DataType: GetString(metric, "dataType"),
                 IsActive: GetBool(metric, "isActive", defaultValue: true),
                 RetentionDays: GetInt(metric, "retentionDays"),
-                DefaultRefreshIntervalSeconds: GetInt(metric, "defaultRefreshIntervalSeconds"),
+                RefreshIntervalSeconds: GetInt(metric, "defaultRefreshIntervalSeconds"),
                 CompareRule: null,
                 CompareRationale: null,
                 AppliesToResourceTypeNames: metricApplicable.GetValueOrDefault(id.Value, []),
@@ -175,8 +175,8 @@ public static class TypeUsageBundleMapper
             result.Add(new ResourceDefaultUsageInfo(
                 ResourceDefaultId: rdId.Value,
                 ResourceDefaultName: GetString(rd, "resourceDefaultName") ?? string.Empty,
-                RdaAttributeTypeIds: rdaByRd.TryGetValue(rdId.Value, out var rda) ? rda : [],
-                DirectAttributeTypeIds: directIds));
+                SeededAttributeTypeIds: rdaByRd.TryGetValue(rdId.Value, out var rda) ? rda : [],
+                MatchAttributeTypeIds: directIds));
         }
 
         return result;
@@ -225,7 +225,7 @@ public static class TypeUsageBundleMapper
                     DataType: null,
                     IsActive: false,
                     RetentionDays: null,
-                    DefaultRefreshIntervalSeconds: null,
+                    RefreshIntervalSeconds: null,
                     CompareRule: null,
                     CompareRationale: null,
                     AppliesToResourceTypeNames: [],
@@ -297,8 +297,8 @@ public static class TypeUsageBundleMapper
             }
 
             result.Add(new ScriptUsageInfo(
-                ConnectorScriptId: scriptId.Value,
-                AdapterScriptId: GetString(script, "scriptId") ?? string.Empty,
+                ScriptId: scriptId.Value,
+                ScriptName: GetString(script, "scriptId") ?? string.Empty,
                 DisplayName: GetString(script, "displayName"),
                 Outputs: outputs,
                 RequiredAttributeTypeIds: GetIntArray(script, "requiredAttributeTypeIds")));
@@ -356,11 +356,11 @@ public static class TypeUsageBundleMapper
                 CheckTypeId: checkTypeId.Value,
                 CheckTypeName: GetString(check, "checkTypeName") ?? string.Empty,
                 IsAdvanced: !string.IsNullOrEmpty(advancedCheckType),
-                CelSources: celSources,
-                InputAttributeTypeNames: GetStringArray(check, "inputAttributeTypeNames"),
-                OptionalInputAttributeTypeNames: GetStringArray(check, "optionalInputAttributeTypeNames"),
-                InputMetricTypeNames: GetStringArray(check, "inputMetricTypeNames"),
-                OptionalInputMetricTypeNames: GetStringArray(check, "optionalInputMetricTypeNames")));
+                CelExpressions: celSources,
+                RequiredAttributeNames: GetStringArray(check, "inputAttributeTypeNames"),
+                OptionalAttributeNames: GetStringArray(check, "optionalInputAttributeTypeNames"),
+                RequiredMetricNames: GetStringArray(check, "inputMetricTypeNames"),
+                OptionalMetricNames: GetStringArray(check, "optionalInputMetricTypeNames")));
         }
 
         return result;

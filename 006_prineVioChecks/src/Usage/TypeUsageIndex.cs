@@ -282,8 +282,8 @@ public static class TypeUsageIndex
                 : declaredAndRead ? DeclarationVerdict.DeclaredInBothLists
                 : readNotDeclared ? DeclarationVerdict.ReadButNotDeclared
                 : declaredNotRead ? DeclarationVerdict.DeclaredButNotRead
-                : demotionBlocked ? DeclarationVerdict.ContextIndependentButDemotionBlocked
-                : DeclarationVerdict.DeclaredInOneList;
+                : demotionBlocked ? DeclarationVerdict.AdvancedDeclaredOnly
+                : DeclarationVerdict.Agrees;
 
             // Only the three disagreement verdicts carry names. The other verdicts report an empty
             // list.

@@ -174,7 +174,7 @@ public sealed record TypeUsageRow
 
             // Only an agreeing or single-source verdict is firm enough to call the type unused;
             // any other verdict leaves the row Unknown rather than guessing.
-            return Verdict is DeclarationVerdict.Agreement or DeclarationVerdict.Single
+            return Verdict is DeclarationVerdict.Agrees or DeclarationVerdict.NotApplicable
                 ? TypeUsage.NotInUse
                 : TypeUsage.Unknown;
         }
@@ -221,5 +221,5 @@ public sealed record TypeUsageRow
         && !FrequentlyUsed && ResourceDefaultSeedCount == 0 && ResourceDefaultMatchCount == 0
         && CollectingScriptCount > 0 && RequiredByScriptCount == 0 && ConsumerCount == 0
         && (Kind == TypeUsageKind.Metric || OptedOutOfCompare)
-        && Verdict is DeclarationVerdict.Agreement or DeclarationVerdict.Single;
+        && Verdict is DeclarationVerdict.Agrees or DeclarationVerdict.NotApplicable;
 }

@@ -3,6 +3,20 @@ using System.Text.Json.Serialization;
 
 namespace Desktop.Core.LocalCache.ReferenceData;
 
+/// <summary>
+/// An alert type: it fires while the current value of its input type compares with
+/// <see cref="Threshold"/> through <see cref="Operator"/>.
+/// </summary>
+public sealed class AlertType
+{
+    public int AlertTypeId { get; set; }
+    public string AlertTypeName { get; set; } = string.Empty;
+    public bool IsActive { get; set; }
+    public string? InputTypeName { get; set; }
+    public string Operator { get; set; } = string.Empty;
+    public double Threshold { get; set; }
+}
+
 /// <summary>JSON envelope for a list of alert types.</summary>
 public sealed class AlertTypesFile
 {

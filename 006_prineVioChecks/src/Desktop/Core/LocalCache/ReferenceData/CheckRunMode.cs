@@ -6,6 +6,16 @@ namespace Desktop.Core.LocalCache.ReferenceData;
 public enum CheckRunMode
 {
     /// <summary>
+    /// Executed by an engine agent.
+    /// </summary>
+    Default,
+
+    /// <summary>
+    /// Executed by the backend's system processor.
+    /// </summary>
+    Connector,
+
+    /// <summary>
     /// Runs in all check sessions.
     /// </summary>
     Automatic,
