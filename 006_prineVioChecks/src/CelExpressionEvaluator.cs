@@ -35,9 +35,12 @@ public sealed class CelExpressionEvaluator
             : throw new InvalidCastException($"The expression gave {result?.GetType().Name ?? "null"}, not {typeof(T).Name}.");
     }
 
-    private static object KeyedByText(object value) =>
-        value is IDictionary map and not IDictionary<string, object>
-            ? map.Cast<DictionaryEntry>().ToDictionary(
-                entry => Convert.ToString(entry.Key, CultureInfo.InvariantCulture)!, entry => entry.Value!)
-            : value;
+    private static object KeyedByText(object value)
+    {
+        if (value is not IDictionary map || value is IDictionary<string, object>) return value;
+        var keyed = new Dictionary<string, object>();
+        for (IDictionaryEnumerator entry = map.GetEnumerator(); entry.MoveNext();)
+            keyed[Convert.ToString(entry.Key, CultureInfo.InvariantCulture)!] = entry.Value!;
+        return keyed;
+    }
 }
