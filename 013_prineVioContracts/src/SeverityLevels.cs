@@ -1,8 +1,8 @@
 namespace prineVio.Contracts;
 
 /// <summary>
-/// The capture vocabulary of severities (the labels written into findings and events) and the
-/// numeric grade scale checks report on. Grades step in bands of four points, e.g. the
+/// The severity vocabulary written into captured findings: Critical, Error, High, Medium, Low and Info;
+/// and the numeric grade scale checks report on. Grades step in bands of four points, e.g. the
 /// actionable (critical, warning) pair is (24, 20) and the high pair (20, 16).
 /// </summary>
 public static class SeverityLevels
@@ -16,19 +16,21 @@ public static class SeverityLevels
     /// <summary>The width of one band on the grade scale.</summary>
     private const double BandWidth = 4;
 
-    private static readonly string[] Labels = ["Critical", "Error", "High", "Medium", "Low", "Info"];
-
     /// <summary>
-    /// The canonical label of a severity, matched ignoring case and surrounding blanks;
-    /// "Warning" reads as "Medium" and "Information" as "Info". Null for a blank or unknown one.
+    /// The capture label a raw severity stands for, matched without regard to case or surrounding
+    /// space: "Warning" is Medium and "Information"/"Informational" are Info. Null for a blank or
+    /// unknown label.
     /// </summary>
-    public static string? Normalise(string? severity)
+    public static string? Normalise(string? severity) => severity?.Trim().ToLowerInvariant() switch
     {
-        string text = severity?.Trim() ?? string.Empty;
-        if (text.Equals("Warning", StringComparison.OrdinalIgnoreCase)) return "Medium";
-        if (text.Equals("Information", StringComparison.OrdinalIgnoreCase)) return "Info";
-        return Labels.FirstOrDefault(label => label.Equals(text, StringComparison.OrdinalIgnoreCase));
-    }
+        "critical" => "Critical",
+        "error" => "Error",
+        "high" => "High",
+        "medium" or "warning" => "Medium",
+        "low" => "Low",
+        "info" or "information" or "informational" => "Info",
+        _ => null,
+    };
 
     /// <summary>
     /// The status label of a grade: 21 and above Critical, then High from 17, Medium from 14,
