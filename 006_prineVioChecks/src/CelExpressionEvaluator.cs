@@ -28,7 +28,7 @@ public sealed class CelExpressionEvaluator
         var program = (CelProgramDelegate)compiled;
         // The engine finds no key with `in` in a map keyed by numbers (attrById, metricById),
         // so such maps are handed over keyed by the numbers' text, which both `in` and [id] find.
-        var variables = context.ToDictionary(entry => entry.Key, entry => KeyedByText(entry.Value));
+        var variables = context.ToDictionary(entry => entry.Key, entry => (object?)KeyedByText(entry.Value));
         object? result = program(variables);
         return result is T value
             ? value

@@ -111,7 +111,7 @@ public static class AdvancedCheckRegistry
         yield return new IndexFillFactorCheck();
         yield return new TempDbSettingCheck("db.mssql.tempdb_page_verify", "db.mssql.database.page_verify_option_desc", "Page Verify", "CHECKSUM", 20,
             "TempDB page verification is not set to CHECKSUM.", "ALTER DATABASE [tempdb] SET PAGE_VERIFY CHECKSUM WITH NO_WAIT;");
-        // The expected value is null and requiresCompatLevelHelper is set, so the target level is
+        // The expected value is null and compareToServerVersion is set, so the target level is
         // not fixed in the catalogue, and no script is supplied here.
         yield return new TempDbSettingCheck("db.mssql.tempdb_compatibility_level", "db.mssql.database.compatibility_level", "Compatibility Level", null, 16,
             "TempDB compatibility level does not match the server version.", compareToServerVersion: true);
