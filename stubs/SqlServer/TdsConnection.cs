@@ -15,6 +15,11 @@ internal sealed class TdsConnection(TcpClient client, SqlServerStandIn server)
     private const ushort SpExecuteSql = 10;
     private static readonly Regex Use = new(@"^\s*USE\s+(\[(?<name>(?:[^\]]|\]\])+)\]|(?<name>[\w$#@]+))\s*;?", RegexOptions.IgnoreCase);
 
+    // EXEC [db].sys.sp_executesql @stmt, ...: the statement in that parameter runs in that database.
+    private static readonly Regex NestedExecuteSql = new(
+        @"^\s*EXEC(UTE)?\s+((\[(?<db>(?:[^\]]|\]\])+)\]|(?<db>\w+))\.)?(\[?sys\]?\.)?\[?sp_executesql\]?\s+(@stmt\s*=\s*)?@(?<stmt>\w+)",
+        RegexOptions.IgnoreCase);
+
     private readonly NetworkStream _stream = client.GetStream();
     private readonly Channel<(byte Type, byte Status, byte[] Payload)> _requests = Channel.CreateUnbounded<(byte, byte, byte[])>();
     private int _packetSize = 4096, _pendingAttentions;
@@ -125,8 +130,16 @@ internal sealed class TdsConnection(TcpClient client, SqlServerStandIn server)
             }
         }
 
-        var rule = server.Fixture.Match(sql, _database, parameters);
-        if (rule == null) server.Log?.Invoke($"no rule matches (database {_database}): {sql}");
+        var effectiveDatabase = _database;
+        var nested = NestedExecuteSql.Match(sql);
+        if (nested.Success && parameters.TryGetValue(nested.Groups["stmt"].Value, out var statement) && statement is string inner)
+        {
+            sql = inner;
+            if (nested.Groups["db"].Success) effectiveDatabase = nested.Groups["db"].Value.Replace("]]", "]");
+        }
+
+        var rule = server.Fixture.Match(sql, effectiveDatabase, parameters);
+        if (rule == null) server.Log?.Invoke($"no rule matches (database {effectiveDatabase}): {sql}");
         if (rule?.DelayMs > 0) await Task.Delay(rule.DelayMs, ct);
         ct.ThrowIfCancellationRequested();
 

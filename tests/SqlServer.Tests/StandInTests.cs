@@ -59,6 +59,14 @@ public class StandInTests
             Assert.Equal(50000, (await Assert.ThrowsAsync<SqlException>(() => command.ExecuteScalarAsync())).Number);
         }
 
+        // A statement handed to a database's sp_executesql runs in that database.
+        await using (var command = new SqlCommand("EXEC [sales].sys.sp_executesql @stmt;", connection))
+        {
+            command.Parameters.AddWithValue("@stmt", "SELECT name FROM t");
+            Assert.Equal("in sales", await command.ExecuteScalarAsync());
+        }
+        Assert.Equal("master", connection.Database);
+
         await using (var command = new SqlCommand("USE [sales]; SELECT name FROM t", connection))
             Assert.Equal("in sales", await command.ExecuteScalarAsync());
         Assert.Equal("sales", connection.Database);
