@@ -279,8 +279,9 @@ public static class SqlSafetyAnalyzer
 			}
 
 			// A procedure body with dynamic SQL is reported with the same message as one that
-			// changes data.
-			if (procStatic.ModifyingStatementKinds.Count > 0 || procStatic.HasDynamicExec)
+			// changes data. The definition is the module's own CREATE PROCEDURE statement, so
+			// only what its body does counts.
+			if (procStatic.ModifyingStatementKinds.Any(kind => kind != "CREATE PROCEDURE") || procStatic.HasDynamicExec)
 			{
 				return SafetyVerdict.Blocked($"Safe mode blocked this script because the procedure '{procName}' it calls changes data or schema. Turn off safe mode to run it.");
 			}
