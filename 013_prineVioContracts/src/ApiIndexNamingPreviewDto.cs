@@ -1,4 +1,9 @@
 namespace prineVio.Contracts;
 
-/// <summary>A preview of the index-naming policy applied, as the API returns it.</summary>
-public class ApiIndexNamingPreviewDto { }
+/// <summary>The names an index naming policy gives the sample indexes, or why it cannot be read.</summary>
+public class ApiIndexNamingPreviewDto
+{
+    public bool Valid { get; set; }
+    public string? Error { get; set; }
+    public List<ApiIndexNamingSampleDto> Samples { get; set; } = [];
+}
