@@ -1,0 +1,72 @@
+using System.Reflection;
+using CommonUI.Components;
+using FastColoredTextBoxNS;
+
+namespace CommonUI.Tests;
+
+public class EditorTests
+{
+    [Fact]
+    public void SqlEditorEditsSelectsStylesAndNavigatesItsLines()
+    {
+        var editor = new AfSqlTextBox();
+        using Form host = Ui.Show(editor);
+        var box = (FastColoredTextBox)editor.Controls[0];
+        int changes = 0;
+        editor.EditorTextChanged += (_, _) => changes++;
+
+        editor.Text = "select name\nfrom sys.databases\nwhere 1 = 1";
+        Assert.Equal(3, editor.LineCount);
+        Assert.Equal("from sys.databases", editor.GetLineText(1));
+        Assert.True(changes > 0);
+
+        // Keywords are coloured; a style on a range colours only that range, and clearing it
+        // leaves the keyword colour in place.
+        box.Select(0, 1);
+        Assert.Equal(Color.Blue, box.RichTextBox().SelectionColor);
+        var warning = new TextStyle(new SolidBrush(Color.Red), null, FontStyle.Bold);
+        editor.ApplyStyle(1, 5, 3, warning);
+        box.Select(18, 1);
+        Assert.Equal(Color.Red, box.RichTextBox().SelectionColor);
+        Assert.True(box.SelectionFont.Bold);
+        editor.ClearStyle(warning);
+        box.Select(18, 1);
+        Assert.NotEqual(Color.Red, box.RichTextBox().SelectionColor);
+
+        editor.SelectionStart = 7;
+        box.SelectionLength = 4;
+        Assert.Equal("name", editor.SelectedText);
+        editor.ReplaceSelectedText("database_id");
+        Assert.Equal("select database_id\nfrom sys.databases\nwhere 1 = 1", editor.Text);
+        Assert.Equal("database_id", editor.SelectedText);
+        Assert.Equal("select ", editor.GetTextBeforeCursor());
+
+        editor.GoToLine(99);
+        Assert.Equal(editor.Text.LastIndexOf('\n') + 1, editor.SelectionStart);
+        editor.GoToLine(0);
+        Assert.Equal(0, editor.SelectionStart);
+    }
+
+    [Fact]
+    public void SqlEditorAutocompleteOffersTheItemsThatStartWithTheWord()
+    {
+        var editor = new AfSqlTextBox();
+        using Form host = Ui.Show(editor);
+        editor.Text = "select * from Or";
+        editor.SelectionStart = editor.Text.Length;
+        editor.SetupAutocomplete(["Orders", "OrderLines", "Customers"]);
+        editor.ShowAutocomplete();
+
+        var menu = (ToolStripDropDown)typeof(AfSqlTextBox).GetField("_autocompleteMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
+        Assert.Equal(new[] { "Orders", "OrderLines" }, menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
+        menu.Items[1].PerformClick();
+        Assert.Equal("select * from OrderLines", editor.Text);
+        menu.Close();
+    }
+}
+
+internal static class EditorExtensions
+{
+    // The editor hides RichTextBox.SelectionColor with its own selection-highlight setting.
+    public static RichTextBox RichTextBox(this FastColoredTextBox box) => box;
+}
