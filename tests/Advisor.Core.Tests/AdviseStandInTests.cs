@@ -1,0 +1,51 @@
+using Advisor.Core.AdvisorProperties;
+using Advisor.Core.Check;
+using Advisor.Core.Runner;
+using Alvavan.Shared.Cache;
+using Alvavan.Shared.Estate.Resources;
+using Alvavan.Shared.Sql;
+using Alvavan.Shared.Utility;
+using Examples.Advisor;
+using Stubs.SqlServer;
+using Xunit;
+
+namespace Advisor.Core.Tests;
+
+// A whole advise run, as the Advisor example does it, on the SQL Server stand-in's instance fixture.
+public class AdviseStandInTests
+{
+    [Fact]
+    public async Task The_loaders_fill_the_model_and_the_checks_report_the_fixture_values()
+    {
+        SqlServerVersionUtil.BuildListUrl = "http://127.0.0.1:9/builds"; // nothing listens: no build list
+        using var standIn = SqlServerStandIn.Start(Fixture.Load(Path.Combine(AppContext.BaseDirectory, "fixtures", "advisor-instance.json")));
+        ConnectionState connection = SqlUtil.CreateConnection("tests", standIn.ConnectionString);
+        var server = new Server("SQL01") { ServerType = connection.ServerType! };
+        var instance = new Instance(server, connection);
+        var host = new HeadlessHost();
+        var runner = new AdviseRunner(host, host, host, host, host, new StoreCache(null, null)) { AdviseProgressView = host };
+        host.Runner = runner;
+
+        await runner.RunAsync(instance, new AdviseJob(server, false), canAccessAdvisor: true);
+
+        Assert.Equal((8, 576, "16.0.4135.4"), (instance.CpuCores, instance.MaxWorkerCount, instance.ProductVersion));
+        Database sales = instance.Databases.Single(d => d.Name == "Sales");
+        Assert.True(sales.Properties!.AutoShrink);
+        Assert.Equal(["Sales", "Sales_log"], sales.Files!.Select(f => f.Name));
+        Table orders = Assert.Single(sales.Tables!);
+        Assert.Equal(4, orders.Columns!.Count);
+        Assert.Equal(3, orders.Indexes!.Count);
+
+        var findings = runner.Report.FindingsList;
+        AdviseSeverity Severity(AdvisorCheck check, string subject) => findings.Single(f => f.Check == check && f.ObjectDesc == subject).Severity;
+        Assert.Equal(AdviseSeverity.High, Severity(AdvisorCheck.DB_AUTO_SHRINK, "Sales"));
+        Assert.Equal(AdviseSeverity.Pass, Severity(AdvisorCheck.DB_AUTO_SHRINK, "master"));
+        Assert.Equal(AdviseSeverity.High, Severity(AdvisorCheck.INSTANCE_XP_CMDSHELL, "SQL01"));
+        Assert.Contains(findings, f => f.Check == AdvisorCheck.TABLE_DUPLICATE_INDEXES && f.Severity > AdviseSeverity.Pass);
+
+        // The fixture refuses the agent-job query with error 229: the check becomes an error finding.
+        var agentJobs = findings.Single(f => f.Check == AdvisorCheck.INSTANCE_AGENT_JOBS_NON_VALID_OWNERS);
+        Assert.Equal(AdviseSeverity.Error, agentJobs.Severity);
+        Assert.Contains("The SELECT permission was denied on the object 'sysjobs'", string.Join(" ", agentJobs.Findings));
+    }
+}
