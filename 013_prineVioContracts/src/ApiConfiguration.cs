@@ -5,4 +5,7 @@ public class ApiConfiguration
 {
     public bool Enabled { get; set; }
     public string BaseUrl { get; set; } = "";
+    public int TimeoutSeconds { get; set; } = 30;
+    public int ConnectTimeoutSeconds { get; set; }
+    public int ResourceTreeTimeoutSeconds { get; set; }
 }

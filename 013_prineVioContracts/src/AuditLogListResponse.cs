@@ -1,4 +1,8 @@
 namespace prineVio.Contracts;
 
-/// <summary>A page of audit log entries, as the API returns it.</summary>
-public class AuditLogListResponse { }
+/// <summary>One page of the tenant's audit log.</summary>
+public class AuditLogListResponse
+{
+    public List<AuditLogEntryDto> Items { get; set; } = new();
+    public int Total { get; set; }
+}

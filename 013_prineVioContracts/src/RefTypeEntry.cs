@@ -12,6 +12,13 @@ public sealed class RefTypeEntry
 
     public string DisplayName { get; init; } = "";
 
+    public string? Category { get; init; }
+
+    /// <summary>The folder the tree files resources of this type under, if any.</summary>
+    public string? TreeGroup { get; init; }
+
+    public int? TreeGroupOrder { get; init; }
+
     public JsonElement Raw { get; init; }
 
     /// <summary>The raw row's boolean property; <paramref name="fallback"/> when it is absent or not a boolean.</summary>

@@ -162,7 +162,7 @@ public class FormSubmissionService : IFormSubmissionService
             return FormSubmissionResult.Fail(
                 "Nothing was saved — the resource may no longer exist. Refresh and try again.");
 
-        return new FormSubmissionResult(success: true, guid, attrs, metrics, events, mappings)
+        return new FormSubmissionResult(true, guid, attrs, metrics, events, mappings, null)
         {
             // Only a CreateNew submission reports the name it gave the new resource.
             CreatedResourceName = form.TargetMode == FormTargetMode.CreateNew ? writes.ResourceName : null

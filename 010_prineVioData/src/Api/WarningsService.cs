@@ -1,4 +1,4 @@
-using Aireforge.Shared.Logging;
+using Alvavan.Shared.Logging;
 using prineVio.Contracts;
 using prineVio.Core.Enums;
 using prineVio.Core.Interfaces;

@@ -1,4 +1,4 @@
-using Aireforge.Shared.Logging;
+using Alvavan.Shared.Logging;
 using prineVio.Core.Models.Search;
 
 namespace prineVio.Data.Search;

@@ -1,5 +1,4 @@
 using prineVio.Core.Interfaces;
-using prineVio.Core.Models.Resources;
 using prineVio.Core.Models.Search;
 
 namespace prineVio.Data.Search;
@@ -29,7 +28,7 @@ public sealed class ResourceSearchSource : ISearchSource
 	public async Task<IReadOnlyList<SearchSection>> SearchAsync(string term, int limit, CancellationToken ct)
 	{
 		// The smaller of the caller's cap and 8, so this section never exceeds 8 rows.
-		var page = await _estate.SearchResourcesAsync(term, pageSize: Math.Min(limit, MaxRows), ct: ct);
+		var page = await _estate.SearchResourcesAsync(term, limit: Math.Min(limit, MaxRows), ct: ct);
 		var rows = page.Items
 			.Where(r => r.ResourceGuid is not null) // never navigate without a guid
 			.Select(r => new SearchResultRow(

@@ -44,8 +44,8 @@ public sealed class WorkItemSearchSource(ApiQueryClient api) : ISearchSource
                     SearchKinds.WorkItems,
                     Heading,
                     Array.Empty<SearchResultRow>(),
-                    IsOverflow: false,
-                    RoutePattern: null)
+                    Truncated: false,
+                    Incomplete: null)
             ];
     }
 

@@ -1,4 +1,4 @@
-using Aireforge.Shared.Logging;
+using Alvavan.Shared.Logging;
 using prineVio.Data.Models;
 using prineVio.Contracts;
 

@@ -138,8 +138,8 @@ public static class ResourceDetailLoader
         // The 7-day start is taken from the current UTC time when the call is made.
         resource.Logs = await logs.GetLogsForResourceAsync(
             resource.ResourceGuid.Value,
-            maxEntries: 1000,
-            fromUtc: DateTime.UtcNow.AddDays(-7),
+            limit: 1000,
+            from: DateTime.UtcNow.AddDays(-7),
             ct: ct);
         resource.LogsLoaded = true;
     }

@@ -1,0 +1,6 @@
+namespace prineVio.Contracts;
+
+public class ApiInboxResponse
+{
+    public List<ApiNotificationDto> Items { get; set; } = new();
+}

@@ -1,0 +1,7 @@
+namespace prineVio.Contracts;
+
+public class ApiIndexReclaimableSpaceDto
+{
+    public int ResourceId { get; set; }
+    public long ReservedBytes { get; set; }
+}

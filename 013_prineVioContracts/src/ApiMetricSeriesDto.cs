@@ -1,0 +1,6 @@
+namespace prineVio.Contracts;
+
+public class ApiMetricSeriesDto
+{
+    public int MetricTypeId { get; set; }
+}

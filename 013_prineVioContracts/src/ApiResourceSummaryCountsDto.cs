@@ -1,0 +1,7 @@
+namespace prineVio.Contracts;
+
+public class ApiResourceSummaryCountsDto
+{
+    public long TotalActive { get; set; }
+    public long Unallocated { get; set; }
+}

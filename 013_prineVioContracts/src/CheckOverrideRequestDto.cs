@@ -1,0 +1,5 @@
+namespace prineVio.Contracts;
+
+public class CheckOverrideRequestDto : ApiCheckOverrideDto
+{
+}

@@ -1,0 +1,6 @@
+namespace prineVio.Contracts;
+
+public sealed class CheckTypeInfo
+{
+    public CheckTypeThresholds? Thresholds { get; init; }
+}

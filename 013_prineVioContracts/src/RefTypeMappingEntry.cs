@@ -1,0 +1,6 @@
+namespace prineVio.Contracts;
+
+public sealed class RefTypeMappingEntry
+{
+    public RefTypeEntry Type { get; init; } = new();
+}

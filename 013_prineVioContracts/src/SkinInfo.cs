@@ -1,0 +1,6 @@
+namespace prineVio.Contracts;
+
+public sealed class SkinInfo
+{
+    public string Name { get; init; } = "";
+}
