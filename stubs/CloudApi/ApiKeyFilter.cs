@@ -3,7 +3,8 @@ namespace CloudApi;
 
 public static class ApiKeyFilter
 {
-    /// <summary>An unknown key answers 401; a TenantGuid header naming another tenant than the
+    /// <summary>An unknown key answers 401 (a call without a key may instead name, in its TenantGuid
+    /// header, a tenant that holds an estate); a TenantGuid header naming another tenant than the
     /// key's answers 403. The key's tenant is left in HttpContext.Items["tenant"].</summary>
     public static async ValueTask<object?> Check(EndpointFilterInvocationContext context, EndpointFilterDelegate next)
     {
@@ -11,9 +12,10 @@ public static class ApiKeyFilter
         var store = http.RequestServices.GetRequiredService<CloudStore>();
         var auth = http.Request.Headers.Authorization.ToString();
         var key = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : null;
-        var tenant = store.TenantForKey(key);
-        if (tenant is null) return Results.Unauthorized();
         var claimed = http.Request.Headers["TenantGuid"].ToString();
+        // Without a key, a tenant that holds an estate stands for a signed-in session (see EstateApi).
+        var tenant = key is null && http.RequestServices.GetRequiredService<EstateStore>().Knows(claimed) ? claimed : store.TenantForKey(key);
+        if (tenant is null) return Results.Unauthorized();
         if (claimed.Length > 0 && !string.Equals(claimed, tenant, StringComparison.OrdinalIgnoreCase))
             return Results.StatusCode(StatusCodes.Status403Forbidden);
         http.Items["tenant"] = tenant;

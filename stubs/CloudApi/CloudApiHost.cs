@@ -9,8 +9,8 @@ public static class CloudApiHost
 {
     public const string DefaultUrl = "http://127.0.0.1:5080";
 
-    /// <summary>Settings: <c>--urls</c> (default <see cref="DefaultUrl"/>) and <c>--seed</c>
-    /// (default seed.json beside the program).</summary>
+    /// <summary>Settings: <c>--urls</c> (default <see cref="DefaultUrl"/>), <c>--seed</c>
+    /// (default seed.json beside the program) and <c>--estate</c> (default estate.json beside it).</summary>
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
@@ -19,6 +19,7 @@ public static class CloudApiHost
         var seedPath = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json");
         var seed = JsonNode.Parse(File.ReadAllText(seedPath))!.AsObject();
         builder.Services.AddSingleton(new CloudStore(seed, Path.GetDirectoryName(Path.GetFullPath(seedPath))!));
+        builder.Services.AddSingleton(new EstateStore(builder.Configuration["estate"] ?? Path.Combine(AppContext.BaseDirectory, "estate.json")));
 
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.Services.AddRequestDecompression();
@@ -29,6 +30,7 @@ public static class CloudApiHost
         CollectorRoutes.Map(api, app);
         ReferenceRoutes.Map(api);
         StoreRoutes.Map(api);
+        EstateApi.Map(app);
         return app;
     }
 }

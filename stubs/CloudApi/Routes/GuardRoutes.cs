@@ -1,0 +1,91 @@
+// Part of the cloud API stand-in: the connection guard — observed connections, policies, and
+// the enforcement state, its plan and approvals.
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using prineVio.Contracts;
+
+namespace CloudApi;
+
+public static class GuardRoutes
+{
+    public static void Map(RouteGroupBuilder api)
+    {
+        api.MapGet("/guard/connections", (HttpContext http, Guid? resourceGuid, DateTime? snapshot, int? limit) =>
+            EstateApi.List(http.Estate().GuardConnections
+                .Where(c => (resourceGuid is null || c.ResourceGuid == resourceGuid) && (snapshot is null || c.FirstSeenUtc <= snapshot))
+                .OrderByDescending(c => c.LastSeenUtc), 0, limit));
+
+        api.MapGet("/guard/policies", (HttpContext http, Guid? resourceGuid) =>
+            EstateApi.Data(http.Estate().GuardPolicies.Where(p => resourceGuid is null || p.ResourceGuid == resourceGuid).ToList()));
+
+        api.MapPut("/guard/policies", (HttpContext http, GuardPolicyUpsertRequestDto body) =>
+        {
+            var policies = http.Estate().GuardPolicies;
+            var guid = body.PolicyGuid ?? Guid.NewGuid();
+            policies.RemoveAll(p => p.PolicyGuid == guid);
+            var saved = new ApiGuardPolicyDto
+            {
+                PolicyGuid = guid, ResourceGuid = body.ResourceGuid, Name = body.Name, Mode = body.Mode,
+                IsEnabled = body.IsEnabled, Rules = body.Rules, LastUpdatedAtUtc = DateTime.UtcNow,
+            };
+            foreach (var rule in saved.Rules.Where(r => r.RuleGuid == Guid.Empty)) rule.RuleGuid = Guid.NewGuid();
+            policies.Add(saved);
+            return EstateApi.Data(saved);
+        });
+
+        api.MapDelete("/guard/policies/{guid:guid}", (HttpContext http, Guid guid) =>
+            http.Estate().GuardPolicies.RemoveAll(p => p.PolicyGuid == guid) > 0 ? EstateApi.Data(true) : Results.NotFound());
+
+        api.MapGet("/guard/enforcement", (HttpContext http) => EstateApi.Data(http.Estate().GuardEnforcement));
+
+        api.MapGet("/guard/enforcement/plan", (HttpContext http) => EstateApi.Data(Plan(http.Estate())));
+
+        api.MapPost("/guard/enforcement/sync", (HttpContext http) =>
+        {
+            // Each server's enforcement row follows its plan: it waits for approval where the
+            // blocking it should have differs from what it has.
+            var estate = http.Estate();
+            var plan = Plan(estate);
+            foreach (var item in plan)
+            {
+                var row = estate.GuardEnforcement.FirstOrDefault(e => e.ResourceGuid == item.ResourceGuid);
+                if (row is null) estate.GuardEnforcement.Add(row = new ApiGuardEnforcementDto { ResourceGuid = item.ResourceGuid, ServerName = item.ServerName });
+                if (item.Action != "None") (row.DesiredBlocking, row.Status, row.UpdatedAtUtc) = (item.DesiredBlocking, "PendingApproval", DateTime.UtcNow);
+            }
+            return EstateApi.Data(new { planned = plan.Count(p => p.Action != "None") });
+        });
+
+        api.MapPost("/guard/enforcement/approve", (HttpContext http, GuardEnforcementApproveRequestDto body) =>
+        {
+            var estate = http.Estate();
+            var item = Plan(estate).FirstOrDefault(p => p.ResourceGuid == body.ResourceGuid);
+            // An approval names the plan it saw; a plan that changed since is refused.
+            if (item is null || item.DesiredHash != body.DesiredHash) return Results.Conflict();
+            var row = estate.GuardEnforcement.FirstOrDefault(e => e.ResourceGuid == body.ResourceGuid);
+            if (row is null) estate.GuardEnforcement.Add(row = new ApiGuardEnforcementDto { ResourceGuid = item.ResourceGuid, ServerName = item.ServerName });
+            (row.DesiredBlocking, row.Status, row.LastError, row.UpdatedAtUtc) = (item.DesiredBlocking, "Approved", null, DateTime.UtcNow);
+            return EstateApi.Data(true);
+        });
+    }
+
+    /// <summary>Per server with a policy: whether it should block (an enabled block-and-alert policy) and what changes.</summary>
+    private static List<ApiGuardEnforcementPlanItemDto> Plan(Estate estate) =>
+        estate.GuardPolicies.Where(p => p.ResourceGuid is not null).GroupBy(p => p.ResourceGuid!.Value).Select(g =>
+        {
+            var blocking = g.FirstOrDefault(p => p.IsEnabled && p.Mode == 1);
+            var current = estate.GuardEnforcement.FirstOrDefault(e => e.ResourceGuid == g.Key);
+            var desired = blocking is not null;
+            var rules = JsonSerializer.Serialize(blocking?.Rules ?? []);
+            return new ApiGuardEnforcementPlanItemDto
+            {
+                ResourceGuid = g.Key,
+                ServerName = estate.Resource(g.Key)?.Name,
+                DesiredBlocking = desired,
+                PolicyName = (blocking ?? g.First()).Name,
+                Action = (current?.DesiredBlocking ?? false) == desired && current?.Status == "Approved" ? "None" : desired ? "Enable" : "Disable",
+                DesiredHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{g.Key}|{desired}|{rules}")))[..16],
+                HasCollector = estate.Resources.Any(r => r.ResourceGuid == g.Key && r.IsActive),
+            };
+        }).ToList();
+}
