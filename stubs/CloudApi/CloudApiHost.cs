@@ -30,6 +30,7 @@ public static class CloudApiHost
         CollectorRoutes.Map(api, app);
         ReferenceRoutes.Map(api);
         StoreRoutes.Map(api);
+        ReleaseRoutes.Map(app);
         EstateApi.Map(app);
         return app;
     }
