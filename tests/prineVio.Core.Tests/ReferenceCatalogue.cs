@@ -41,7 +41,7 @@ internal static class ReferenceCatalogue
     {
         "/api/reference/resource-types" => ResourceTypes,
         "/api/reference/containment-rules" => ContainmentRules,
-        _ => null,
+        _ => """{"data":[]}""",
     });
 
     private sealed class Handler(Func<string, string?> serve) : HttpMessageHandler
