@@ -42,6 +42,9 @@ public sealed class CloudStore
     public IEnumerable<JsonObject> Releases(string product)
         => _seed["releases"]?[product]?.AsArray().OfType<JsonObject>() ?? [];
 
+    /// <summary>The seeded SQL Server build list: one entry per version, its updates newest first.</summary>
+    public JsonNode SqlServerBuilds => _seed["sqlServerBuilds"] ?? new JsonArray();
+
     public bool IsRemoved(string agentInstanceId)
         => _seed["removedCollectors"]?.AsArray().Any(n => (string?)n == agentInstanceId) == true;
 

@@ -1,5 +1,7 @@
 // Part of the cloud API stand-in: the maker's release-info address that the desktop update check
-// (VersionChecker) asks, answered from the seed file's "releases" object (product -> releases).
+// (VersionChecker) asks, answered from the seed file's "releases" object (product -> releases), and
+// the SQL Server build list that the Advisor's version checks read (SqlServerVersionUtil), the
+// seed's "sqlServerBuilds" array.
 using System.Text.Json.Nodes;
 
 namespace CloudApi;
@@ -28,5 +30,7 @@ public static class ReleaseRoutes
             }
             return Results.Json(answer);
         });
+
+        app.MapGet("/api/GetSqlServerBuilds", (CloudStore store) => Results.Json(store.SqlServerBuilds));
     }
 }
