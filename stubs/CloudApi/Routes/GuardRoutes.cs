@@ -51,9 +51,9 @@ public static class GuardRoutes
             {
                 var row = estate.GuardEnforcement.FirstOrDefault(e => e.ResourceGuid == item.ResourceGuid);
                 if (row is null) estate.GuardEnforcement.Add(row = new ApiGuardEnforcementDto { ResourceGuid = item.ResourceGuid, ServerName = item.ServerName });
-                if (item.Action != "None") (row.DesiredBlocking, row.Status, row.UpdatedAtUtc) = (item.DesiredBlocking, "PendingApproval", DateTime.UtcNow);
+                if (item.Action != "none") (row.DesiredBlocking, row.Status, row.UpdatedAtUtc) = (item.DesiredBlocking, "pending", DateTime.UtcNow);
             }
-            return EstateApi.Data(new { planned = plan.Count(p => p.Action != "None") });
+            return EstateApi.Data(new { planned = plan.Count(p => p.Action != "none") });
         });
 
         api.MapPost("/guard/enforcement/approve", (HttpContext http, GuardEnforcementApproveRequestDto body) =>
@@ -64,7 +64,7 @@ public static class GuardRoutes
             if (item is null || item.DesiredHash != body.DesiredHash) return Results.Conflict();
             var row = estate.GuardEnforcement.FirstOrDefault(e => e.ResourceGuid == body.ResourceGuid);
             if (row is null) estate.GuardEnforcement.Add(row = new ApiGuardEnforcementDto { ResourceGuid = item.ResourceGuid, ServerName = item.ServerName });
-            (row.DesiredBlocking, row.Status, row.LastError, row.UpdatedAtUtc) = (item.DesiredBlocking, "Approved", null, DateTime.UtcNow);
+            (row.DesiredBlocking, row.Status, row.LastError, row.UpdatedAtUtc) = (item.DesiredBlocking, "approved", null, DateTime.UtcNow);
             return EstateApi.Data(true);
         });
     }
@@ -83,7 +83,7 @@ public static class GuardRoutes
                 ServerName = estate.Resource(g.Key)?.Name,
                 DesiredBlocking = desired,
                 PolicyName = (blocking ?? g.First()).Name,
-                Action = (current?.DesiredBlocking ?? false) == desired && current?.Status == "Approved" ? "None" : desired ? "Enable" : "Disable",
+                Action = (current?.DesiredBlocking ?? false) == desired && current?.Status == "approved" ? "none" : desired ? "enable" : "disable",
                 DesiredHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{g.Key}|{desired}|{rules}")))[..16],
                 HasCollector = estate.Resources.Any(r => r.ResourceGuid == g.Key && r.IsActive),
             };
