@@ -87,6 +87,13 @@ public class DialogTests
     {
         var servers = new List<string> { "alpha", "beta", "gamma" };
         string picked = Ui.Drive(() => SelectFromListDialog.SelectOneFromList("Server", servers),
+            ClickOk,
+            error =>
+            {
+                // OK with nothing picked is refused with an error message over the list.
+                Assert.Contains(Ui.All<Label>(error), l => l.Text == "You must select an item.");
+                Ui.ButtonLabelled(error, "&OK").PerformClick();
+            },
             f =>
             {
                 Ui.All<AfListBox>(f).Single().SelectedIndex = 1;

@@ -5,29 +5,39 @@ using System.Runtime.ExceptionServices;
 namespace CommonUI.Tests;
 
 /// <summary>Drives the modal dialogs the library opens: each step runs on the dialog on top, one
-/// timer tick after the other, while the dialog's own message loop runs.</summary>
+/// timer tick after the other, while the dialog's own message loop runs. A step is posted rather
+/// than run in the tick, because Mono holds a timer's ticks while one runs, and a step may open a
+/// dialog of its own.</summary>
 internal static class Ui
 {
     public static T Drive<T>(Func<T> open, params Action<Form>[] steps)
     {
         var before = new HashSet<Form>(Application.OpenForms.Cast<Form>());
         int next = 0, idle = 0;
+        bool busy = false;
         ExceptionDispatchInfo? failure = null;
         using var timer = new Timer { Interval = 60 };
         timer.Tick += (_, _) =>
         {
             Form? dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !before.Contains(f));
-            if (dialog == null) return;
-            try
+            if (dialog == null || busy) return;
+            if (next == steps.Length && ++idle < 50) return;
+            busy = true;
+            dialog.BeginInvoke(new Action(() =>
             {
-                if (next < steps.Length) steps[next++](dialog);
-                else if (++idle > 50) throw new InvalidOperationException("The dialog stayed open after the last step.");
-            }
-            catch (Exception ex)
-            {
-                failure ??= ExceptionDispatchInfo.Capture(ex);
-                dialog.DialogResult = DialogResult.Cancel;
-            }
+                try
+                {
+                    busy = false;
+                    if (next == steps.Length) throw new InvalidOperationException("The dialog stayed open after the last step.");
+                    steps[next++](dialog);
+                }
+                catch (Exception ex)
+                {
+                    failure ??= ExceptionDispatchInfo.Capture(ex);
+                    foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => !before.Contains(f)).ToList())
+                        open.DialogResult = DialogResult.Cancel;
+                }
+            }));
         };
         timer.Start();
         T result = open();
