@@ -465,7 +465,8 @@ public class ApiQueryClient
         {
             return await call;
         }
-        catch (Exception ex) when (!throwOnFailure && ex is HttpRequestException or JsonException or InvalidDataException)
+        catch (Exception ex) when (!throwOnFailure
+            && ex is HttpRequestException or JsonException or InvalidDataException or TaskCanceledException { InnerException: TimeoutException })
         {
             return fallback();
         }

@@ -25,7 +25,8 @@ public sealed class EstateStore
         _estates[(string)seed["tenantGuid"]!] = estate;
     }
 
-    public object Gate { get; } = new();
+    /// <summary>Held by each call while it reads or changes an estate.</summary>
+    public SemaphoreSlim Gate { get; } = new(1, 1);
 
     /// <summary>Whether the tenant is one this stand-in holds an estate for.</summary>
     public bool Knows(string tenant) => _estates.ContainsKey(tenant);

@@ -45,6 +45,8 @@ public class WorkspaceTests
         var estate = api.Get<IEstateService>();
         Assert.Contains((await estate.GetResourceAttributesAsync(Resource(2)))!, a => a.AttributeTypeId == 2 && a.DisplayValue == "8192");
         Assert.Contains((await estate.GetEventsForResourceAsync(Resource(2)))!, e => e.Title == "Configuration change applied");
+        var changeLog = await api.Get<IActivityService>().GetActivityAsync([ActivitySource.Change]);
+        Assert.Equal("sql-test-01", Assert.Single(changeLog.Rows).Scope);
         Assert.False((await changes.ImplementAsync(Guid.NewGuid())).Success);
     }
 

@@ -32,7 +32,15 @@ public static class EstateApi
         if (tenant is null) return Results.Unauthorized();
         if (keyTenant is null && !estates.Knows(tenant)) return Results.StatusCode(StatusCodes.Status403Forbidden);
         http.Items["estate"] = estates.For(tenant);
-        lock (estates.Gate) return next(context).AsTask().Result;
+        await estates.Gate.WaitAsync();
+        try
+        {
+            return await next(context);
+        }
+        finally
+        {
+            estates.Gate.Release();
+        }
     }
 
     public static Estate Estate(this HttpContext http) => (Estate)http.Items["estate"]!;
