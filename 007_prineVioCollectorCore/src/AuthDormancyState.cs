@@ -31,7 +31,7 @@ public sealed class AuthDormancyState
                 // and 403 (valid credential, insufficient rights) — same blast radius by
                 // design, don't build two separate counters/thresholds.
                 case HeartbeatAuthOutcome.Unauthorized:
-                    // The streak keeps growing while dormant; it resets only on Accepted.
+                    // The streak keeps growing while dormant; it resets only on Authorized.
                     _authRejectionStreak++;
                     // The not-dormant check makes EnteredDormant fire once per dormant spell, even
                     // as further rejections push the streak past the threshold.
@@ -42,7 +42,7 @@ public sealed class AuthDormancyState
                     }
                     return AuthDormancyTransition.None;
 
-                case HeartbeatAuthOutcome.Accepted:
+                case HeartbeatAuthOutcome.Authorized:
                     // One accepted heartbeat clears the whole streak, so rejections must be
                     // consecutive to count toward the threshold.
                     _authRejectionStreak = 0;

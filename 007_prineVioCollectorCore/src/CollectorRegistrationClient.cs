@@ -4,7 +4,7 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using Aireforge.Shared.Logging;
+using Alvavan.Shared.Logging;
 using prineVio.Collector.Core.Logging;
 using prineVio.Contracts;
 

@@ -1148,6 +1148,22 @@ public partial class ConnectorScriptExecutor
         return string.Equals(scriptDbType, normalizedDbType, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// Whether a script runs once per database container: the engine fans out per container and
+    /// the last segment of the script's execution resource type is one of its container scopes.
+    /// </summary>
+    internal static bool IsPerDatabaseScript(ConnectorScript script, string normalizedDbType)
+    {
+        var engine = DatabaseEngine.For(normalizedDbType);
+        var executionType = script.EffectiveExecutionResourceType;
+        if (engine is null || string.IsNullOrEmpty(executionType))
+        {
+            return false;
+        }
+        var lastSegment = executionType[(executionType.LastIndexOf('.') + 1)..];
+        return engine.PerContainerScopeSegments.Contains(lastSegment, StringComparer.OrdinalIgnoreCase);
+    }
+
     internal static bool IsPerTableScript(ConnectorScript script, string normalizedDbType)
     {
         // Per-table and per-index execution exist only for SQL Server.

@@ -1,5 +1,5 @@
 using System.Linq;
-using Aireforge.Shared.Logging;
+using Alvavan.Shared.Logging;
 using Microsoft.Data.Sqlite;
 using prineVio.Collector.Core.Models;
 

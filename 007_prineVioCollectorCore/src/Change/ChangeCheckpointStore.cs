@@ -1,4 +1,4 @@
-using Aireforge.Shared.Logging;
+using Alvavan.Shared.Logging;
 using Microsoft.Data.Sqlite;
 using prineVio.Collector.Core.Cache;
 

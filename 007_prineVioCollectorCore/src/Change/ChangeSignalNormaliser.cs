@@ -119,7 +119,7 @@ public static class ChangeSignalNormaliser
     /// </summary>
     public static string? ApplySqlTextPolicy(string? sqlText, SqlTextPolicy policy)
     {
-        if (string.IsNullOrEmpty(sqlText) || policy is SqlTextPolicy.Off)
+        if (string.IsNullOrEmpty(sqlText) || policy is SqlTextPolicy.None)
         {
             return null;
         }

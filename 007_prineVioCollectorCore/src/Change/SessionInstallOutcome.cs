@@ -19,6 +19,11 @@ public enum SessionInstallOutcome
     NotPossible,
 
     /// <summary>
+    /// A session of the same name exists that this collector did not author and will not alter or start.
+    /// </summary>
+    Held,
+
+    /// <summary>
     /// Install was attempted and did not succeed; unlike NotPossible, a later cycle may retry it.
     /// </summary>
     Failed

@@ -261,7 +261,7 @@ public sealed class SqlAuditFileReader : IChangeSourceReader
                     "Change feed audit '{Audit}': skipped {Skipped} record(s) resolved to a group this audit's specification does not subscribe to.",
                     _auditName, skippedUnsubscribed);
 
-            return new ChangeReadResult(signals, checkpoint, checkpointReset: false);
+            return new ChangeReadResult(signals, checkpoint, CheckpointInvalidated: false);
         }
         catch (OperationCanceledException)
         {
@@ -289,7 +289,7 @@ public sealed class SqlAuditFileReader : IChangeSourceReader
                 _auditName);
             // The signals are empty and the position is Beginning. checkpointReset tells the
             // caller that records between the old checkpoint and now may have been lost.
-            return new ChangeReadResult(Array.Empty<NormalisedChangeSignal>(), ChangeCheckpoint.Beginning, checkpointReset: true);
+            return new ChangeReadResult(Array.Empty<NormalisedChangeSignal>(), ChangeCheckpoint.Beginning, CheckpointInvalidated: true);
         }
     }
 

@@ -139,7 +139,7 @@ public sealed class XelFileReader : IChangeSourceReader
                     "Change feed '{Session}': skipped {Skipped} event(s) as unparseable or not committed.",
                     _sessionName, skipped);
 
-            return new ChangeReadResult(signals, checkpoint, checkpointReset: false);
+            return new ChangeReadResult(signals, checkpoint, CheckpointInvalidated: false);
         }
         catch (OperationCanceledException)
         {
@@ -153,7 +153,7 @@ public sealed class XelFileReader : IChangeSourceReader
                 _sessionName);
             // This returns no signals and restarts at Beginning, with checkpointReset set so the
             // caller can reconcile.
-            return new ChangeReadResult(Array.Empty<NormalisedChangeSignal>(), ChangeCheckpoint.Beginning, checkpointReset: true);
+            return new ChangeReadResult(Array.Empty<NormalisedChangeSignal>(), ChangeCheckpoint.Beginning, CheckpointInvalidated: true);
         }
     }
 

@@ -92,7 +92,7 @@ public sealed class HostScriptExecutor
                 payload.ScriptRuns.Add(NewRun(script, hostResourceGuid, startedUtc,
                     payload.Attributes.Count - attributesBefore,
                     payload.Events.Count - eventsBefore,
-                    PayloadBuilder.FormatFailureDetails(ex.Message)));
+                    PayloadBuilder.FormatFailureDetails([ex.Message])));
             }
         }
 

@@ -12,7 +12,9 @@ public enum HostTransport
     LocalShell,
     RemoteSsh,
     LocalWmi,
-    RemoteWmi
+    RemoteWmi,
+    RemoteWinRm,
+    LocalPowerShell
 }
 
 public enum HostOsFamily

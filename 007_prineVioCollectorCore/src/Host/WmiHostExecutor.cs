@@ -96,7 +96,7 @@ public sealed class WmiHostExecutor
                 payload.ScriptRuns.Add(HostScriptExecutor.NewRun(script, hostResourceGuid, startedUtc,
                     payload.Attributes.Count - attributesBefore,
                     payload.Events.Count - eventsBefore,
-                    PayloadBuilder.FormatFailureDetails(ex.Message)));
+                    PayloadBuilder.FormatFailureDetails([ex.Message])));
             }
         }
 

@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.IO.Compression;
 using System.Diagnostics;
+using prineVio.Collector.Core.Models;
 using prineVio.Contracts;
 using Microsoft.Extensions.Logging;
 
@@ -72,7 +73,7 @@ public sealed class CloudSyncClient
     /// <summary>
     /// Uploads a sync payload to the cloud with gzip compression.
     /// </summary>
-    public async Task<UploadResult> UploadAsync(SyncPayload payload, CancellationToken ct = default)
+    public async Task<UploadResult> UploadAsync(CollectionPayload payload, CancellationToken ct = default)
     {
         var result = new UploadResult();
 
