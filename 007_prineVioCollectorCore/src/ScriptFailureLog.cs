@@ -28,9 +28,9 @@ public sealed class ScriptFailureLog
         {
             (entry.Kind switch
             {
-                CollectionFailureKind.PermissionDenied or CollectionFailureKind.InsufficientPermission => denied,
-                CollectionFailureKind.Timeout or CollectionFailureKind.OperatorIntervention => timeouts,
-                CollectionFailureKind.Deferred or CollectionFailureKind.LockContention => deferred,
+                CollectionFailureKind.InsufficientPermission => denied,
+                CollectionFailureKind.Timeout => timeouts,
+                CollectionFailureKind.LockContention => deferred,
                 _ => failures,
             }).Add(entry.Message);
         }
@@ -40,7 +40,7 @@ public sealed class ScriptFailureLog
     /// <summary>The databases and tables ("database.table") whose run timed out, and how many timeouts there were.</summary>
     public (IReadOnlyCollection<string> Databases, IReadOnlyCollection<string> Tables, int ItemCount) TimedOutScope()
     {
-        var timedOut = _entries.Where(e => e.Kind is CollectionFailureKind.Timeout or CollectionFailureKind.OperatorIntervention).ToList();
+        var timedOut = _entries.Where(e => e.Kind == CollectionFailureKind.Timeout).ToList();
         var databases = new SortedSet<string>(timedOut.Where(e => e.Database is not null).Select(e => e.Database!), StringComparer.OrdinalIgnoreCase);
         var tables = new SortedSet<string>(timedOut.Where(e => e.Table is not null).Select(e => $"{e.Database}.{e.Table}"), StringComparer.OrdinalIgnoreCase);
         return (databases, tables, timedOut.Count);

@@ -1,6 +1,6 @@
 namespace prineVio.Contracts;
 
-/// <summary>Finds the resource defaults that apply to a resource from its attribute values.</summary>
+/// <summary>Finds the resource default(s) that apply to a resource from its attribute values.</summary>
 public static class ResourceDefaultResolver
 {
     /// <summary>The leading number of a dotted version: "15.0.2000.5" gives "15".</summary>
