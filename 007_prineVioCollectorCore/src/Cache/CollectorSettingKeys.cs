@@ -27,4 +27,7 @@ public static class CollectorSettingKeys
     /// The ordered central delivery target list, stored as JSON.
     /// </summary>
     public const string CentralTargets = "central_targets_json";
+
+    /// <summary>The collector's own identity, made on its first start.</summary>
+    public const string AgentInstanceId = "agent_instance_id";
 }

@@ -61,6 +61,7 @@ public static class StoreRoutes
                     attribute["lastUpdatedAtUtc"] = now;
                     tenant.Attributes[(resource, key)] = attribute;
                     stored++;
+                    log.LogDebug("  {Resource} {Key} = {Value}", resource, key, (string?)attribute["value"]);
                 }
 
                 foreach (var metric in Items(payload, "metrics"))
@@ -101,7 +102,14 @@ public static class StoreRoutes
                     .Where(a => since is null || (DateTime)a["lastUpdatedAtUtc"]! > since.Value.ToUniversalTime())
                     .OrderBy(a => (DateTime)a["lastUpdatedAtUtc"]!)
                     .ToList();
-                var page = changed.Skip(skip ?? 0).Take(DeltaPageSize).Select(a => (JsonNode)a.DeepClone());
+                var page = changed.Skip(skip ?? 0).Take(DeltaPageSize).Select(a => (JsonNode)new JsonObject
+                {
+                    ["resourceExternalId"] = a["resourceExternalId"]?.DeepClone(),
+                    ["key"] = a["key"]?.DeepClone(),
+                    ["valueString"] = a["value"]?.DeepClone(),
+                    ["observedUtc"] = a["observedUtc"]?.DeepClone(),
+                    ["lastUpdatedAtUtc"] = a["lastUpdatedAtUtc"]!.DeepClone(),
+                });
                 return CollectorRoutes.Data(new JsonObject
                 {
                     ["attributes"] = new JsonArray(page.ToArray()),
