@@ -1,0 +1,97 @@
+using System.Diagnostics;
+using System.Text.Json;
+using Npgsql;
+using prineVio.Collector.Core;
+using prineVio.Collector.Core.Cache;
+using Xunit;
+
+namespace prineVio.Collector.Tests;
+
+public class CollectorProgramTests
+{
+    private static string WriteSettings(string dir, string apiUrl, string apiKey, object[] targets)
+    {
+        var path = Path.Combine(dir, "collector.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(new
+        {
+            apiBaseUrl = apiUrl,
+            apiKey,
+            tenantGuid = CloudStandIn.Tenant,
+            targets,
+        }, JsonOptions.Web));
+        return path;
+    }
+
+    [Fact]
+    public async Task Run_registers_collects_the_postgres_target_and_the_stand_in_holds_its_real_values()
+    {
+        await using var cloud = await CloudStandIn.StartAsync();
+        var settingsPath = WriteSettings(TestEnv.TempDir(), cloud.Url, CloudStandIn.Key,
+            [new { name = "collector-run-pg", type = "postgres", connectionString = TestEnv.Postgres }]);
+
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // The program's own build output (tests/<project>/bin/<configuration>/net10.0 mirrors it).
+        var output = new DirectoryInfo(AppContext.BaseDirectory);
+        var configuration = output.Parent!.Name;
+        start.ArgumentList.Add(Path.Combine(output.Parent.Parent!.Parent!.Parent!.Parent!.FullName,
+            "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
+        start.ArgumentList.Add("run");
+        start.Environment[CollectorSettings.PathVariable] = settingsPath;
+        using var process = Process.Start(start)!;
+        string? held = null;
+        try
+        {
+            for (var i = 0; i < 120 && held is null && !process.HasExited; i++)
+            {
+                await Task.Delay(500);
+                held = cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Attributes
+                    .FirstOrDefault(a => a.Key.Key == "db.postgres.server_version").Value?["value"]?.GetValue<string>());
+            }
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
+
+        await using var pg = new NpgsqlConnection(TestEnv.Postgres);
+        await pg.OpenAsync();
+        await using var cmd = new NpgsqlCommand("SHOW server_version", pg);
+        Assert.Equal((string)(await cmd.ExecuteScalarAsync())!, held);
+        Assert.Single(cloud.Read(s => s.Collectors.Values.Where(c => c.Registration is not null).ToList()));
+        Assert.True(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values
+            .Any(r => (string?)r["type"] == "db.postgres.database" && (string?)r["name"] == "postgres")));
+    }
+
+    [Fact]
+    public async Task Setup_stores_the_pairing_registers_and_then_installs_the_service()
+    {
+        await using var cloud = await CloudStandIn.StartAsync();
+        var dir = TestEnv.TempDir();
+        Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, WriteSettings(dir, cloud.Url, "", []));
+        var settings = CollectorSettings.Load();
+        Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, null);
+
+        string? installed = null;
+        Assert.True(await SetupCommand.RunAsync(settings, CloudStandIn.Key, TestEnv.Loggers, exe => { installed = exe; return true; }));
+
+        Assert.Equal(Environment.ProcessPath, installed);
+        using var store = new CollectorSettingsStore(settings.CacheDbPath, TestEnv.Log<CollectorSettingsStore>());
+        var central = settings.ResolveCentralTarget(store);
+        Assert.Equal((cloud.Url, CloudStandIn.Key), (central.ApiBaseUrl, central.ApiKey));
+        var agent = settings.ResolveAgentInstanceId(store);
+        Assert.NotNull(cloud.Read(s => s.Collectors.GetValueOrDefault(agent)?.Registration));
+    }
+
+    [Fact]
+    public async Task Setup_with_a_token_the_cloud_refuses_installs_nothing()
+    {
+        await using var cloud = await CloudStandIn.StartAsync();
+        Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, WriteSettings(TestEnv.TempDir(), cloud.Url, "", []));
+        var settings = CollectorSettings.Load();
+        Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, null);
+
+        var installed = false;
+        Assert.False(await SetupCommand.RunAsync(settings, "not-a-known-token", TestEnv.Loggers, _ => installed = true));
+        Assert.False(installed);
+    }
+}
