@@ -16,6 +16,8 @@ public class ApiAttributeDto
     public bool? IsReadOnly { get; set; }
     public bool? IsComputed { get; set; }
     public DateTime? LastUpdatedAtUtc { get; set; }
+    public DateTime? ObservedUtc { get; set; }
+    public string? ValueJson { get; set; }
     public Dictionary<string, string>? Tags { get; set; }
     public string CoalesceDisplayValue() => ValueString ?? ValueInt?.ToString() ?? ValueLong?.ToString() ?? ValueDecimal?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? ValueBit?.ToString() ?? ValueDateTimeUtc?.ToString("O") ?? "";
 }

@@ -11,4 +11,10 @@ public class RequiredPrivilege
     public string? Type { get; set; }
     public string? Database { get; set; }
     public List<string> AcceptedNames { get; set; } = [];
+
+    /// <summary>How a permission-gap summary names it, e.g. "VIEW SERVER STATE" or
+    /// "db_datareader or db_owner in Sales".</summary>
+    public string DisplayName
+        => (AcceptedNames.Count > 0 ? string.Join(" or ", AcceptedNames) : Type ?? "permission")
+           + (string.IsNullOrWhiteSpace(Database) ? "" : $" in {Database}");
 }
