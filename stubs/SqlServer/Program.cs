@@ -9,6 +9,7 @@ if (args.Length < 1)
 }
 
 using var server = SqlServerStandIn.Start(Fixture.Load(args[0]), args.Length > 1 ? int.Parse(args[1]) : 0);
+server.Log = message => Console.Error.WriteLine(message);
 Console.WriteLine($"SQL Server stand-in listening on 127.0.0.1:{server.Port}");
 Console.WriteLine($"Connection string: {server.ConnectionString}");
 var stop = new TaskCompletionSource();

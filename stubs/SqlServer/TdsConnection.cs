@@ -15,6 +15,8 @@ internal sealed class TdsConnection(TcpClient client, SqlServerStandIn server)
     private const ushort SpExecuteSql = 10;
     private static readonly Regex Use = new(@"^\s*USE\s+(\[(?<name>(?:[^\]]|\]\])+)\]|(?<name>[\w$#@]+))\s*;?", RegexOptions.IgnoreCase);
 
+    // Session options before the statements (SET NOCOUNT ON; SET LOCK_TIMEOUT 200;) change no result.
+    private static readonly Regex SetOptions = new(@"^(\s*SET\s+\w+\s+[^;\r\n]*(;|\r?\n|$))+", RegexOptions.IgnoreCase);
     // EXEC [db].sys.sp_executesql @stmt, ...: the statement in that parameter runs in that database.
     private static readonly Regex NestedExecuteSql = new(
         @"^\s*EXEC(UTE)?\s+((\[(?<db>(?:[^\]]|\]\])+)\]|(?<db>\w+))\.)?(\[?sys\]?\.)?\[?sp_executesql\]?\s+(@stmt\s*=\s*)?@(?<stmt>\w+)",
@@ -123,11 +125,12 @@ internal sealed class TdsConnection(TcpClient client, SqlServerStandIn server)
             output.EnvChange(1, database, _database);
             _database = database;
             sql = sql[use.Length..];
-            if (string.IsNullOrWhiteSpace(sql))
-            {
-                output.Done(0xFD, 0);
-                return output.ToArray();
-            }
+        }
+        sql = sql[SetOptions.Match(sql).Length..];
+        if (string.IsNullOrWhiteSpace(sql))
+        {
+            output.Done(rpc ? (byte)0xFE : (byte)0xFD, 0);
+            return output.ToArray();
         }
 
         var effectiveDatabase = _database;
