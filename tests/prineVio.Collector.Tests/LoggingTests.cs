@@ -1,0 +1,36 @@
+using Microsoft.Extensions.Logging;
+using prineVio.Collector.Core.Logging;
+using Xunit;
+
+namespace prineVio.Collector.Tests;
+
+public class LoggingTests
+{
+    [Fact]
+    public void Buffered_lines_below_the_ship_level_travel_only_as_context_of_a_shipped_line()
+    {
+        var buffer = new InMemoryLogBuffer(capacity: 10, contextCapacity: 2);
+        var capture = new DynamicLogLevelSwitch(LogLevel.Debug);
+        var logger = new BufferingLoggerProvider(buffer, capture, new DynamicLogLevelSwitch(LogLevel.Warning)).CreateLogger("test");
+
+        logger.LogTrace("below capture");
+        logger.LogDebug("one");
+        logger.LogInformation("two");
+        logger.LogInformation("three");
+        Assert.Empty(buffer.DrainUpTo(10));
+
+        logger.LogWarning("shipped");
+        Assert.Equal(["two", "three", "shipped"], buffer.DrainUpTo(10).Select(e => e.Message));
+
+        Assert.True(capture.TrySetFromString("trace"));
+        Assert.False(capture.TrySetFromString("loud"));
+        Assert.Equal(LogLevel.Trace, capture.MinLevel);
+    }
+
+    [Fact]
+    public void Redaction_masks_passwords_bearer_tokens_and_api_keys()
+    {
+        Assert.Equal("Host=db;Password=***;User=sa Bearer *** api_key=***&x=1",
+            LogRedaction.Scrub("Host=db;Password=s3cret;User=sa Bearer abc.def-1 api_key=k123&x=1"));
+    }
+}
