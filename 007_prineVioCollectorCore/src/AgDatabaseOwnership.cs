@@ -14,7 +14,7 @@ public sealed class AgDatabaseOwnership
     public static AgDatabaseOwnership Seed(AgOwnershipSnapshot? prior, DateTime nowUtc)
     {
         var ownership = new AgDatabaseOwnership();
-        if (prior is not null && prior.ObservedUtc <= nowUtc)
+        if (prior is not null)
             ownership._notOwned.UnionWith(prior.NotOwned);
         return ownership;
     }

@@ -1,9 +1,6 @@
 namespace prineVio.Contracts;
 
-/// <summary>A permanent id the cloud assigned to an uploaded resource.</summary>
+/// <summary>A permanent id the cloud assigned to an uploaded resource (no member is read yet).</summary>
 public class IdAssignmentDto
 {
-    public string ExternalId { get; set; } = "";
-    public int ResourceId { get; set; }
-    public Guid ResourceGuid { get; set; }
 }

@@ -1,4 +1,3 @@
-using Alvavan.Shared.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -22,7 +21,6 @@ switch (verb)
         builder.Services.AddSystemd();
         builder.Logging.AddProvider(new FileLoggerProvider(new FileLogSink(Path.Combine(settings.DataDirectory!, "logs")), levelSwitch));
         builder.Logging.AddProvider(new BufferingLoggerProvider(logBuffer, levelSwitch));
-        builder.Services.AddSingleton(typeof(IAfLogger<>), typeof(AfLogger<>));
         builder.Services.AddSingleton(settings);
         builder.Services.AddSingleton(levelSwitch);
         builder.Services.AddSingleton(logBuffer);
