@@ -128,7 +128,7 @@ public class ViewsTests
     [Fact]
     public async Task Notifications_come_from_the_inbox_and_are_marked_read_there()
     {
-        await using var api = await StartAsync(host => host.AddScoped<INotificationApi, NotificationApiAdapter>());
+        await using var api = await StartAsync();
         using var scope = api.Services.CreateScope();
         var bell = scope.ServiceProvider.GetRequiredService<NotificationService>();
 
