@@ -15,8 +15,9 @@ namespace prineVio.Collector;
 
 /// <summary>
 /// "run": recovers a pending self-update, registers, then on each cycle loads the reference
-/// data, collects every database target and this machine's host scripts, uploads what it
-/// collected and sends a heartbeat, until it is stopped or the cloud says "stop".
+/// data, collects every database target and this machine's host scripts, re-collects what the
+/// SQL Server targets' change streams report changed, uploads what it collected and sends a
+/// heartbeat, until it is stopped or the cloud says "stop".
 /// </summary>
 public sealed class CollectorWorker(
     CollectorSettings settings,
@@ -27,6 +28,7 @@ public sealed class CollectorWorker(
 {
     private readonly ILogger _log = loggers.CreateLogger<CollectorWorker>();
     private readonly ScriptRunBuffer _scriptRuns = new();
+    private readonly ChangeStreamSupervisor _changes = new(settings.CacheDbPath, loggers);
 
     private IAfLogger<T> Af<T>() => new AfLogger<T>(loggers.CreateLogger<T>());
 
@@ -128,8 +130,9 @@ public sealed class CollectorWorker(
                 PrivilegeProbe probe;
                 await using (var conn = await DatabaseConnectionFactory.CreateAndOpenAsync(dbType, target.ConnectionString, ct))
                     probe = await PrivilegeProbe.RunAsync(dbType, conn, ct);
+                var relaxable = dbType == "mssql" ? await _changes.ObserveAsync(target, refData.Scripts, ct) : null;
                 payloads.Add((target.Name, await executor.ExecuteAsync(target, refData.Scripts, agentId, ct, probe,
-                    refData.ResourceDefaults, runStore, scriptCadenceSeconds: intervalSeconds)));
+                    refData.ResourceDefaults, runStore, scriptCadenceSeconds: intervalSeconds, relaxableScriptIds: relaxable)));
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
@@ -154,6 +157,7 @@ public sealed class CollectorWorker(
             payloads.Add((host.Name, hostPayload));
         }
 
+        payloads.AddRange(await _changes.RecollectAsync(refData.Scripts, refData.ResourceDefaults, executor, agentId, runStore, intervalSeconds, ct));
         foreach (var (target, payload) in payloads)
         {
             foreach (var run in payload.ScriptRuns)

@@ -9,7 +9,7 @@ namespace prineVio.Collector.Tests;
 
 public class CollectorProgramTests
 {
-    private static string WriteSettings(string dir, string apiUrl, string apiKey, object[] targets)
+    internal static string WriteSettings(string dir, string apiUrl, string apiKey, object[] targets)
     {
         var path = Path.Combine(dir, "collector.json");
         File.WriteAllText(path, JsonSerializer.Serialize(new
@@ -22,6 +22,20 @@ public class CollectorProgramTests
         return path;
     }
 
+    /// <summary>Starts "prinevio-collector run" from the program's own build output
+    /// (tests/&lt;project&gt;/bin/&lt;configuration&gt;/net10.0 mirrors it).</summary>
+    internal static Process StartRun(string settingsPath)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var output = new DirectoryInfo(AppContext.BaseDirectory);
+        var configuration = output.Parent!.Name;
+        start.ArgumentList.Add(Path.Combine(output.Parent.Parent!.Parent!.Parent!.Parent!.FullName,
+            "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
+        start.ArgumentList.Add("run");
+        start.Environment[CollectorSettings.PathVariable] = settingsPath;
+        return Process.Start(start)!;
+    }
+
     [Fact]
     public async Task Run_registers_collects_the_postgres_target_and_the_stand_in_holds_its_real_values()
     {
@@ -29,15 +43,7 @@ public class CollectorProgramTests
         var settingsPath = WriteSettings(TestEnv.TempDir(), cloud.Url, CloudStandIn.Key,
             [new { name = "collector-run-pg", type = "postgres", connectionString = TestEnv.Postgres }]);
 
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        // The program's own build output (tests/<project>/bin/<configuration>/net10.0 mirrors it).
-        var output = new DirectoryInfo(AppContext.BaseDirectory);
-        var configuration = output.Parent!.Name;
-        start.ArgumentList.Add(Path.Combine(output.Parent.Parent!.Parent!.Parent!.Parent!.FullName,
-            "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
-        start.ArgumentList.Add("run");
-        start.Environment[CollectorSettings.PathVariable] = settingsPath;
-        using var process = Process.Start(start)!;
+        using var process = StartRun(settingsPath);
         string? held = null;
         try
         {
