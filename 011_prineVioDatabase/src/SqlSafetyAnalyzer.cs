@@ -405,6 +405,11 @@ public static class SqlSafetyAnalyzer
 			Add("OPENROWSET", true);
 		}
 
+		public override void Visit(BulkOpenRowset node)
+		{
+			Add("OPENROWSET", true);
+		}
+
 		public override void Visit(OpenQueryTableReference node)
 		{
 			Add("OPENQUERY", true);

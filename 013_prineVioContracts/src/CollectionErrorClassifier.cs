@@ -19,7 +19,8 @@ public static class CollectionErrorClassifier
             ["timeout expired", "timed out", "statement timeout", "execution was interrupted", "canceling statement", "cancelled by user", "canceled by user"]),
         (CollectionFailureKind.ProviderDown,
             ["network-related", "transport-level", "connection refused", "could not connect", "unable to connect",
-             "failed to connect", "no such host", "connection was forcibly closed", "server is not available",
+             "failed to connect", "no such host", "name or service not known",
+             "temporary failure in name resolution", "connection was forcibly closed", "server is not available",
              "login failed", "authentication failed"]),
     ];
 

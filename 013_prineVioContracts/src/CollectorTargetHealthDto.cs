@@ -1,6 +1,6 @@
 namespace prineVio.Contracts;
 
-/// <summary>Per-target health a collector may send with a heartbeat (no fields are filled yet).</summary>
+/// <summary>Per-target health a collector may send with a heartbeat.</summary>
 public class CollectorTargetHealthDto
 {
 }

@@ -1,7 +1,6 @@
 namespace prineVio.Contracts;
 
-/// <summary>One page of what changed in the cloud for this tenant, GET /api/tenant/deltas (no
-/// member is read yet: nothing applies the deltas).</summary>
+/// <summary>One page of what changed in the cloud for this tenant, GET /api/tenant/deltas.</summary>
 public class TenantDeltasDto
 {
 }

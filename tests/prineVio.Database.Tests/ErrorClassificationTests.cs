@@ -51,6 +51,7 @@ public class ErrorClassificationTests
     [Theory]
     [InlineData("Port", 1)]
     [InlineData("Password", "not-the-password")]
+    [InlineData("Host", "no-such-host.invalid")]
     public async Task An_unreachable_server_or_refused_login_is_an_open_failure_that_keeps_the_password_out(string keyword, object value)
     {
         var cs = TestDatabases.With(TestDatabases.Get("postgres"), keyword, value);
@@ -59,7 +60,7 @@ public class ErrorClassificationTests
 
         Assert.Equal(CollectionFailureKind.ProviderDown, DbErrorClassifier.Classify(error));
         Assert.True(DatabaseConnectionOpenErrors.TryBuildOpenFailure(error, cs, "sales", out var openFailure));
-        Assert.Contains("'127.0.0.1'", openFailure.Message);
+        Assert.Contains($"'{new System.Data.Common.DbConnectionStringBuilder { ConnectionString = cs }["Host"]}'", openFailure.Message);
         Assert.Contains("'sales'", openFailure.Message);
         Assert.DoesNotContain("prinevio", openFailure.Message);
         Assert.Same(error, openFailure.InnerException);

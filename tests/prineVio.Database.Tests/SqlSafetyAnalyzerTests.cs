@@ -17,5 +17,6 @@ public class SqlSafetyAnalyzerTests
 
         Assert.True(SqlSafetyAnalyzer.AnalyzeStatic("EXEC('DROP TABLE t')").HasDynamicExec);
         Assert.NotEmpty(SqlSafetyAnalyzer.AnalyzeStatic("SELEC FROM").ParseErrors);
+        Assert.Contains("OPENROWSET", SqlSafetyAnalyzer.AnalyzeStatic("SELECT * FROM OPENROWSET(BULK '/etc/passwd', SINGLE_CLOB) AS f").ModifyingStatementKinds);
     }
 }

@@ -1,6 +1,6 @@
 namespace prineVio.Data.Api;
 
-/// <summary>Typed client for the API's account routes (no tenant scope headers); nothing here calls it yet.</summary>
+/// <summary>Typed client for the API's account routes (no tenant scope headers).</summary>
 public sealed class AccountApiClient
 {
     private readonly HttpClient _http;

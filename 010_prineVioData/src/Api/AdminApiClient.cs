@@ -1,6 +1,6 @@
 namespace prineVio.Data.Api;
 
-/// <summary>Typed client for the admin control-plane API; nothing here calls it yet.</summary>
+/// <summary>Typed client for the admin control-plane API.</summary>
 public sealed class AdminApiClient
 {
     private readonly HttpClient _http;

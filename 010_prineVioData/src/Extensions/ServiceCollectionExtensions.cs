@@ -143,7 +143,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<prineVio.Core.Interfaces.IChangeRequestService, ChangeRequestService>();
         services.AddSingleton<prineVio.Core.Interfaces.IFilesService, FilesService>();
         services.AddSingleton<prineVio.Core.Interfaces.IDocumentsService, DocumentsService>();
-        // The inbox behind 009's NotificationService.
+        // The inbox behind prineVio.Core's NotificationService.
         services.AddScoped<prineVio.Core.Services.INotificationApi, NotificationApiAdapter>();
 
         return services;
