@@ -380,10 +380,11 @@ namespace FastColoredTextBoxNS
 
         private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_';
 
+        // The fragment includes '.', so a qualified name ("dbo.Ord") is matched and replaced whole.
         internal string WordBeforeCaret()
         {
             int start = SelectionStart;
-            while (start > 0 && IsWordChar(Text[start - 1])) start--;
+            while (start > 0 && (IsWordChar(Text[start - 1]) || Text[start - 1] == '.')) start--;
             return Text.Substring(start, SelectionStart - start);
         }
 

@@ -48,19 +48,23 @@ public class EditorTests
     }
 
     [Fact]
-    public void SqlEditorAutocompleteOffersTheItemsThatStartWithTheWord()
+    public void SqlEditorAsksTheHostWithTheQualifiedNameAndPutsThePickInItsPlace()
     {
         var editor = new AfSqlTextBox();
         using Form host = Ui.Show(editor);
-        editor.Text = "select * from Or";
+        editor.Text = "select * from dbo.Ord";
         editor.SelectionStart = editor.Text.Length;
-        editor.SetupAutocomplete(["Orders", "OrderLines", "Customers"]);
-        editor.ShowAutocomplete();
+        AutocompleteEventArgs? asked = null;
+        editor.AutocompleteRequested += (_, e) => (asked = e).Suggestions = ["dbo.Orders", "dbo.OrderLines"];
+
+        // Ctrl+Space, as the user presses it in the editor.
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(editor.Controls[0], [new KeyEventArgs(Keys.Control | Keys.Space)]);
+        Assert.Equal(("dbo.Ord", 21), (asked!.CurrentToken, asked.CursorPosition));
 
         var menu = (ToolStripDropDown)typeof(AfSqlTextBox).GetField("_autocompleteMenu", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
-        Assert.Equal(new[] { "Orders", "OrderLines" }, menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
-        menu.Items[1].PerformClick();
-        Assert.Equal("select * from OrderLines", editor.Text);
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "dbo.OrderLines").PerformClick();
+        Assert.Equal("select * from dbo.OrderLines", editor.Text);
         menu.Close();
     }
 }

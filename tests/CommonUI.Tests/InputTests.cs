@@ -12,22 +12,24 @@ public class InputTests
         var report = new AfRichTextBox();
         using Form host = Ui.Show(report);
         using var font = new Font(FontFamily.GenericSansSerif, 10);
-        // The separator goes first: under Mono the text box keeps the fonts the report methods
-        // dispose, so text formatted after them cannot be measured.
-        report.AppendSeparator();
-        report.Select(0, 5);
-        report.ChangeTextColor(Color.Green);
-        Assert.Equal(Color.Green, report.SelectionColor);
         report.AppendTitleWithMessage("Server", "alpha", font, Color.DarkBlue);
         report.AppendTitleWithList("Findings", ["no backups", "auto-shrink on"], font, Color.Black, ordered: true);
+        report.AppendSeparator();
+        report.AppendFormatted("end", Color.Green);
+        host.Refresh();
 
-        string separator = new string('-', 80) + "\n";
-        Assert.Equal(separator + "Server: alpha\n\nFindings:\n1. no backups\n2. auto-shrink on\n\n", report.Text);
-        report.Select(separator.Length, 6);
+        string body = "Server: alpha\n\nFindings:\n1. no backups\n2. auto-shrink on\n\n";
+        Assert.Equal(body + new string('-', 80) + "\nend", report.Text);
+        report.Select(0, 6);
         Assert.True(report.SelectionFont.Bold);
         Assert.Equal(Color.DarkBlue, report.SelectionColor);
-        report.Select(separator.Length + 8, 5);
+        report.Select(8, 5);
         Assert.False(report.SelectionFont.Bold);
+        report.Select(report.TextLength - 3, 3);
+        Assert.Equal(Color.Green, report.SelectionColor);
+        report.Select(body.Length, 5);
+        report.ChangeTextColor(Color.Red);
+        Assert.Equal(Color.Red, report.SelectionColor);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -5,6 +6,7 @@ using System.Reflection;
 using CommonUI.Components;
 using CommonUI.Misc;
 using CommonUI.Utility;
+using Microsoft.CSharp;
 
 namespace CommonUI.Tests;
 
@@ -51,7 +53,9 @@ public class UpdateAndExportTests
             Assert.Equal(new DateTime(2026, 9, 15), latest.releaseDate);
             Assert.Equal(url + "/setup/2.0.0", latest.directDownloadUrl);
             Assert.Equal(url + "/changes/2.0.0", latest.embeddedReleaseNotesUrl);
-            Assert.True(VersionChecker.IsMajorVersionChange(latest.version));
+            // Measured from the version of the program that hosts the library: for a program at
+            // 2.1.0, 2.2.0 (1) is not a major change and 3.0.0 (2) is.
+            Assert.Equal(2, RunInProgram("2.1.0", "(VersionChecker.IsMajorVersionChange(\"2.2.0\") ? 1 : 0) + (VersionChecker.IsMajorVersionChange(\"3.0.0\") ? 2 : 0)"));
 
             VersionChecker.UpdateInfo older = VersionChecker.GetVersionInfo("1.2.0")!.Value;
             Assert.Equal((new DateTime(2026, 3, 2), url + "/notes/1.2.0"), (older.releaseDate, older.fullReleaseNotesUrl));
@@ -74,6 +78,18 @@ public class UpdateAndExportTests
             tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
         Assert.Contains(Ui.All<AfSqlTextBox>(tabs), e => e.Text == "SELECT * FROM sys.databases");
         gallery.Close();
+    }
+
+    /// <summary>Builds a program of the given version whose Main returns the expression, and runs it.</summary>
+    private static int RunInProgram(string version, string expression)
+    {
+        string exe = Path.Combine(Path.GetTempPath(), "commonui-host-" + Guid.NewGuid() + ".exe");
+        var built = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters([typeof(VersionChecker).Assembly.Location], exe) { GenerateExecutable = true },
+            $"using CommonUI.Misc; [assembly: System.Reflection.AssemblyVersion(\"{version}\")] static class Program {{ static int Main() {{ return {expression}; }} }}");
+        Assert.False(built.Errors.HasErrors, string.Join("; ", built.Errors.Cast<CompilerError>()));
+        AppDomain program = AppDomain.CreateDomain("program", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+        try { return program.ExecuteAssembly(exe); }
+        finally { AppDomain.Unload(program); File.Delete(exe); }
     }
 
     private static int FreePort()

@@ -106,14 +106,13 @@ namespace CommonUI.Components
             Color bodyColor,
             bool inline = true)
         {
-            // Derived fonts are disposed when the method returns, after the RichTextBox has
-            // already taken the formatting.
-            using var boldFont = new Font(headingFont, FontStyle.Bold);
+            // The derived fonts are not disposed: the RichTextBox keeps using them for its text.
+            var boldFont = new Font(headingFont, FontStyle.Bold);
 
             if (!string.IsNullOrWhiteSpace(message))
             {
                 AppendFormatted(inline ? title + ": " : title + "\n", headingColor, boldFont);
-                using var normalFont = new Font(bodyFont, FontStyle.Regular);
+                var normalFont = new Font(bodyFont, FontStyle.Regular);
 
                 AppendFormatted(message + "\n\n", bodyColor, normalFont);
                 return;
@@ -129,9 +128,9 @@ namespace CommonUI.Components
         /// </summary>
         public void AppendTitleWithList(string title, List<string> items, Font font, Color color, bool ordered = false)
         {
-            using var boldFont = new Font(font, FontStyle.Bold);
+            var boldFont = new Font(font, FontStyle.Bold);
             AppendFormatted(title + ":\n", color, boldFont);
-            using var normalFont = new Font(font, FontStyle.Regular);
+            var normalFont = new Font(font, FontStyle.Regular);
 
             foreach (var item in items)
             {

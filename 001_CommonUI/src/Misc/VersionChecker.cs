@@ -150,7 +150,7 @@ public class VersionChecker
         try
         {
             // Get current version of the executable
-            var currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
+            var currentVersion = Assembly.GetEntryAssembly()?.GetName().Version;
             Version latestVersion = new Version(latestVersionStr);
             
             // Check if major version changed
