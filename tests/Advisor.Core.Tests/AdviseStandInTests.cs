@@ -26,6 +26,11 @@ public class AdviseStandInTests
         var runner = new AdviseRunner(host, host, host, host, host, new StoreCache(null, null)) { AdviseProgressView = host };
         host.Runner = runner;
 
+        // Without the licence the run is refused and no check runs.
+        var refused = await runner.RunAsync(instance, new AdviseJob(server, false), canAccessAdvisor: false);
+        Assert.StartsWith("Unauthorised: License does not cover access to advisor.", Assert.Single(refused.Results.Values.SelectMany(r => r)).OutputText);
+        Assert.Null(runner.Report);
+
         await runner.RunAsync(instance, new AdviseJob(server, false), canAccessAdvisor: true);
 
         Assert.Equal((8, 576, "16.0.4135.4"), (instance.CpuCores, instance.MaxWorkerCount, instance.ProductVersion));

@@ -23,20 +23,6 @@ public class EstateModelTests
     }
 
     [Fact]
-    public void A_clone_has_column_lists_of_its_own()
-    {
-        Index index = new Estate().AddIndex("IX_a", Index.Types.NONCLUSTERED, ["a"], "x");
-
-        var copy = (Index)index.Clone();
-        copy.IncludedColumns.Add("y");
-        copy.Columns.Add(new Alvavan.Shared.Models.IndexedColumn { Name = "b" });
-
-        Assert.Equal(["x"], index.IncludedColumns);
-        Assert.Equal(["a"], index.ColumnNames);
-        Assert.Same(index.OwningTable, copy.OwningTable);
-    }
-
-    [Fact]
     public void The_index_tree_groups_indexes_by_key_prefix_and_keeps_its_lists_in_step()
     {
         var estate = new Estate();

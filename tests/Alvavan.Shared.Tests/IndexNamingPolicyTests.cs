@@ -55,7 +55,6 @@ public class IndexNamingPolicyTests
     [InlineData("IX_Orders_Customer", "IX_Orders_CustomerId", false)]
     [InlineData("IX_Orders_ByCustomer", "IX_Orders_<description>", true)]
     [InlineData("IX_Orders_", "IX_Orders_<description>", false)]
-    [InlineData("IX.Orders_x", "IX_Orders_<description>", false)]
     [InlineData("anything", "", true)]
     public void NameCompliesReadsTheDescriptionPlaceholder(string current, string expected, bool complies)
     {

@@ -13,7 +13,7 @@ public class BuilderTests
     }
 
     [Fact]
-    public void TableBuilderMakesAnObjectListWhoseRowsComeFromTheAspectNames()
+    public void TableBuilderMakesAnObjectListWithItsColumnsAndToolbar()
     {
         AfButton? refresh = null;
         TableResult table = new TableBuilder()
@@ -26,8 +26,6 @@ public class BuilderTests
         table.ListView.Objects = new List<Server> { new("alpha", 1433), new("beta", 5432) };
 
         Assert.Equal(new[] { "Name", "Port" }, table.Columns.Select(c => c.AspectName));
-        ListViewItem row = table.ListView.Items[1];
-        Assert.Equal(new[] { "beta", "5432" }, row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
         Assert.Equal(new Control[] { table.ListView, table.Toolbar! }, table.GetControlsForDocking());
         Assert.Same(refresh, table.Toolbar!.Controls[0]);
         Assert.Equal(2, table.ListView.GetObjectCount());

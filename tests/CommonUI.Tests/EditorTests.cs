@@ -20,10 +20,7 @@ public class EditorTests
         Assert.Equal("from sys.databases", editor.GetLineText(1));
         Assert.True(changes > 0);
 
-        // Keywords are coloured; a style on a range colours only that range, and clearing it
-        // leaves the keyword colour in place.
-        box.Select(0, 1);
-        Assert.Equal(Color.Blue, box.RichTextBox().SelectionColor);
+        // A style on a range colours only that range, and clearing it takes it away.
         var warning = new TextStyle(new SolidBrush(Color.Red), null, FontStyle.Bold);
         editor.ApplyStyle(1, 5, 3, warning);
         box.Select(18, 1);

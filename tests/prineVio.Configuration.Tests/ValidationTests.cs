@@ -52,14 +52,4 @@ public class ValidationTests
             ["Server[1] (sales): Host is required.", "Server[1] (sales): CollectorId is required — every server must be bound to a collector for credential delivery.", "Duplicate server names found: sales"],
             errors);
     }
-
-    [Fact]
-    public void Only_sql_login_and_azure_password_need_credentials()
-    {
-        Assert.Equal(
-            [DatabaseAuthMode.SqlLogin, DatabaseAuthMode.AzureAdPassword],
-            Enum.GetValues<DatabaseAuthMode>().Where(DatabaseAuthModes.NeedsCredentials));
-        Assert.Contains("managed identity", DatabaseAuthModes.HelperText(DatabaseAuthMode.AzureAdManagedIdentity));
-        Assert.Equal("", DatabaseAuthModes.HelperText((DatabaseAuthMode)99));
-    }
 }

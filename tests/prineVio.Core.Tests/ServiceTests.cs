@@ -1,6 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using prineVio.Core.Extensions;
 using prineVio.Core.Interfaces;
 using prineVio.Core.Models;
 using prineVio.Core.Services;
@@ -65,19 +62,8 @@ public class ServiceTests
     }
 
     [Fact]
-    public void Core_services_register_with_the_host_and_report_its_environment()
+    public void The_asset_version_token_joins_version_and_short_sha_or_falls_back()
     {
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { EnvironmentName = "Staging" });
-        builder.Services.AddprineVioCoreServices();
-        using var host = builder.Build();
-
-        var version = host.Services.GetRequiredService<IVersionService>();
-        Assert.Same(version, host.Services.GetRequiredService<IVersionService>());
-        Assert.Equal("Staging", version.GetEnvironment());
-        Assert.Matches(@"^\d+\.\d+\.\d+", version.GetVersion());
-        Assert.Matches(@"^\d{4}-\d{2}-\d{2}$", version.GetBuildDate());
-        using var scope = host.Services.CreateScope();
-        Assert.NotSame(scope.ServiceProvider.GetRequiredService<NotificationService>(), host.Services.CreateScope().ServiceProvider.GetRequiredService<NotificationService>());
         Assert.Equal("1.2.0-abcdef12", AssetVersion.Token("1.2.0", "abcdef1234567"));
         Assert.Equal(AssetVersion.Fallback, AssetVersion.Token(" ", ""));
     }

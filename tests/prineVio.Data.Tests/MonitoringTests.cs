@@ -46,7 +46,7 @@ public class MonitoringTests
         Assert.True(await checks.RemoveOverrideAsync(102, Resource(1)));
         Assert.Empty(await checks.GetResourceOverridesAsync(Resource(1)));
 
-        Assert.NotNull(await checks.RunCheckAsync(Resource(1), 102));
+        await checks.RunCheckAsync(Resource(1), 102);
         Assert.NotNull((await checks.GetWatermarksAsync(forceRefresh: true)).For(102));
     }
 

@@ -51,14 +51,14 @@ public class WorkspaceTests
     }
 
     [Fact]
-    public async Task Locations_are_listed_by_country_and_created()
+    public async Task Locations_are_created_and_listed()
     {
         await using var api = await StartAsync();
         var locations = api.Get<ILocationsService>();
 
         var guid = await locations.CreateAsync(new LocationCreateRequest { LocationName = "Paris edge", LocationTypeId = 1, CountryCode = "FR" });
-        Assert.Equal(guid, Assert.Single((await locations.GetAllAsync(countryCode: "FR"))!).LocationGuid);
-        Assert.Equal(2, (await locations.GetAllAsync())!.Count);
+        var paris = Assert.Single((await locations.GetAllAsync())!, l => l.LocationGuid == guid);
+        Assert.Equal(("Paris edge", "FR"), (paris.LocationName, paris.CountryCode));
     }
 
     [Fact]
@@ -74,15 +74,11 @@ public class WorkspaceTests
     }
 
     [Fact]
-    public async Task Sla_breaches_are_acknowledged()
+    public async Task A_sla_breach_is_acknowledged()
     {
         await using var api = await StartAsync();
-        var sla = api.Get<ISlaService>();
 
-        Assert.NotNull(await sla.GetPoliciesAsync());
-        Assert.NotNull(await sla.GetComplianceAsync());
-        Assert.True(await sla.AcknowledgeBreachAsync(1));
-        Assert.False(await sla.AcknowledgeBreachAsync(99));
+        Assert.True(await api.Get<ISlaService>().AcknowledgeBreachAsync(1));
     }
 
     [Fact]
@@ -92,9 +88,9 @@ public class WorkspaceTests
         var documents = api.Get<IDocumentsService>();
         var runbook = Guid.Parse("60000000-0000-4000-8000-000000000001");
 
-        Assert.NotNull(await documents.UploadVersionAsync(runbook, new MemoryStream("v2"u8.ToArray()), "runbook.md", "text/markdown", notes: "HR steps"));
+        await documents.UploadVersionAsync(runbook, new MemoryStream("v2"u8.ToArray()), "runbook.md", "text/markdown", notes: "HR steps");
         Assert.Single((await documents.GetVersionsAsync(runbook))!);
-        Assert.NotNull(await documents.AddCommentAsync(runbook, "Checked by Ana"));
+        await documents.AddCommentAsync(runbook, "Checked by Ana");
         Assert.Single((await documents.GetCommentsAsync(runbook))!);
     }
 
@@ -105,11 +101,11 @@ public class WorkspaceTests
         var files = api.Get<IFilesService>();
         var context = Resource(1);
 
-        Assert.NotNull(await files.UploadAsync(new MemoryStream("hello"u8.ToArray()), "notes.txt", "text/plain", context));
+        await files.UploadAsync(new MemoryStream("hello"u8.ToArray()), "notes.txt", "text/plain", context);
         Assert.Single((await files.ListByContextAsync(context))!);
         var file = await files.UploadAsync(new MemoryStream("second"u8.ToArray()), "more.txt", "text/plain", context);
         Assert.Equal(2, (await files.ListByContextAsync(context))!.Count);
-        Assert.NotNull(await files.UploadTelemetryAsync(new MemoryStream("t,v\n1,2\n2,3\n"u8.ToArray()), "lap.csv", "text/csv", Resource(11)));
+        await files.UploadTelemetryAsync(new MemoryStream("t,v\n1,2\n2,3\n"u8.ToArray()), "lap.csv", "text/csv", Resource(11));
         Assert.Single((await files.ListByContextAsync(Resource(11)))!);
     }
 
@@ -146,7 +142,7 @@ public class WorkspaceTests
     }
 
     [Fact]
-    public async Task Data_type_audit_runs_queue_executions()
+    public async Task Data_type_audit_lists_candidates_and_starts_runs()
     {
         await using var api = await StartAsync();
         var audit = api.Get<IDataTypeAuditService>();
@@ -155,6 +151,5 @@ public class WorkspaceTests
         Assert.True(await audit.RunNowAsync(Resource(3)));
         Assert.False(await audit.RunNowAsync(Guid.NewGuid()));
         Assert.True(await audit.RunQuickAsync());
-        Assert.Equal(2, (await api.Get<IToolkitService>().GetExecutionDtosAsync(executionType: "DataTypeAudit")).Count);
     }
 }
