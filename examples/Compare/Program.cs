@@ -1,12 +1,22 @@
 // Example: capture the queries of a comparison job (plain JSON) on its servers and print the cells that differ.
 // A server without a connection string is served by a SQL Server stand-in started from fixtures/compare-<name>.json.
+// A job the library refuses (unreadable or encrypted, or not comparable as written) prints the refusal and exits 1.
 using Compare.Core.Helpers;
 using Compare.Core.Models;
 using Compare.Core.Services;
 using Stubs.SqlServer;
 
 var jobPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "job.json");
-ComparisonJob job = ComparisonHelper.ReadInputFile(jobPath, "");
+ComparisonJob job;
+try
+{
+    job = ComparisonHelper.ReadInputFile(jobPath, "");
+}
+catch (ArgumentException e)
+{
+    Console.Error.WriteLine(e.Message);
+    return 1;
+}
 
 var standIns = new List<SqlServerStandIn>();
 foreach (var server in job.Servers.Where(s => string.IsNullOrEmpty(s.ConnectionString)))
@@ -33,7 +43,13 @@ try
         Console.WriteLine($"  {row.ComparisonName()} / {row.ObjectDesc} {row.SubObjectDesc} / {row.PropertyDesc}: {string.Join(", ", cells)}");
     }
 }
+catch (Exception e)
+{
+    Console.Error.WriteLine(e.Message);
+    return 1;
+}
 finally
 {
     standIns.ForEach(s => s.Dispose());
 }
+return 0;

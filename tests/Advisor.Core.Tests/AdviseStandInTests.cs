@@ -42,6 +42,12 @@ public class AdviseStandInTests
         Assert.Equal(AdviseSeverity.Pass, Severity(AdvisorCheck.DB_AUTO_SHRINK, "master"));
         Assert.Equal(AdviseSeverity.High, Severity(AdvisorCheck.INSTANCE_XP_CMDSHELL, "SQL01"));
         Assert.Contains(findings, f => f.Check == AdvisorCheck.TABLE_DUPLICATE_INDEXES && f.Severity > AdviseSeverity.Pass);
+        Assert.Equal(AdviseSeverity.Low, Severity(AdvisorCheck.DB_OWNER_INVALID, "Billing")); // its owner's login is gone
+        Assert.Equal(AdviseSeverity.Pass, Severity(AdvisorCheck.TEMP_DB_ON_SHARED_DISK, "tempdb"));
+        // One worker runs Sales, Billing, then Orders: Orders' missing-index query runs in Sales again.
+        Assert.Equal(AdviseSeverity.Medium, Severity(AdvisorCheck.TABLE_SUGGESTED_INDEX, "[Sales].[dbo].[Orders]"));
+        var heap = findings.Single(f => f.Check == AdvisorCheck.TABLE_SUGGESTED_INDEX && f.ObjectDesc == "[Billing].[dbo].[Payments]");
+        Assert.DoesNotContain("could replace", string.Join(" ", heap.Findings)); // the heap is no index to drop
 
         // The fixture refuses the agent-job query with error 229: the check becomes an error finding.
         var agentJobs = findings.Single(f => f.Check == AdvisorCheck.INSTANCE_AGENT_JOBS_NON_VALID_OWNERS);

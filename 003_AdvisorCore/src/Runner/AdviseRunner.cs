@@ -410,6 +410,7 @@ public class AdviseRunner
                                 e.Cancel = true;
                                 return;
                             }
+                            currentDatabase = database;
                         }
                     }
 

@@ -1288,9 +1288,10 @@ public class AdviseRunnerTaskTable : IAdviseRunnerTask
             // Find out index to drop that this overlaps
             foreach (Index existingIndex in indexes)
             {
-                // Don't check clustered, primary key or clustered columnstore indexes
+                // Don't check clustered, primary key or clustered columnstore indexes, or the heap
                 if (existingIndex.Type != Index.Types.CLUSTERED_COLUMN_STORE
                     && existingIndex.Type != Index.Types.CLUSTERED
+                    && existingIndex.Type != Index.Types.HEAP
                     && !existingIndex.IsPrimaryKey)
                 {
                     // This asks which suggestion would best overlap the existing index. The

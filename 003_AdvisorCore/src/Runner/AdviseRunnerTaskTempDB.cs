@@ -418,8 +418,8 @@ namespace Advisor.Core.Runner
         }
 
         /// <summary>
-        /// Collects the drive roots of tempdb's files, then of every database on the instance,
-        /// including offline ones. Any root the two share is reported. Any failed lookup ends the
+        /// Collects the drive roots of tempdb's files, then of every other database on the
+        /// instance, including offline ones. Any root the two share is reported. Any failed lookup ends the
         /// check without a finding, and err carries the cause.
         /// </summary>
         private void CheckTempdbOnSharedDisk(AdvisorCheck check, ConnectionState connection, AdviseReport report, IDialogManagerFactory dialogManagerFactory, ref string? err)
@@ -446,7 +446,7 @@ namespace Advisor.Core.Runner
                 .WithAction(new AdviseReportActionShowProperties(report.Instance.TempDB, dialogManagerFactory.Create()));
 
 
-            foreach (var db in databaseNames)
+            foreach (var db in databaseNames.Where(d => !d.Equals("tempdb", StringComparison.OrdinalIgnoreCase)))
             {
                 // This runs one query per database, so the cost grows with the number of
                 // databases.

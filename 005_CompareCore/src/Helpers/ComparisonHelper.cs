@@ -19,9 +19,8 @@ namespace Compare.Core.Helpers
         public static readonly ComparisonSnapshotServerWrapper COMPARE_LATEST = new(null, null);
 
         /// <summary>
-        /// Keeps first-seen order; duplicates are dropped by Contains, so by Comparison's Equals,
-        /// which is reference equality unless Comparison overrides it. Snapshots without a job add
-        /// nothing.
+        /// Keeps first-seen order; duplicates (comparisons with the same Guid) are dropped.
+        /// Snapshots without a job add nothing.
         /// </summary>
         public static List<Comparison> GetDistinctComparisons(List<ComparisonSnapshot> datas)
         {

@@ -4,7 +4,8 @@ namespace Compare.Core.Models;
 
 /// <summary>
 /// One comparison of a job: a query run on every server (per database, in one named database or
-/// once per server) and the rules for the columns of its result.
+/// once per server) and the rules for the columns of its result. Comparisons with the same
+/// <see cref="Guid"/> are equal.
 /// </summary>
 public class Comparison
 {
@@ -32,4 +33,8 @@ public class Comparison
     /// <summary>The rule for a column (names compared ignoring case), or null for plain comparison.</summary>
     public ComparisonColumnRule? GetComparisonRule(string columnName) =>
         ColumnRules.FirstOrDefault(r => string.Equals(r.ColumnName, columnName, StringComparison.OrdinalIgnoreCase));
+
+    public override bool Equals(object? obj) => obj is Comparison other && other.Guid == Guid;
+
+    public override int GetHashCode() => Guid.GetHashCode();
 }

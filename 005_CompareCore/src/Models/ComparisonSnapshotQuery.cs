@@ -19,7 +19,7 @@ public class ComparisonSnapshotQuery
     public string? Error { get; set; }
     public List<ComparisonSnapshotResultSetRow> ResultSetRows { get; set; } = new();
 
-    /// <summary>Adds the table's rows, each value as invariant text (binary as 0x hex, NULL as null).</summary>
+    /// <summary>Adds the table's rows, each value as invariant text (binary as 0x hex, bit as 1/0, NULL as null).</summary>
     public void PopulateFromDataTable(DataTable table)
     {
         foreach (DataRow dataRow in table.Rows)
@@ -44,6 +44,7 @@ public class ComparisonSnapshotQuery
     {
         DBNull => null,
         byte[] bytes => "0x" + BitConverter.ToString(bytes).Replace("-", ""),
+        bool bit => bit ? "1" : "0",
         IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
         _ => value.ToString(),
     };

@@ -242,7 +242,7 @@ public class ComparisonSnapshotCapturer
             //Run query, store results
             bool resultFeedback = ExecuteComparisonSnapshotQuery(query, queryResult, connection);
 
-            //If comparison fails to execute, return
+            //If comparison fails to execute, report it; stop only when the connection is lost
             if (!resultFeedback)
             {
                 string? error = queryResult.Error;
@@ -252,7 +252,7 @@ public class ComparisonSnapshotCapturer
                     return false;
             }
 
-            return resultFeedback;
+            return true;
         }
 
         private static bool RunPerDatabaseComparisonQuery(string query, ComparisonSnapshotServer resultData,

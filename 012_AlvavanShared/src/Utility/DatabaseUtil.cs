@@ -65,7 +65,7 @@ public static class DatabaseUtil
                     PageVerifyDesc = Text(row, "page_verify_option_desc"),
                     CompatibilityLevel = Has(row, "compatibility_level") ? Convert.ToInt32(row["compatibility_level"]) : 0,
                     DelayedDurabilityDesc = Text(row, "delayed_durability_desc"),
-                    DBOwnerName = Text(row, "owner_name"),
+                    DBOwnerName = Has(row, "owner_name") ? Text(row, "owner_name") : "USER_NOT_FOUND",
                     RecoveryModel = Text(row, "recovery_model_desc"),
                     OwnerSid = Has(row, "owner_sid") ? (byte[])row["owner_sid"] : null,
                     Collation = Text(row, "collation_name"),
