@@ -73,6 +73,10 @@ public class SqlServerTargetTests
         Directory.CreateDirectory(Path.GetDirectoryName(cacheDb)!);
         using (var store = new CollectorSettingsStore(cacheDb, TestEnv.Log<CollectorSettingsStore>()))
             store.Set(CollectorSettingKeys.IntervalSeconds, "1"); // a cycle a second: the event stream is read again and again
+        // The databases were collected a moment ago, so the cycle leaves the relaxed script to its
+        // reconciliation interval and only the change runs it.
+        new ScriptRunStore(cacheDb, TestEnv.Log<ScriptRunStore>()).RecordEvaluations("sql04",
+            new Dictionary<string, DateTime> { ["mssql.databases"] = DateTime.UtcNow });
 
         JsonObject? Recovery(CloudApi.CloudStore s, string db) => s.Tenant(CloudStandIn.Tenant).Attributes
             .GetValueOrDefault(($"mssql://SQL04/db.mssql.database/{db}", "db.mssql.database.recovery_model"));
@@ -83,9 +87,8 @@ public class SqlServerTargetTests
         int heartbeats = 0;
         try
         {
-            // The cycle uploads both databases together; the re-collection then uploads Sales alone.
             for (var i = 0; i < 120 && recollected is null && !process.HasExited; i++, await Task.Delay(250))
-                if (Updated("Sales") > Updated("Stock")) (recollected, heartbeats) = (Updated("Sales"), Heartbeats());
+                (recollected, heartbeats) = (Updated("Sales"), Heartbeats());
             for (var i = 0; i < 120 && Heartbeats() < heartbeats + 3 && !process.HasExited; i++)
                 await Task.Delay(250);
         }
@@ -97,8 +100,8 @@ public class SqlServerTargetTests
         Assert.NotNull(recollected);
         Assert.True(Heartbeats() >= heartbeats + 3);
         Assert.Equal("SIMPLE", cloud.Read(s => (string?)Recovery(s, "Sales")?["value"]));
-        // Later cycles read past the event, and the relaxed script waits its reconciliation interval.
-        Assert.Equal(recollected, Updated("Sales"));
+        Assert.Null(Updated("Stock")); // re-collected for the scoped database alone
+        Assert.Equal(recollected, Updated("Sales")); // later cycles read past the event
         Assert.Equal(new ChangeCheckpoint("/var/opt/mssql/log/Alvavan_Change_0_134100000000000000.xel", 5120),
             new ChangeCheckpointStore(cacheDb, TestEnv.Log<ChangeCheckpointStore>()).Get("sql04", "xe:Alvavan_Change"));
     }
