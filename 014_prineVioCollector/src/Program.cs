@@ -19,8 +19,7 @@ switch (verb)
     {
         var builder = Host.CreateApplicationBuilder(args[1..]);
         builder.Services.AddSystemd();
-        builder.Logging.AddProvider(new FileLoggerProvider(new FileLogSink(Path.Combine(settings.DataDirectory!, "logs")), levelSwitch));
-        builder.Logging.AddProvider(new BufferingLoggerProvider(logBuffer, levelSwitch));
+        builder.Logging.AddCollectorLogging(settings, levelSwitch).AddProvider(new BufferingLoggerProvider(logBuffer, levelSwitch));
         builder.Services.AddSingleton(settings);
         builder.Services.AddSingleton(levelSwitch);
         builder.Services.AddSingleton(logBuffer);
@@ -36,9 +35,9 @@ switch (verb)
             Console.Error.WriteLine("usage: prinevio-collector setup --token <pairing token>");
             return 2;
         }
-        using var loggers = LoggerFactory.Create(b => b.AddConsole().AddProvider(new FileLoggerProvider(new FileLogSink(Path.Combine(settings.DataDirectory!, "logs")), levelSwitch)));
+        using var loggers = LoggerFactory.Create(b => b.AddCollectorLogging(settings, levelSwitch));
         var ok = await SetupCommand.RunAsync(settings, args[tokenAt + 1], loggers,
-            exePath => CollectorServiceManager.Install(exePath) && CollectorServiceManager.Start());
+            exePath => CollectorServiceManager.Install(exePath), () => CollectorServiceManager.Start());
         return ok ? 0 : 1;
     }
     default:

@@ -72,9 +72,9 @@ public class CollectorProgramTests
         Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, null);
 
         string? installed = null;
-        Assert.True(await SetupCommand.RunAsync(settings, CloudStandIn.Key, TestEnv.Loggers, exe => { installed = exe; return true; }));
+        Assert.True(await SetupCommand.RunAsync(settings, CloudStandIn.Key, TestEnv.Loggers, exe => { installed = exe; return true; }, () => true));
 
-        Assert.Equal(Environment.ProcessPath, installed);
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "prinevio-collector"), Path.ChangeExtension(installed, null));
         using var store = new CollectorSettingsStore(settings.CacheDbPath, TestEnv.Log<CollectorSettingsStore>());
         var central = settings.ResolveCentralTarget(store);
         Assert.Equal((cloud.Url, CloudStandIn.Key), (central.ApiBaseUrl, central.ApiKey));
@@ -83,7 +83,7 @@ public class CollectorProgramTests
     }
 
     [Fact]
-    public async Task Setup_with_a_token_the_cloud_refuses_installs_nothing()
+    public async Task Setup_with_a_token_the_cloud_refuses_stores_and_installs_nothing()
     {
         await using var cloud = await CloudStandIn.StartAsync();
         Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, WriteSettings(TestEnv.TempDir(), cloud.Url, "", []));
@@ -91,7 +91,9 @@ public class CollectorProgramTests
         Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, null);
 
         var installed = false;
-        Assert.False(await SetupCommand.RunAsync(settings, "not-a-known-token", TestEnv.Loggers, _ => installed = true));
+        Assert.False(await SetupCommand.RunAsync(settings, "not-a-known-token", TestEnv.Loggers, _ => installed = true, () => true));
         Assert.False(installed);
+        using var store = new CollectorSettingsStore(settings.CacheDbPath, TestEnv.Log<CollectorSettingsStore>());
+        Assert.Null(store.Get(CollectorSettingKeys.CentralTargets));
     }
 }

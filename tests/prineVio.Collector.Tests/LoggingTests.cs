@@ -28,6 +28,23 @@ public class LoggingTests
     }
 
     [Fact]
+    public void The_level_switch_alone_decides_so_a_debug_line_passes_once_debug_is_set()
+    {
+        var settings = new CollectorSettings { DataDirectory = TestEnv.TempDir() };
+        var levelSwitch = new DynamicLogLevelSwitch();
+        using (var loggers = LoggerFactory.Create(b => b.AddCollectorLogging(settings, levelSwitch)))
+        {
+            var logger = loggers.CreateLogger("test");
+            logger.LogDebug("before");
+            levelSwitch.TrySetFromString("Debug");
+            logger.LogDebug("after");
+        }
+        var logged = File.ReadAllText(Directory.GetFiles(Path.Combine(settings.DataDirectory, "logs")).Single());
+        Assert.DoesNotContain("before", logged);
+        Assert.Contains("[DBG] test: after", logged);
+    }
+
+    [Fact]
     public void Redaction_masks_passwords_bearer_tokens_and_api_keys()
     {
         Assert.Equal("Host=db;Password=***;User=sa Bearer *** api_key=***&x=1",
