@@ -418,17 +418,18 @@ public class ApiQueryClient
     public Task<List<ApiFileDto>> ListFilesAsync(Guid contextGuid, CancellationToken ct = default) =>
         ListAsync<ApiFileDto>(Url("/api/files", ("contextGuid", contextGuid)), ct);
 
-    public Task<ApiFileDto> GetFileAsync(Guid fileGuid, CancellationToken ct = default) =>
-        RequiredAsync<ApiFileDto>($"/api/files/{fileGuid}", ct);
+    public Task<ApiFileDto?> GetFileAsync(Guid fileGuid, CancellationToken ct = default) =>
+        OneAsync<ApiFileDto>($"/api/files/{fileGuid}", ct);
 
     public Task<ApiFileDto> UploadFileAsync(Stream content, string filename, string contentType, Guid contextGuid, string? fileType, string? notes, string? parsingStatus, CancellationToken ct = default) =>
         UploadAsync<ApiFileDto>("/api/files", content, filename, contentType,
             [("contextGuid", contextGuid.ToString()), ("fileType", fileType), ("notes", notes), ("parsingStatus", parsingStatus)], ct);
 
-    /// <summary>The file's content; the caller disposes the stream.</summary>
-    public async Task<Stream> DownloadFileAsync(Guid fileGuid, CancellationToken ct = default)
+    /// <summary>The file's content, or null for an unknown file; the caller disposes the stream.</summary>
+    public async Task<Stream?> DownloadFileAsync(Guid fileGuid, CancellationToken ct = default)
     {
         var response = await _http.GetAsync($"/api/files/{fileGuid}/content", HttpCompletionOption.ResponseHeadersRead, ct);
+        if (response.StatusCode == HttpStatusCode.NotFound) return null;
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStreamAsync(ct);
     }

@@ -30,7 +30,16 @@ host.Services.GetRequiredService<TenantContext>().TenantGuid =
     Guid.Parse(builder.Configuration["tenant"] ?? "7d1c3f0e-2b4a-4c47-9a55-1f6f3b1e0a01");
 
 var estate = host.Services.GetRequiredService<IEstateService>();
-var (total, unallocated) = await estate.GetResourceCountsAsync(null);
+long total, unallocated;
+try
+{
+    (total, unallocated) = await estate.GetResourceCountsAsync(null);
+}
+catch (HttpRequestException e) when (e.StatusCode is System.Net.HttpStatusCode.Forbidden or System.Net.HttpStatusCode.Unauthorized)
+{
+    Console.Error.WriteLine($"The API refused the tenant {host.Services.GetRequiredService<TenantContext>().TenantGuid}: {(int)e.StatusCode} {e.StatusCode}");
+    return 1;
+}
 Console.WriteLine($"Estate: {total} active resources, {unallocated} without a parent");
 
 var roots = await estate.GetRootResourcesAsync("example") ?? [];
@@ -59,3 +68,4 @@ foreach (var row in await estate.GetMetricLeadersAsync(1, 1, 5, ascending: false
 var alerts = await host.Services.GetRequiredService<IAlertsService>().GetAlertsAsync();
 Console.WriteLine();
 Console.WriteLine($"Alerts: {alerts?.Count(a => a.IsActive)} firing of {alerts?.Count}");
+return 0;

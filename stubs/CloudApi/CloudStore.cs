@@ -38,6 +38,10 @@ public sealed class CloudStore
     /// <summary>A seeded reference list (connector-scripts, resource-defaults, ...), or null.</summary>
     public JsonArray? Reference(string name) => _seed["reference"]?[name]?.AsArray();
 
+    /// <summary>A field of the row of a seeded reference list whose <paramref name="key"/> reads <paramref name="value"/>, or null.</summary>
+    public JsonNode? Reference(string name, string key, object? value, string field)
+        => Reference(name)?.FirstOrDefault(n => n?[key]?.ToString() == value?.ToString())?[field];
+
     /// <summary>A product's seeded releases: version, date and the three addresses.</summary>
     public IEnumerable<JsonObject> Releases(string product)
         => _seed["releases"]?[product]?.AsArray().OfType<JsonObject>() ?? [];

@@ -105,6 +105,72 @@ public sealed class Estate
 
     public int NextResourceId() => Resources.Count == 0 ? 1 : Resources.Max(r => r.ResourceId) + 1;
 
+    /// <summary>Stores resources by guid: a held one takes the row's values, a new one gets the next id.</summary>
+    public int Upsert(List<ApiResourceDto> rows)
+    {
+        foreach (var row in rows)
+        {
+            if (Resource(row.ResourceGuid) is { } held)
+            {
+                held.Name = row.Name;
+                held.ResourceTypeId = row.ResourceTypeId;
+                held.ResourceTypeName = row.ResourceTypeName ?? held.ResourceTypeName;
+                held.ResourceDefaultId = row.ResourceDefaultId ?? held.ResourceDefaultId;
+                held.Description = row.Description ?? held.Description;
+                if (row.DetachParent) held.ParentResourceGuid = null;
+                else if (row.ParentResourceGuid is not null) held.ParentResourceGuid = row.ParentResourceGuid;
+                held.IsActive = row.IsActive;
+                held.LastUpdatedAtUtc = DateTime.UtcNow;
+            }
+            else
+            {
+                row.ResourceId = NextResourceId();
+                row.DetachParent = false;
+                row.LastUpdatedAtUtc = DateTime.UtcNow;
+                row.CachedAtUtc = DateTime.UtcNow;
+                Resources.Add(row);
+            }
+        }
+        return rows.Count;
+    }
+
+    /// <summary>One value per resource and attribute type: a new value replaces the held one.</summary>
+    public int Upsert(List<ApiAttributeDto> rows)
+    {
+        foreach (var row in rows)
+        {
+            var held = Attributes.FirstOrDefault(a => a.ResourceGuid == row.ResourceGuid && a.AttributeTypeId == row.AttributeTypeId);
+            row.AttributeId = held?.AttributeId ?? (Attributes.Count == 0 ? 1 : Attributes.Max(a => a.AttributeId) + 1);
+            row.LastUpdatedAtUtc = DateTime.UtcNow;
+            if (held is not null) Attributes.Remove(held);
+            Attributes.Add(row);
+        }
+        return rows.Count;
+    }
+
+    /// <summary>A sample is keyed by resource, type and time: posting it again replaces it.</summary>
+    public int Upsert(List<ApiMetricDto> rows)
+    {
+        Metrics.RemoveAll(m => rows.Any(r => r.ResourceGuid == m.ResourceGuid && r.MetricTypeId == m.MetricTypeId && r.TimestampUtc == m.TimestampUtc));
+        Metrics.AddRange(rows);
+        return rows.Count;
+    }
+
+    /// <summary>Events by guid: a held one is replaced and keeps its id.</summary>
+    public int Upsert(List<ApiEventDto> rows)
+    {
+        foreach (var row in rows)
+        {
+            var held = Events.FirstOrDefault(e => e.EventGuid == row.EventGuid);
+            row.EventId = held?.EventId ?? (Events.Count == 0 ? 1 : Events.Max(e => e.EventId) + 1);
+            if (row.CreatedAtUtc == default) row.CreatedAtUtc = DateTime.UtcNow;
+            row.LastUpdatedAtUtc = DateTime.UtcNow;
+            if (held is not null) Events.Remove(held);
+            Events.Add(row);
+        }
+        return rows.Count;
+    }
+
     public ApiResourceDto? Resource(Guid guid) => Resources.FirstOrDefault(r => r.ResourceGuid == guid);
 
     public ApiResourceDto? Resource(int id) => Resources.FirstOrDefault(r => r.ResourceId == id);

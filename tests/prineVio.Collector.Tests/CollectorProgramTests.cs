@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Npgsql;
 using prineVio.Collector.Core;
 using prineVio.Collector.Core.Cache;
@@ -60,6 +61,13 @@ public class CollectorProgramTests
         Assert.Single(cloud.Read(s => s.Collectors.Values.Where(c => c.Registration is not null).ToList()));
         Assert.True(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values
             .Any(r => (string?)r["type"] == "db.postgres.database" && (string?)r["name"] == "postgres")));
+
+        // The estate that the web services read lists the collected server among the tenant's roots.
+        var server = cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values.Single(r => (string?)r["type"] == "db.postgres"));
+        using var http = new HttpClient { BaseAddress = new Uri(cloud.Url) };
+        http.DefaultRequestHeaders.Add("TenantGuid", CloudStandIn.Tenant);
+        var roots = JsonNode.Parse(await http.GetStringAsync("/api/resources?unparentedOnly=true"))!["data"]!.AsArray();
+        Assert.Contains(roots, r => (string?)r!["resourceGuid"] == (string?)server["resourceGuid"] && (string?)r["name"] == (string?)server["name"]);
     }
 
     [Fact]

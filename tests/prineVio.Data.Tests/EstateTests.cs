@@ -57,14 +57,16 @@ public class EstateTests
             { ResourceGuid = replica.ResourceGuid, AttributeTypeId = 3, ValueString = "FULL" }]));
         Assert.Equal(1, await estate.CreateMappingsAsync([new MappingCreateRequest
             { ResourceGuid = replica.ResourceGuid, RelatedResourceGuid = Resource(3), MappingTypeId = 1 }]));
-        Assert.Equal(1, await estate.CreateEventsAsync([new EventCreateRequest
-            { ResourceGuid = replica.ResourceGuid, EventTypeId = 1, Title = "Replica lags", Severity = "Warning", IsOpen = true }]));
+        Assert.Equal(2, await estate.CreateEventsAsync([
+            new EventCreateRequest { ResourceGuid = replica.ResourceGuid, EventTypeId = 1, Title = "Replica lags", Severity = "Warning", IsOpen = true },
+            new EventCreateRequest { ResourceGuid = replica.ResourceGuid, EventTypeId = 1, Title = "Replica caught up", Severity = "Info", IsOpen = false }]));
 
         var children = await estate.GetChildrenAsync(Resource(2));
         var created = children!.Single(c => c.Name == "Sales_replica");
         Assert.Equal("FULL", (await estate.GetResourceAttributesAsync(replica.ResourceGuid))!.Single().DisplayValue);
         Assert.Equal("Replica of", (await estate.GetMappingsForResourceAsync(replica.ResourceGuid))!.Single().MappingTypeName);
-        Assert.Equal("Replica lags", (await estate.GetEventsForResourceAsync(replica.ResourceGuid))!.Single().Title);
+        Assert.Equal("Replica lags", (await estate.GetEventsForResourceAsync(replica.ResourceGuid, isOpen: true))!.Single().Title);
+        Assert.Equal("Replica caught up", (await estate.GetEventsForResourceAsync(replica.ResourceGuid, isOpen: false))!.Single().Title);
 
         Assert.True(await estate.SetContainmentParentAsync(created, Resource(1)));
         Assert.Equal("sql-prod-01", (await estate.GetAncestorPathAsync(replica.ResourceGuid))![0].Name);

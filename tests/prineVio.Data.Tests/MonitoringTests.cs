@@ -15,9 +15,17 @@ public class MonitoringTests
         await using var api = await StartAsync();
         var alerts = api.Get<IAlertsService>();
 
-        var firing = await alerts.GetAlertsByStateAsync(AlertStateFilter.Firing);
-        Assert.Equal("sql-prod-01", Assert.Single(firing.Items).ResourceName);
-        Assert.Equal(new AlertStateCounts(1, 1, 0, 0, 0, 2), await alerts.GetStateCountsAsync());
+        async Task<string[]> Listed(AlertStateFilter state) => (await alerts.GetAlertsByStateAsync(state)).Items.Select(a => a.ResourceName!).ToArray();
+        Assert.Equal(["sql-prod-01"], await Listed(AlertStateFilter.Firing));
+        Assert.Equal(["sql-test-01"], await Listed(AlertStateFilter.NeverFired));
+        Assert.Empty(await Listed(AlertStateFilter.Cleared));
+        Assert.Equal(new AlertStateCounts(1, 0, 1, 0, 0, 2), await alerts.GetStateCountsAsync());
+
+        // An override on one resource disables that alert alone.
+        Assert.True(await alerts.SetOverrideAsync(1, Resource(2), false, null));
+        Assert.Equal(["sql-test-01"], await Listed(AlertStateFilter.Disabled));
+        Assert.Equal(1, (await alerts.GetStateCountsAsync()).Disabled);
+        Assert.True(await alerts.RemoveOverrideAsync(1, Resource(2)));
 
         // A tenant-wide override disables the type everywhere; removing it brings it back.
         Assert.True(await alerts.SetOverrideAsync(1, null, false, 95));
@@ -104,7 +112,8 @@ public class MonitoringTests
         Assert.Equal(GuardCategory.Uncategorised, connections.Single(c => c.LoginName == "report").Category);
 
         var plan = Assert.Single(await guard.GetEnforcementPlanAsync());
-        Assert.Equal("enable", plan.Action);
+        Assert.True(plan.IsChange && plan.NeedsApproval);
+        Assert.Contains("ORIGINAL_LOGIN() LIKE N'app_%' AND APP_NAME() LIKE N'SalesApi'", plan.Sql);
         Assert.False(await guard.ApproveEnforcementAsync(plan.ResourceGuid, "stale"));
         Assert.True(await guard.ApproveEnforcementAsync(plan.ResourceGuid, plan.DesiredHash!));
         Assert.Equal("approved", Assert.Single(await guard.GetEnforcementAsync()).Status);

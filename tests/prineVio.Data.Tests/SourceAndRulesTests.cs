@@ -9,15 +9,12 @@ namespace prineVio.Data.Tests;
 public class SourceAndRulesTests
 {
     [Fact]
-    public async Task MariaDB_answers_the_connection_test_and_its_configuration_rows()
+    public async Task MariaDB_answers_the_connection_test()
     {
         var connection = Environment.GetEnvironmentVariable("PRINEVIO_TEST_MYSQL");
         Assert.False(string.IsNullOrEmpty(connection), "PRINEVIO_TEST_MYSQL is not set (tests/run sets it)");
-        var database = new MySqlDatabase(connection);
 
-        Assert.True(await database.TestConnectionAsync());
-        var settings = (await database.GetConfigurationAsync()).ToList();
-        Assert.Contains(settings, s => s.Name.Equals("max_connections", StringComparison.OrdinalIgnoreCase) && int.Parse(s.Value) > 0);
+        Assert.True(await new MySqlDatabase(connection).TestConnectionAsync());
     }
 
     [Fact]

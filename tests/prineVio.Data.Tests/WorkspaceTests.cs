@@ -105,6 +105,9 @@ public class WorkspaceTests
         Assert.Single((await files.ListByContextAsync(context))!);
         var file = await files.UploadAsync(new MemoryStream("second"u8.ToArray()), "more.txt", "text/plain", context);
         Assert.Equal(2, (await files.ListByContextAsync(context))!.Count);
+        // An unknown file reads as null.
+        Assert.Null(await files.GetAsync(Guid.NewGuid()));
+        Assert.Null(await files.DownloadAsync(Guid.NewGuid()));
         await files.UploadTelemetryAsync(new MemoryStream("t,v\n1,2\n2,3\n"u8.ToArray()), "lap.csv", "text/csv", Resource(11));
         Assert.Single((await files.ListByContextAsync(Resource(11)))!);
     }

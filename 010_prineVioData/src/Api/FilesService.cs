@@ -17,7 +17,7 @@ public class FilesService : IFilesService
     public Task<List<ApiFileDto>> ListByContextAsync(Guid contextGuid, CancellationToken ct = default)
         => _client.ListFilesAsync(contextGuid, ct);
 
-    public Task<ApiFileDto> GetAsync(Guid fileGuid, CancellationToken ct = default)
+    public Task<ApiFileDto?> GetAsync(Guid fileGuid, CancellationToken ct = default)
         => _client.GetFileAsync(fileGuid, ct);
 
     /// <summary>
@@ -31,7 +31,7 @@ public class FilesService : IFilesService
     /// <summary>
     /// The caller owns the returned stream and must dispose it.
     /// </summary>
-    public Task<Stream> DownloadAsync(Guid fileGuid, CancellationToken ct = default)
+    public Task<Stream?> DownloadAsync(Guid fileGuid, CancellationToken ct = default)
         => _client.DownloadFileAsync(fileGuid, ct);
 
     /// <summary>

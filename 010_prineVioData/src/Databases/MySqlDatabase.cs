@@ -1,7 +1,6 @@
 using System.Data.Common;
 using Alvavan.Shared.Logging;
 using MySqlConnector;
-using prineVio.Data.Models;
 
 namespace prineVio.Data.Databases;
 
@@ -32,30 +31,7 @@ public class MySqlDatabase : DatabaseBase
     protected override string DatabaseTypeName => "MySQL";
 
     /// <inheritdoc />
-    protected override string ConfigurationQuery => _readFromInformationSchema ? InformationSchemaConfigurationQuery : "\r\n        SELECT\r\n            VARIABLE_NAME AS Name,\r\n            VARIABLE_VALUE AS Value,\r\n            NULL AS Description,\r\n            'string' AS DataType\r\n        FROM performance_schema.global_variables";
-
-    /// <summary>
-    /// MariaDB keeps no performance_schema.global_variables table (error 1146); its global
-    /// variables are read from information_schema instead.
-    /// </summary>
-    private const string InformationSchemaConfigurationQuery =
-        "SELECT VARIABLE_NAME AS Name, VARIABLE_VALUE AS Value, NULL AS Description, 'string' AS DataType FROM information_schema.GLOBAL_VARIABLES";
-
-    private bool _readFromInformationSchema;
-
-    /// <inheritdoc />
-    public override async Task<IEnumerable<ConfigurationResult>> GetConfigurationAsync()
-    {
-        try
-        {
-            return await base.GetConfigurationAsync();
-        }
-        catch (MySqlException ex) when (ex.Number == 1146 && !_readFromInformationSchema)
-        {
-            _readFromInformationSchema = true;
-            return await base.GetConfigurationAsync();
-        }
-    }
+    protected override string ConfigurationQuery => "\r\n        SELECT\r\n            VARIABLE_NAME AS Name,\r\n            VARIABLE_VALUE AS Value,\r\n            NULL AS Description,\r\n            'string' AS DataType\r\n        FROM performance_schema.global_variables";
 
     /// <inheritdoc />
     protected override DbConnection CreateConnection()

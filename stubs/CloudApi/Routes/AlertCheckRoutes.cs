@@ -18,9 +18,11 @@ public static class AlertCheckRoutes
         {
             var estate = http.Estate();
             var scope = estate.Scope(resourceIds, expandDescendants == true);
+            // The states as the client sends them: isEnabled tells an alert that has fired from one
+            // that never has, enabledOnly keeps the enabled alerts (true) or the disabled ones (false).
             return EstateApi.Page(estate.Alerts.Where(a =>
-                    (isActive is null || a.IsActive == isActive) && (isEnabled is null || a.IsEnabled == isEnabled)
-                    && (enabledOnly != true || a.IsEnabled) && (scope is null || scope.Contains(a.ResourceGuid))
+                    (isActive is null || a.IsActive == isActive) && (isEnabled is null || (a.LastActiveUtc is not null) == isEnabled)
+                    && (enabledOnly is null || a.IsEnabled == enabledOnly) && (scope is null || scope.Contains(a.ResourceGuid))
                     && (sinceUtc is null || a.LastUpdatedAtUtc >= sinceUtc))
                 .OrderByDescending(a => a.LastUpdatedAtUtc).Select(a => WithResource(estate, a)), skip, take);
         });

@@ -15,7 +15,7 @@ public static class EventRoutes
             var estate = http.Estate();
             return EstateApi.List(estate.Events.Where(e =>
                     (resourceGuid is null || e.ResourceGuid == resourceGuid)
-                    && (activeOnly != true || e.IsOpen)
+                    && (activeOnly is null || e.IsOpen == activeOnly)
                     && (severity is null || e.Severity.Is(severity))
                     && (category is null || e.Category.Is(category))
                     && (source is null || e.Source.Is(source))
@@ -67,20 +67,7 @@ public static class EventRoutes
             return EstateApi.Data(true);
         });
 
-        api.MapPost("/events/bulk", (HttpContext http, List<ApiEventDto> rows) =>
-        {
-            var events = http.Estate().Events;
-            foreach (var row in rows)
-            {
-                var held = events.FirstOrDefault(e => e.EventGuid == row.EventGuid);
-                row.EventId = held?.EventId ?? (events.Count == 0 ? 1 : events.Max(e => e.EventId) + 1);
-                if (row.CreatedAtUtc == default) row.CreatedAtUtc = DateTime.UtcNow;
-                row.LastUpdatedAtUtc = DateTime.UtcNow;
-                if (held is not null) events.Remove(held);
-                events.Add(row);
-            }
-            return EstateApi.Data(rows.Count);
-        });
+        api.MapPost("/events/bulk", (HttpContext http, List<ApiEventDto> rows) => EstateApi.Data(http.Estate().Upsert(rows)));
 
         api.MapGet("/events/group-counts", (HttpContext http, string? eventCategory, bool? openOnly, string? resourceIds,
             bool? expandDescendants, bool? includeSuppressed) =>
@@ -100,13 +87,13 @@ public static class EventRoutes
                 }).ToList());
         });
 
-        api.MapGet("/events/summary-counts", (HttpContext http) =>
+        api.MapGet("/events/summary-counts", (HttpContext http, CloudStore store) =>
         {
             var estate = http.Estate();
             var open = estate.Events.Where(e => e.IsOpen && e.SuppressedAtUtc is null)
                 .Select(e => (IsAlert: false, e.ResourceGuid, e.Severity, e.Source));
             var firing = estate.Alerts.Where(a => a.IsActive && a.IsEnabled)
-                .Select(a => (IsAlert: true, a.ResourceGuid, Severity: (string?)"Warning", Source: (string?)"Alert"));
+                .Select(a => (IsAlert: true, a.ResourceGuid, Severity: (string?)store.Reference("alert-types", "alertTypeId", a.AlertTypeId, "severity"), Source: (string?)"Alert"));
             return EstateApi.Data(open.Concat(firing)
                 .GroupBy(x => (x.IsAlert, TypeId: estate.Resource(x.ResourceGuid)?.ResourceTypeId ?? 0, x.Severity, x.Source))
                 .Select(g => new ApiEventSummaryCountDto

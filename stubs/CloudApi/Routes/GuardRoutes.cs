@@ -2,7 +2,6 @@
 // the enforcement state, its plan and approvals.
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using prineVio.Contracts;
 
 namespace CloudApi;
@@ -69,23 +68,39 @@ public static class GuardRoutes
         });
     }
 
-    /// <summary>Per server with a policy: whether it should block (an enabled block-and-alert policy) and what changes.</summary>
+    /// <summary>Per server with a policy: whether it should block (an enabled block-and-alert policy), what changes
+    /// (blocking waits for approval) and the SQL that holds the server there, with its hash.</summary>
     private static List<ApiGuardEnforcementPlanItemDto> Plan(Estate estate) =>
         estate.GuardPolicies.Where(p => p.ResourceGuid is not null).GroupBy(p => p.ResourceGuid!.Value).Select(g =>
         {
             var blocking = g.FirstOrDefault(p => p.IsEnabled && p.Mode == 1);
             var current = estate.GuardEnforcement.FirstOrDefault(e => e.ResourceGuid == g.Key);
             var desired = blocking is not null;
-            var rules = JsonSerializer.Serialize(blocking?.Rules ?? []);
+            var sql = Sql(blocking);
             return new ApiGuardEnforcementPlanItemDto
             {
                 ResourceGuid = g.Key,
                 ServerName = estate.Resource(g.Key)?.Name,
                 DesiredBlocking = desired,
                 PolicyName = (blocking ?? g.First()).Name,
-                Action = (current?.DesiredBlocking ?? false) == desired && current?.Status == "approved" ? "none" : desired ? "enable" : "disable",
-                DesiredHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes($"{g.Key}|{desired}|{rules}")))[..16],
+                Action = (current?.DesiredBlocking ?? false) == desired && current?.Status == "approved" ? "none" : desired ? "awaiting_approval" : "disable",
+                Sql = sql,
+                DesiredHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(sql))),
                 HasCollector = estate.Resources.Any(r => r.ResourceGuid == g.Key && r.IsActive),
             };
         }).ToList();
+
+    /// <summary>A logon trigger from the blocking policy's allow and block rules (the first that matches decides),
+    /// or, with no blocking policy, dropping it.</summary>
+    private static string Sql(ApiGuardPolicyDto? blocking) => blocking is null
+        ? "DROP TRIGGER IF EXISTS [prinevio_guard] ON ALL SERVER;"
+        : "CREATE OR ALTER TRIGGER [prinevio_guard] ON ALL SERVER FOR LOGON AS\nBEGIN\n"
+            + string.Concat(blocking.Rules.Where(r => r.Action is 0 or 1).Select(r => $"  IF {Match(r)} {(r.Action == 1 ? "ROLLBACK" : "RETURN")};\n"))
+            + "END;";
+
+    private static string Match(GuardRuleDto rule) => string.Join(" AND ",
+        new[] { ("ORIGINAL_LOGIN()", rule.LoginName), ("APP_NAME()", rule.ApplicationName), ("CONVERT(nvarchar(48), CONNECTIONPROPERTY('client_net_address'))", rule.SourceAddress) }
+            .Where(f => !string.IsNullOrEmpty(f.Item2))
+            .Select(f => $"{f.Item1} LIKE N'{f.Item2!.Replace("'", "''").Replace('*', '%')}'")
+            .DefaultIfEmpty("1 = 1"));
 }

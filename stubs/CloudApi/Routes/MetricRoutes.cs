@@ -51,14 +51,7 @@ public static class MetricRoutes
             return EstateApi.Data((ascending ? latest.OrderBy(r => r.Value) : latest.OrderByDescending(r => r.Value)).Take(topN).ToList());
         });
 
-        api.MapPost("/metrics/bulk", (HttpContext http, List<ApiMetricDto> rows) =>
-        {
-            var metrics = http.Estate().Metrics;
-            // A sample is keyed by resource, type and time: posting it again replaces it.
-            metrics.RemoveAll(m => rows.Any(r => r.ResourceGuid == m.ResourceGuid && r.MetricTypeId == m.MetricTypeId && r.TimestampUtc == m.TimestampUtc));
-            metrics.AddRange(rows);
-            return EstateApi.Data(rows.Count);
-        });
+        api.MapPost("/metrics/bulk", (HttpContext http, List<ApiMetricDto> rows) => EstateApi.Data(http.Estate().Upsert(rows)));
 
         api.MapGet("/logs", (HttpContext http, Guid? resourceGuid, int? minSeverityNumber, DateTime? from, DateTime? to, int? offset, int? limit) =>
         {

@@ -91,12 +91,12 @@ public static class ResourceRoutes
             });
         });
 
-        api.MapGet("/resources/issue-counts", (HttpContext http) =>
+        api.MapGet("/resources/issue-counts", (HttpContext http, CloudStore store) =>
         {
             var estate = http.Estate();
             var open = estate.Events.Where(e => e.IsOpen && e.SuppressedAtUtc is null)
                 .Select(e => (e.ResourceGuid, IsAlert: false, e.Severity))
-                .Concat(estate.Alerts.Where(a => a.IsActive && a.IsEnabled).Select(a => (a.ResourceGuid, IsAlert: true, Severity: (string?)"Warning")))
+                .Concat(estate.Alerts.Where(a => a.IsActive && a.IsEnabled).Select(a => (a.ResourceGuid, IsAlert: true, Severity: (string?)store.Reference("alert-types", "alertTypeId", a.AlertTypeId, "severity"))))
                 .ToList();
             var rows = new List<ApiResourceIssueCountDto>();
             foreach (var r in estate.Resources)
@@ -115,34 +115,7 @@ public static class ResourceRoutes
             return EstateApi.Data(rows);
         });
 
-        api.MapPost("/resources/bulk", (HttpContext http, List<ApiResourceDto> rows) =>
-        {
-            var estate = http.Estate();
-            foreach (var row in rows)
-            {
-                if (estate.Resource(row.ResourceGuid) is { } held)
-                {
-                    held.Name = row.Name;
-                    held.ResourceTypeId = row.ResourceTypeId;
-                    held.ResourceTypeName = row.ResourceTypeName ?? held.ResourceTypeName;
-                    held.ResourceDefaultId = row.ResourceDefaultId ?? held.ResourceDefaultId;
-                    held.Description = row.Description ?? held.Description;
-                    if (row.DetachParent) held.ParentResourceGuid = null;
-                    else if (row.ParentResourceGuid is not null) held.ParentResourceGuid = row.ParentResourceGuid;
-                    held.IsActive = row.IsActive;
-                    held.LastUpdatedAtUtc = DateTime.UtcNow;
-                }
-                else
-                {
-                    row.ResourceId = estate.NextResourceId();
-                    row.DetachParent = false;
-                    row.LastUpdatedAtUtc = DateTime.UtcNow;
-                    row.CachedAtUtc = DateTime.UtcNow;
-                    estate.Resources.Add(row);
-                }
-            }
-            return EstateApi.Data(rows.Count);
-        });
+        api.MapPost("/resources/bulk", (HttpContext http, List<ApiResourceDto> rows) => EstateApi.Data(http.Estate().Upsert(rows)));
 
         api.MapGet("/resources/{guid:guid}/attributes", (HttpContext http, Guid guid, int? offset, int? limit) =>
             EstateApi.List(http.Estate().Attributes.Where(a => a.ResourceGuid == guid).OrderBy(a => a.AttributeTypeId), offset, limit));
@@ -154,20 +127,7 @@ public static class ResourceRoutes
                     && (snapshot is null || a.LastUpdatedAtUtc is null || a.LastUpdatedAtUtc <= snapshot))
                 .OrderBy(a => a.AttributeId), offset, limit));
 
-        api.MapPost("/attributes/bulk", (HttpContext http, List<ApiAttributeDto> rows) =>
-        {
-            var estate = http.Estate();
-            foreach (var row in rows)
-            {
-                // One value per resource and attribute type: a new value replaces the held one.
-                var held = estate.Attributes.FirstOrDefault(a => a.ResourceGuid == row.ResourceGuid && a.AttributeTypeId == row.AttributeTypeId);
-                row.AttributeId = held?.AttributeId ?? (estate.Attributes.Count == 0 ? 1 : estate.Attributes.Max(a => a.AttributeId) + 1);
-                row.LastUpdatedAtUtc = DateTime.UtcNow;
-                if (held is not null) estate.Attributes.Remove(held);
-                estate.Attributes.Add(row);
-            }
-            return EstateApi.Data(rows.Count);
-        });
+        api.MapPost("/attributes/bulk", (HttpContext http, List<ApiAttributeDto> rows) => EstateApi.Data(http.Estate().Upsert(rows)));
 
         api.MapGet("/mappings", (HttpContext http, Guid? resourceGuid, Guid? relatedResourceGuid, int? mappingTypeId, int? offset, int? limit) =>
             EstateApi.List(http.Estate().Mappings.Where(m =>
