@@ -1,6 +1,9 @@
 namespace prineVio.Contracts;
 
-/// <summary>Per-target health a collector may send with a heartbeat (no fields are filled yet).</summary>
+/// <summary>How a collector's last cycle went on one target, sent with a heartbeat.</summary>
 public class CollectorTargetHealthDto
 {
+    public string TargetName { get; set; } = "";
+    public bool Healthy { get; set; }
+    public string? ErrorMessage { get; set; }
 }

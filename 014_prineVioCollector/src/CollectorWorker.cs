@@ -14,9 +14,10 @@ using prineVio.Database;
 namespace prineVio.Collector;
 
 /// <summary>
-/// "run": recovers a pending self-update, registers, then on each cycle loads the reference
-/// data, collects every database target and this machine's host scripts, uploads what it
-/// collected and sends a heartbeat, until it is stopped or the cloud says "stop".
+/// "run": recovers a pending self-update, then on each cycle registers (until the cloud was
+/// reached), loads the reference data, collects every database target and this machine's host
+/// scripts into the encrypted cache, uploads what the cache holds pending and sends a heartbeat
+/// with the backlog, until it is stopped or the cloud says "stop".
 /// </summary>
 public sealed class CollectorWorker(
     CollectorSettings settings,
@@ -27,6 +28,14 @@ public sealed class CollectorWorker(
 {
     private readonly ILogger _log = loggers.CreateLogger<CollectorWorker>();
     private readonly ScriptRunBuffer _scriptRuns = new();
+    private List<CollectorTargetHealthDto> _targetHealth = [];
+    private DateTime? _deltasPulledUtc;
+
+    // Rows read from the cache per type and drain round, and the bounds of one upload part.
+    private const int DrainRowsPerType = 5000;
+    private const long PartBudgetBytes = 4_000_000;
+    private const long QuarantineBytes = 2_000_000;
+    private const int MaxRowsPerPart = 5000;
 
     private IAfLogger<T> Af<T>() => new AfLogger<T>(loggers.CreateLogger<T>());
 
@@ -55,17 +64,8 @@ public sealed class CollectorWorker(
 
         using var registration = new CollectorRegistrationClient(central.ApiBaseUrl, central.ApiKey, central.TenantGuid,
             agentId, Af<CollectorRegistrationClient>(), logBuffer: logBuffer, logLevelSwitch: levelSwitch, scriptRunBuffer: _scriptRuns);
-        var registered = await registration.RegisterAsync(settings.Targets.Count, ct);
-        if (registered is { Accepted: false })
-        {
-            lifetime.StopApplication();
-            return;
-        }
-        if (registered is { UpdateAvailable: true, DownloadUrl: { } url }
-            && await selfUpdate.ApplyUpdateAsync(url, registered.Checksum, registered.LatestVersion, ct: ct))
-        {
-            SelfUpdateService.RestartService();
-        }
+        registration.TargetHealthProvider = () => _targetHealth;
+        CollectorRegistrationResponse? registered = null;
 
         using var refData = new ApiRefDataClient(central.ApiBaseUrl, central.ApiKey, 30, 15, Af<ApiRefDataClient>(),
             Path.Combine(settings.DataDirectory!, "catalogue-snapshot.json"));
@@ -79,10 +79,26 @@ public sealed class CollectorWorker(
 
         while (!ct.IsCancellationRequested)
         {
+            // Null while the cloud could not be reached: registration is tried again each cycle.
+            if (registered is null)
+            {
+                registered = await registration.RegisterAsync(settings.Targets.Count, ct);
+                if (registered is { Accepted: false })
+                {
+                    lifetime.StopApplication();
+                    return;
+                }
+                if (registered is { UpdateAvailable: true, DownloadUrl: { } url }
+                    && await selfUpdate.ApplyUpdateAsync(url, registered.Checksum, registered.LatestVersion, ct: ct))
+                {
+                    SelfUpdateService.RestartService();
+                }
+            }
+
             if (!dormancy.IsDormant)
             {
                 await refData.RefreshIfNeededAsync(ct);
-                var (resources, errors) = await CollectOnceAsync(agentId, refData, executor, runStore, sync, intervalSeconds, ct);
+                var (resources, errors) = await CollectOnceAsync(agentId, refData, executor, runStore, registration, sync, intervalSeconds, ct);
                 registration.ReportCollectionStats(resources, errors);
                 if (!committed && errors == 0)
                 {
@@ -116,10 +132,12 @@ public sealed class CollectorWorker(
 
     /// <summary>One collection cycle; returns the resources uploaded and the targets or uploads that failed.</summary>
     private async Task<(int Resources, int Errors)> CollectOnceAsync(string agentId, ApiRefDataClient refData,
-        ConnectorScriptExecutor executor, ScriptRunStore runStore, CloudSyncClient sync, int intervalSeconds, CancellationToken ct)
+        ConnectorScriptExecutor executor, ScriptRunStore runStore, CollectorRegistrationClient registration,
+        CloudSyncClient sync, int intervalSeconds, CancellationToken ct)
     {
-        int resources = 0, errors = 0;
+        var errors = 0;
         var payloads = new List<(string Target, CollectionPayload Payload)>();
+        var health = new List<CollectorTargetHealthDto>();
         foreach (var target in settings.Targets.Where(t => t.Enabled))
         {
             try
@@ -130,13 +148,16 @@ public sealed class CollectorWorker(
                     probe = await PrivilegeProbe.RunAsync(dbType, conn, ct);
                 payloads.Add((target.Name, await executor.ExecuteAsync(target, refData.Scripts, agentId, ct, probe,
                     refData.ResourceDefaults, runStore, scriptCadenceSeconds: intervalSeconds)));
+                health.Add(new CollectorTargetHealthDto { TargetName = target.Name, Healthy = true });
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 errors++;
                 _log.LogError(ex, "Collection from {Target} failed", target.Name);
+                health.Add(new CollectorTargetHealthDto { TargetName = target.Name, ErrorMessage = LogRedaction.Scrub(ex.Message) });
             }
         }
+        _targetHealth = health;
 
         // This machine as a host: its resource, then its host scripts over the local shell (Linux)
         // or WMI (Windows).
@@ -166,19 +187,86 @@ public sealed class CollectorWorker(
                     RowCount = run.RowCount, AttributeCount = run.AttributeCount, ErrorMessage = run.ErrorMessage,
                 });
             }
-            var upload = await sync.UploadAsync(payload, ct);
-            if (upload.Success)
+        }
+        var (resources, failed) = await DeliverAsync(payloads.Select(p => p.Payload), agentId, registration, sync, ct);
+        return (resources, errors + failed);
+    }
+
+    /// <summary>
+    /// Applies what the cloud changed to the encrypted cache, takes the payloads into it, then
+    /// uploads the cache's pending rows in byte-bounded parts and reports what stays pending as the
+    /// backlog. An upload that fails ends the drain; its rows stay pending for the next cycle.
+    /// Returns the resources uploaded and the uploads that failed.
+    /// </summary>
+    private async Task<(int Resources, int Errors)> DeliverAsync(IEnumerable<CollectionPayload> payloads, string agentId,
+        CollectorRegistrationClient registration, CloudSyncClient sync, CancellationToken ct)
+    {
+        using var writer = new SqliteCacheWriter(settings.CacheDbPath, Af<SqliteCacheWriter>());
+        using var reader = new SqliteCacheReader(settings.CacheDbPath, Af<SqliteCacheReader>());
+        await ApplyDeltasAsync(sync, writer, ct);
+        foreach (var payload in payloads)
+            writer.Write(payload);
+
+        int resources = 0, errors = 0;
+        for (var drained = false; !drained && errors == 0;)
+        {
+            var batch = reader.ReadPendingBatchTagged(DrainRowsPerType);
+            drained = batch.TotalRows == 0;
+            var split = UploadBatchSplitter.Split(batch.Resources, batch.Attributes, batch.Metrics, batch.Events, batch.Logs,
+                PartBudgetBytes, QuarantineBytes, MaxRowsPerPart);
+            if (split.Quarantined.Count > 0)
             {
-                resources += payload.Resources.Count;
-                _log.LogInformation("Uploaded {Resources} resource(s), {Attributes} attribute(s), {Metrics} metric(s) from {Target}; the cloud dropped {Dropped}",
-                    payload.Resources.Count, payload.Attributes.Count, payload.Metrics.Count, target, upload.AttributesDropped + upload.MetricsDropped);
+                _log.LogWarning("{Rows} cached row(s) are too large to upload and are set aside", split.Quarantined.Count);
+                writer.MarkUploaded(split.Quarantined);
             }
-            else
+            foreach (var part in split.Parts)
             {
-                errors++;
-                _log.LogWarning("Upload from {Target} failed: {Error}", target, upload.ErrorMessage);
+                var payload = new CollectionPayload { AgentInstanceId = agentId, Source = "sqlite-cache", KnownResourceGuids = batch.KnownResourceGuids };
+                payload.Resources.AddRange(part.Resources.Select(x => x.Row));
+                payload.Attributes.AddRange(part.Attributes.Select(x => x.Row));
+                payload.Metrics.AddRange(part.Metrics.Select(x => x.Row));
+                payload.Events.AddRange(part.Events.Select(x => x.Row));
+                payload.Logs.AddRange(part.Logs.Select(x => x.Row));
+                var upload = await sync.UploadAsync(payload, ct);
+                if (!upload.Success)
+                {
+                    errors++;
+                    _log.LogWarning("Upload failed: {Error}; the cached rows stay pending for the next cycle", upload.ErrorMessage);
+                    break;
+                }
+                // Attributes the cloud dropped stay pending and are sent again next cycle.
+                var attributesAccepted = SyncLatchPolicy.ShouldMarkUploaded(SyncLatchPolicy.Attributes, upload);
+                writer.MarkUploaded(part, attributesAccepted, upload.ResourceIds);
+                drained |= !attributesAccepted && part.Attributes.Count > 0;
+                resources += part.Resources.Count;
+                _log.LogInformation("Uploaded {Resources} resource(s), {Attributes} attribute(s), {Metrics} metric(s); the cloud dropped {Dropped}",
+                    part.Resources.Count, part.Attributes.Count, part.Metrics.Count, upload.AttributesDropped + upload.MetricsDropped);
             }
         }
+
+        var (pending, oldest) = reader.CountPending();
+        registration.ReportUploadBacklog(pending, oldest);
+        if (pending > 0) _log.LogInformation("{Pending} cached row(s) wait for upload, the oldest from {Oldest:u}", pending, oldest);
         return (resources, errors);
+    }
+
+    /// <summary>Pulls what the cloud changed since the last complete pull, page by page, and
+    /// applies it to the cached attributes. When the cloud cannot be reached the next cycle pulls
+    /// again from the same point.</summary>
+    private async Task ApplyDeltasAsync(CloudSyncClient sync, SqliteCacheWriter writer, CancellationToken ct)
+    {
+        var pulledAt = DateTime.UtcNow;
+        for (var skip = 0; ;)
+        {
+            var page = await sync.PullDeltasAsync(_deltasPulledUtc, skip, ct);
+            if (page is null) return;
+            var applied = writer.ApplyDeltas(page.Attributes);
+            if (applied.AttributesTouched + applied.Conflicts > 0)
+                _log.LogInformation("Cloud changes: {Touched} attribute(s) adopted, {Conflicts} kept as collected, {Skipped} skipped",
+                    applied.AttributesTouched, applied.Conflicts, applied.AttributesSkipped);
+            skip += page.Attributes.Count;
+            if (!page.HasMore || page.Attributes.Count == 0) break;
+        }
+        _deltasPulledUtc = pulledAt;
     }
 }

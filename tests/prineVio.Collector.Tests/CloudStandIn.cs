@@ -23,15 +23,17 @@ public sealed class CloudStandIn : IAsyncDisposable
     public string Url { get; }
     public CloudStore Store { get; }
 
-    /// <summary>With no seed, the stand-in's own seed.json; <paramref name="extra"/> adds to its top level.</summary>
-    public static async Task<CloudStandIn> StartAsync(Action<JsonObject>? extra = null, string? seedDirectory = null)
+    /// <summary>With no seed, the stand-in's own seed.json; <paramref name="extra"/> adds to its top level.
+    /// With no <paramref name="url"/>, a free loopback port.</summary>
+    public static async Task<CloudStandIn> StartAsync(Action<JsonObject>? extra = null, string? seedDirectory = null,
+        string url = "http://127.0.0.1:0")
     {
         var seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!.AsObject();
         extra?.Invoke(seed);
         var dir = seedDirectory ?? Directory.CreateTempSubdirectory("collector-cloud-").FullName;
         var seedPath = Path.Combine(dir, "seed.json");
         File.WriteAllText(seedPath, seed.ToJsonString());
-        var app = CloudApiHost.Create(["--urls", "http://127.0.0.1:0", "--seed", seedPath]);
+        var app = CloudApiHost.Create(["--urls", url, "--seed", seedPath]);
         await app.StartAsync();
         return new CloudStandIn(app, app.Urls.First());
     }

@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Npgsql;
 using prineVio.Collector.Core;
 using prineVio.Collector.Core.Cache;
@@ -22,6 +25,31 @@ public class CollectorProgramTests
         return path;
     }
 
+    /// <summary>Starts "prinevio-collector run" from the program's own build output
+    /// (tests/&lt;project&gt;/bin/&lt;configuration&gt;/net10.0 mirrors it).</summary>
+    private static Process StartRun(string settingsPath)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var output = new DirectoryInfo(AppContext.BaseDirectory);
+        var configuration = output.Parent!.Name;
+        start.ArgumentList.Add(Path.Combine(output.Parent.Parent!.Parent!.Parent!.Parent!.FullName,
+            "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
+        start.ArgumentList.Add("run");
+        start.Environment[CollectorSettings.PathVariable] = settingsPath;
+        return Process.Start(start)!;
+    }
+
+    private static string ReadShared(string file)
+    {
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 120 && !done(); i++) await Task.Delay(500);
+    }
+
     [Fact]
     public async Task Run_registers_collects_the_postgres_target_and_the_stand_in_holds_its_real_values()
     {
@@ -29,15 +57,7 @@ public class CollectorProgramTests
         var settingsPath = WriteSettings(TestEnv.TempDir(), cloud.Url, CloudStandIn.Key,
             [new { name = "collector-run-pg", type = "postgres", connectionString = TestEnv.Postgres }]);
 
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        // The program's own build output (tests/<project>/bin/<configuration>/net10.0 mirrors it).
-        var output = new DirectoryInfo(AppContext.BaseDirectory);
-        var configuration = output.Parent!.Name;
-        start.ArgumentList.Add(Path.Combine(output.Parent.Parent!.Parent!.Parent!.Parent!.FullName,
-            "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
-        start.ArgumentList.Add("run");
-        start.Environment[CollectorSettings.PathVariable] = settingsPath;
-        using var process = Process.Start(start)!;
+        using var process = StartRun(settingsPath);
         string? held = null;
         try
         {
@@ -60,6 +80,49 @@ public class CollectorProgramTests
         Assert.Single(cloud.Read(s => s.Collectors.Values.Where(c => c.Registration is not null).ToList()));
         Assert.True(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values
             .Any(r => (string?)r["type"] == "db.postgres.database" && (string?)r["name"] == "postgres")));
+    }
+
+    [Fact]
+    public async Task Run_started_while_the_cloud_is_down_keeps_the_cycle_in_the_cache_then_registers_and_uploads_it()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var dir = TestEnv.TempDir();
+        var settingsPath = WriteSettings(dir, url, CloudStandIn.Key, []);
+        // A collector that ran before: its store (a short cycle) and its catalogue snapshot (the seed's scripts).
+        var db = Path.Combine(dir, "data", "collector.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(db)!);
+        using (var store = new CollectorSettingsStore(db, TestEnv.Log<CollectorSettingsStore>()))
+            store.Set(CollectorSettingKeys.IntervalSeconds, "2");
+        var reference = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!["reference"]!;
+        File.WriteAllText(Path.Combine(dir, "data", "catalogue-snapshot.json"), new JsonObject
+        {
+            ["scripts"] = reference["connector-scripts"]!.DeepClone(),
+            ["resourceDefaults"] = reference["resource-defaults"]!.DeepClone(),
+        }.ToJsonString());
+
+        using var process = StartRun(settingsPath);
+        try
+        {
+            // The first cycle ends with its upload refused: what it collected stays in the cache.
+            var logs = Path.Combine(dir, "data", "logs");
+            await Until(() => Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => ReadShared(f).Contains("stay pending")));
+            await using var cloud = await CloudStandIn.StartAsync(url: url);
+            var reachableFrom = DateTime.UtcNow;
+            await Until(() => cloud.Read(s => s.Collectors.Values.Any(c =>
+                c.Registration is not null && (int?)c.LastHeartbeat?["pendingUploadRows"] == 0)));
+
+            Assert.Equal(0, cloud.Read(s => (int?)s.Collectors.Values.Single().LastHeartbeat?["pendingUploadRows"]));
+            Assert.NotNull(cloud.Read(s => s.Collectors.Values.Single().Registration));
+            Assert.Contains(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Metrics.ToList()),
+                m => (DateTime)m["timestampUtc"]! < reachableFrom);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
     }
 
     [Fact]

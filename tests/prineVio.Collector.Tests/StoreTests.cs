@@ -1,6 +1,8 @@
 using System.Text;
 using prineVio.Collector.Core.Cache;
 using prineVio.Collector.Core.Change;
+using prineVio.Collector.Core.Models;
+using prineVio.Contracts;
 using Xunit;
 
 namespace prineVio.Collector.Tests;
@@ -29,5 +31,36 @@ public class StoreTests
         using (var file = new FileStream(db, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             file.ReadExactly(header);
         Assert.NotEqual("SQLite format 3\0", Encoding.ASCII.GetString(header));
+    }
+
+    [Fact]
+    public void Pulled_attributes_leave_a_dirty_newer_local_value_and_replace_an_older_one()
+    {
+        var db = Path.Combine(TestEnv.TempDir(), "collector.db");
+        var guid = Guid.NewGuid();
+        var server = new DateTime(2026, 5, 1, 10, 0, 0, DateTimeKind.Utc);
+        var payload = new CollectionPayload();
+        payload.Resources.Add(new Resource { ExternalId = "pg://db1", Name = "db1", Type = "db.postgres.instance", ResourceGuid = guid });
+        payload.Attributes.Add(new ResourceAttribute { ResourceExternalId = "pg://db1", Key = "db.postgres.sessions", Value = "5",
+            ValueType = "int", AttributeTypeId = 3003, ObservedUtc = server.AddMinutes(5) });
+        payload.Attributes.Add(new ResourceAttribute { ResourceExternalId = "pg://db1", Key = "db.postgres.server_version", Value = "15.1",
+            AttributeTypeId = 3001, ObservedUtc = server.AddMinutes(-5) });
+
+        using var writer = new SqliteCacheWriter(db, TestEnv.Log<SqliteCacheWriter>());
+        writer.Write(payload);
+        var applied = writer.ApplyDeltas(
+        [
+            new ApiAttributeDto { ResourceGuid = guid, AttributeTypeId = 3003, ValueInt = 9, ObservedUtc = server },
+            new ApiAttributeDto { ResourceGuid = guid, AttributeTypeId = 3001, ValueString = "15.2", ObservedUtc = server },
+            new ApiAttributeDto { ResourceGuid = Guid.NewGuid(), AttributeTypeId = 3001, ValueString = "16.0", ObservedUtc = server },
+        ]);
+
+        Assert.Equal(new ApplyDeltasResult(AttributesTouched: 1, AttributesSkipped: 1, Conflicts: 1), applied);
+        using var reader = new SqliteCacheReader(db, TestEnv.Log<SqliteCacheReader>());
+        var cached = reader.ReadSnapshot().Attributes.ToDictionary(a => a.Key, a => a.Value);
+        Assert.Equal("5", cached["db.postgres.sessions"]);
+        Assert.Equal("15.2", cached["db.postgres.server_version"]);
+        // The resource and the kept local value are still to be uploaded; the adopted value is not.
+        Assert.Equal(2, reader.CountPending().count);
     }
 }

@@ -93,19 +93,21 @@ public static class StoreRoutes
             });
         });
 
-        // Attributes changed since the given time, oldest first, a page at a time.
+        // Attributes changed since the given time, oldest first, a page at a time, each named by
+        // its resource's guid and its attribute type.
         api.MapGet("/tenant/deltas", (DateTime? since, int? skip, HttpContext http, CloudStore store) =>
         {
             lock (store.Gate)
             {
-                var changed = store.Tenant(http.Tenant()).Attributes.Values
+                var tenant = store.Tenant(http.Tenant());
+                var changed = tenant.Attributes.Values
                     .Where(a => since is null || (DateTime)a["lastUpdatedAtUtc"]! > since.Value.ToUniversalTime())
                     .OrderBy(a => (DateTime)a["lastUpdatedAtUtc"]!)
                     .ToList();
                 var page = changed.Skip(skip ?? 0).Take(DeltaPageSize).Select(a => (JsonNode)new JsonObject
                 {
-                    ["resourceExternalId"] = a["resourceExternalId"]?.DeepClone(),
-                    ["key"] = a["key"]?.DeepClone(),
+                    ["resourceGuid"] = tenant.Resources[(string)a["resourceExternalId"]!]["resourceGuid"]!.DeepClone(),
+                    ["attributeTypeId"] = a["attributeTypeId"]?.DeepClone(),
                     ["valueString"] = a["value"]?.DeepClone(),
                     ["observedUtc"] = a["observedUtc"]?.DeepClone(),
                     ["lastUpdatedAtUtc"] = a["lastUpdatedAtUtc"]!.DeepClone(),
