@@ -246,7 +246,7 @@ public sealed class CollectorWorker(
 
         var (pending, oldest) = reader.CountPending();
         registration.ReportUploadBacklog(pending, oldest);
-        if (pending > 0) _log.LogInformation("{Pending} cached row(s) wait for upload, the oldest from {Oldest:u}", pending, oldest);
+        if (pending > 0) _log.LogInformation("{Pending} cached row(s) wait for upload", pending);
         return (resources, errors);
     }
 
