@@ -36,7 +36,11 @@ public class CollectorProgramTests
             "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
         start.ArgumentList.Add("run");
         start.Environment[CollectorSettings.PathVariable] = settingsPath;
-        return Process.Start(start)!;
+        var process = Process.Start(start)!;
+        // The console log is read away so that a full pipe never stalls the program.
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
     }
 
     private static string ReadShared(string file)
@@ -135,9 +139,9 @@ public class CollectorProgramTests
         Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, null);
 
         string? installed = null;
-        Assert.True(await SetupCommand.RunAsync(settings, CloudStandIn.Key, TestEnv.Loggers, exe => { installed = exe; return true; }));
+        Assert.True(await SetupCommand.RunAsync(settings, CloudStandIn.Key, TestEnv.Loggers, exe => { installed = exe; return true; }, () => true));
 
-        Assert.Equal(Environment.ProcessPath, installed);
+        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "prinevio-collector"), Path.ChangeExtension(installed, null));
         using var store = new CollectorSettingsStore(settings.CacheDbPath, TestEnv.Log<CollectorSettingsStore>());
         var central = settings.ResolveCentralTarget(store);
         Assert.Equal((cloud.Url, CloudStandIn.Key), (central.ApiBaseUrl, central.ApiKey));
@@ -146,7 +150,7 @@ public class CollectorProgramTests
     }
 
     [Fact]
-    public async Task Setup_with_a_token_the_cloud_refuses_installs_nothing()
+    public async Task Setup_with_a_token_the_cloud_refuses_stores_and_installs_nothing()
     {
         await using var cloud = await CloudStandIn.StartAsync();
         Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, WriteSettings(TestEnv.TempDir(), cloud.Url, "", []));
@@ -154,7 +158,9 @@ public class CollectorProgramTests
         Environment.SetEnvironmentVariable(CollectorSettings.PathVariable, null);
 
         var installed = false;
-        Assert.False(await SetupCommand.RunAsync(settings, "not-a-known-token", TestEnv.Loggers, _ => installed = true));
+        Assert.False(await SetupCommand.RunAsync(settings, "not-a-known-token", TestEnv.Loggers, _ => installed = true, () => true));
         Assert.False(installed);
+        using var store = new CollectorSettingsStore(settings.CacheDbPath, TestEnv.Log<CollectorSettingsStore>());
+        Assert.Null(store.Get(CollectorSettingKeys.CentralTargets));
     }
 }
