@@ -204,8 +204,15 @@ public sealed class CollectorWorker(
         using var writer = new SqliteCacheWriter(settings.CacheDbPath, Af<SqliteCacheWriter>());
         using var reader = new SqliteCacheReader(settings.CacheDbPath, Af<SqliteCacheReader>());
         await ApplyDeltasAsync(sync, writer, ct);
+        // The cycle's scopes and script coverages have no cache table: they go with the first part uploaded.
+        List<EnumeratedScope> scopes = [];
+        List<ScriptCoverage> coverages = [];
         foreach (var payload in payloads)
+        {
             writer.Write(payload);
+            scopes.AddRange(payload.CollectedScopes);
+            coverages.AddRange(payload.ScriptCoverages);
+        }
 
         int resources = 0, errors = 0;
         for (var drained = false; !drained && errors == 0;)
@@ -219,9 +226,10 @@ public sealed class CollectorWorker(
                 _log.LogWarning("{Rows} cached row(s) are too large to upload and are set aside", split.Quarantined.Count);
                 writer.MarkUploaded(split.Quarantined);
             }
-            foreach (var part in split.Parts)
+            foreach (var part in split.Parts.Count == 0 && scopes.Count + coverages.Count > 0 ? [new UploadPart()] : split.Parts)
             {
-                var payload = new CollectionPayload { AgentInstanceId = agentId, Source = "sqlite-cache", KnownResourceGuids = batch.KnownResourceGuids };
+                var payload = new CollectionPayload { AgentInstanceId = agentId, Source = "sqlite-cache", KnownResourceGuids = batch.KnownResourceGuids,
+                    CollectedScopes = scopes, ScriptCoverages = coverages };
                 payload.Resources.AddRange(part.Resources.Select(x => x.Row));
                 payload.Attributes.AddRange(part.Attributes.Select(x => x.Row));
                 payload.Metrics.AddRange(part.Metrics.Select(x => x.Row));
@@ -234,6 +242,7 @@ public sealed class CollectorWorker(
                     _log.LogWarning("Upload failed: {Error}; the cached rows stay pending for the next cycle", upload.ErrorMessage);
                     break;
                 }
+                (scopes, coverages) = ([], []);
                 // Attributes the cloud dropped stay pending and are sent again next cycle.
                 var attributesAccepted = SyncLatchPolicy.ShouldMarkUploaded(SyncLatchPolicy.Attributes, upload);
                 writer.MarkUploaded(part, attributesAccepted, upload.ResourceIds);
