@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Npgsql;
 using prineVio.Collector.Core;
 using prineVio.Collector.Core.Cache;
@@ -33,7 +36,22 @@ public class CollectorProgramTests
             "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
         start.ArgumentList.Add("run");
         start.Environment[CollectorSettings.PathVariable] = settingsPath;
-        return Process.Start(start)!;
+        var process = Process.Start(start)!;
+        // The console log is read away so that a full pipe never stalls the program.
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    private static string ReadShared(string file)
+    {
+        using var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 120 && !done(); i++) await Task.Delay(500);
     }
 
     [Fact]
@@ -66,6 +84,56 @@ public class CollectorProgramTests
         Assert.Single(cloud.Read(s => s.Collectors.Values.Where(c => c.Registration is not null).ToList()));
         Assert.True(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values
             .Any(r => (string?)r["type"] == "db.postgres.database" && (string?)r["name"] == "postgres")));
+
+        // The estate that the web services read lists the collected server among the tenant's roots.
+        var server = cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values.Single(r => (string?)r["type"] == "db.postgres"));
+        using var http = new HttpClient { BaseAddress = new Uri(cloud.Url) };
+        http.DefaultRequestHeaders.Add("TenantGuid", CloudStandIn.Tenant);
+        var roots = JsonNode.Parse(await http.GetStringAsync("/api/resources?unparentedOnly=true"))!["data"]!.AsArray();
+        Assert.Contains(roots, r => (string?)r!["resourceGuid"] == (string?)server["resourceGuid"] && (string?)r["name"] == (string?)server["name"]);
+    }
+
+    [Fact]
+    public async Task Run_started_while_the_cloud_is_down_keeps_the_cycle_in_the_cache_then_registers_and_uploads_it()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var dir = TestEnv.TempDir();
+        var settingsPath = WriteSettings(dir, url, CloudStandIn.Key, []);
+        // A collector that ran before: its store (a short cycle) and its catalogue snapshot (the seed's scripts).
+        var db = Path.Combine(dir, "data", "collector.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(db)!);
+        using (var store = new CollectorSettingsStore(db, TestEnv.Log<CollectorSettingsStore>()))
+            store.Set(CollectorSettingKeys.IntervalSeconds, "2");
+        var reference = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))!["reference"]!;
+        File.WriteAllText(Path.Combine(dir, "data", "catalogue-snapshot.json"), new JsonObject
+        {
+            ["scripts"] = reference["connector-scripts"]!.DeepClone(),
+            ["resourceDefaults"] = reference["resource-defaults"]!.DeepClone(),
+        }.ToJsonString());
+
+        using var process = StartRun(settingsPath);
+        try
+        {
+            // The first cycle ends with its upload refused: what it collected stays in the cache.
+            var logs = Path.Combine(dir, "data", "logs");
+            await Until(() => Directory.Exists(logs) && Directory.GetFiles(logs).Any(f => ReadShared(f).Contains("stay pending")));
+            await using var cloud = await CloudStandIn.StartAsync(url: url);
+            var reachableFrom = DateTime.UtcNow;
+            await Until(() => cloud.Read(s => s.Collectors.Values.Any(c =>
+                c.Registration is not null && (int?)c.LastHeartbeat?["pendingUploadRows"] == 0)));
+
+            Assert.Equal(0, cloud.Read(s => (int?)s.Collectors.Values.Single().LastHeartbeat?["pendingUploadRows"]));
+            Assert.NotNull(cloud.Read(s => s.Collectors.Values.Single().Registration));
+            Assert.Contains(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Metrics.ToList()),
+                m => (DateTime)m["timestampUtc"]! < reachableFrom);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
     }
 
     [Fact]
