@@ -99,13 +99,22 @@ public sealed class CollectorWorker(
 
             if (!dormancy.IsDormant)
             {
-                await refData.RefreshIfNeededAsync(ct);
-                var (resources, errors) = await CollectOnceAsync(agentId, refData, executor, runStore, registration, sync, intervalSeconds, ct);
-                registration.ReportCollectionStats(resources, errors);
-                if (!committed && errors == 0)
+                try
                 {
-                    selfUpdate.CommitPendingUpdate();
-                    committed = true;
+                    await refData.RefreshIfNeededAsync(ct);
+                    var (resources, errors) = await CollectOnceAsync(agentId, refData, executor, runStore, registration, sync, intervalSeconds, ct);
+                    registration.ReportCollectionStats(resources, errors);
+                    if (!committed && errors == 0)
+                    {
+                        selfUpdate.CommitPendingUpdate();
+                        committed = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // The cycle is the isolation boundary: a cache found damaged mid-cycle is set aside and
+                    // the next cycle writes into a fresh one; any other failure ends the run as before.
+                    if (!CollectorCacheDb.TryQuarantineCorrupt(settings.CacheDbPath, ex, Af<CollectorWorker>())) throw;
                 }
             }
 

@@ -56,7 +56,9 @@ public class CloudClientTests
     [Fact]
     public async Task Reference_data_merges_type_refresh_intervals_and_falls_back_to_its_snapshot()
     {
-        await using var cloud = await CloudStandIn.StartAsync();
+        // max_connections' attribute type is left out of the cloud's list: that column keeps no interval.
+        await using var cloud = await CloudStandIn.StartAsync(seed =>
+            seed["reference"]!["attribute-types"]!.AsArray().RemoveAll(t => (int?)t!["attributeTypeId"] == 3002));
         var snapshot = Path.Combine(TestEnv.TempDir(), "catalogue.json");
         using (var live = new ApiRefDataClient(cloud.Url, CloudStandIn.Key, 10, 15, TestEnv.Log<ApiRefDataClient>(), snapshot))
         {

@@ -85,12 +85,12 @@ public class CollectorProgramTests
         Assert.True(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values
             .Any(r => (string?)r["type"] == "db.postgres.database" && (string?)r["name"] == "postgres")));
 
-        // The estate that the web services read lists the collected server among the tenant's roots.
+        // The estate that the web services read lists the collected server, of a seeded type, among the tenant's roots.
         var server = cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Resources.Values.Single(r => (string?)r["type"] == "db.postgres"));
         using var http = new HttpClient { BaseAddress = new Uri(cloud.Url) };
         http.DefaultRequestHeaders.Add("TenantGuid", CloudStandIn.Tenant);
         var roots = JsonNode.Parse(await http.GetStringAsync("/api/resources?unparentedOnly=true"))!["data"]!.AsArray();
-        Assert.Contains(roots, r => (string?)r!["resourceGuid"] == (string?)server["resourceGuid"] && (string?)r["name"] == (string?)server["name"]);
+        Assert.Contains(roots, r => (string?)r!["resourceGuid"] == (string?)server["resourceGuid"] && (string?)r["name"] == (string?)server["name"] && (int?)r["resourceTypeId"] > 0);
     }
 
     [Fact]
@@ -129,6 +129,48 @@ public class CollectorProgramTests
             Assert.NotNull(cloud.Read(s => s.Collectors.Values.Single().Registration));
             Assert.Contains(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Metrics.ToList()),
                 m => (DateTime)m["timestampUtc"]! < reachableFrom);
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill(entireProcessTree: true);
+        }
+    }
+
+    [Fact]
+    public async Task Run_on_a_cache_damaged_past_its_first_pages_sets_it_aside_and_a_later_cycle_uploads()
+    {
+        await using var cloud = await CloudStandIn.StartAsync();
+        var dir = TestEnv.TempDir();
+        var settingsPath = WriteSettings(dir, cloud.Url, CloudStandIn.Key,
+            [new { name = "collector-damaged-pg", type = "postgres", connectionString = TestEnv.Postgres }]);
+        var db = Path.Combine(dir, "data", "collector.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(db)!);
+        using (var store = new CollectorSettingsStore(db, TestEnv.Log<CollectorSettingsStore>()))
+            store.Set(CollectorSettingKeys.IntervalSeconds, "60");
+
+        // One cycle fills the cache; the program then waits for its next cycle and is stopped.
+        using (var first = StartRun(settingsPath))
+        {
+            await Until(() => cloud.Read(s => s.Collectors.Values.Any(c => (int?)c.LastHeartbeat?["pendingUploadRows"] == 0)));
+            first.Kill(entireProcessTree: true);
+            await first.WaitForExitAsync();
+        }
+        using (var store = new CollectorSettingsStore(db, TestEnv.Log<CollectorSettingsStore>()))
+            store.Set(CollectorSettingKeys.IntervalSeconds, "2");
+        var bytes = File.ReadAllBytes(db);
+        for (var i = bytes.Length / 2; i < bytes.Length; i += 7) bytes[i] ^= 0x5A;
+        File.WriteAllBytes(db, bytes);
+
+        using var process = StartRun(settingsPath);
+        try
+        {
+            await Until(() => Directory.GetFiles(Path.GetDirectoryName(db)!, "collector.db.corrupt-*").Length > 0);
+            var setAside = DateTime.UtcNow;
+            await Until(() => process.HasExited || cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Metrics.Any(m => (DateTime)m["timestampUtc"]! > setAside)));
+
+            Assert.False(process.HasExited);
+            Assert.Single(Directory.GetFiles(Path.GetDirectoryName(db)!, "collector.db.corrupt-*"));
+            Assert.Contains(cloud.Read(s => s.Tenant(CloudStandIn.Tenant).Metrics.ToList()), m => (DateTime)m["timestampUtc"]! > setAside);
         }
         finally
         {
