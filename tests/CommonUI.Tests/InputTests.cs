@@ -102,6 +102,8 @@ public class InputTests
 
         box.Text = "-42";
         Assert.Equal(-42, box.TextAsInt);
+        box.Text = "-";
+        Assert.Null(box.TextAsInt);
         box.TextAsInt = null;
         Assert.Equal("", box.Text);
         Assert.Null(box.TextAsInt);

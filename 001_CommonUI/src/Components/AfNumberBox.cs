@@ -101,9 +101,9 @@ public class AfNumberBox : AfTextBox
                 return null;
             }
 
-            // int.Parse throws for text it cannot parse, such as a wildcard or a lone sign, or for
-            // values out of Int32 range.
-            return int.Parse(s);
+            // Text that cannot be parsed, such as a wildcard or a lone sign, or values out of
+            // Int32 range, yield null.
+            return int.TryParse(s, out int result) ? result : null;
         }
         set
         {
