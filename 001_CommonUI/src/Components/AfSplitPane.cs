@@ -70,11 +70,12 @@ namespace CommonUI.Components
             // SplitterDistance is never set out of range.
             var newDistance = (int)(availableSize * ratio);
             newDistance = Math.Max(newDistance, Panel1MinSize);
-            newDistance = Math.Min(newDistance, availableSize - Panel2MinSize);
+            newDistance = Math.Min(newDistance, availableSize - Panel2MinSize - SplitterWidth);
 
             if (newDistance > 0 && newDistance < availableSize)
             {
                 SplitterDistance = newDistance;
+                _proportionalSplit = ratio;
             }
         }
     }
