@@ -379,6 +379,11 @@ public class AfSqlTextBox : UserControl
         while (identEnd < text.Length && IsIdentifierOrDot(text[identEnd]))
             identEnd++;
 
+        while (identStart < identEnd && text[identStart] == '.')
+            identStart++;
+        while (identEnd > identStart && text[identEnd - 1] == '.')
+            identEnd--;
+
         if (identStart >= identEnd)
             return false;
 
