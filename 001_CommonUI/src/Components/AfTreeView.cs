@@ -1182,7 +1182,7 @@ namespace CommonUI.Components
         {
             base.OnKeyDown(e);
 
-            if (e.KeyCode == Keys.Space && SelectedNode != null)
+            if (e.KeyCode == Keys.Space && SelectedNode != null && (CheckBoxesTriState || CheckBoxesTriStateAuto))
             {
                 // In tri-state modes CheckBoxes is false, so the standard AfterCheck event is not
                 // raised for this change and the handler is called directly.
