@@ -211,8 +211,16 @@ namespace CommonUI.Components
                 {
                     // Cache hit — paint the stored HTML directly, no network needed
                     urlAllowToDisplay = url;
-                    await DisplayCachedHtml(cachedContent);
-                    return true;
+                    try
+                    {
+                        await DisplayCachedHtml(cachedContent);
+                        return true;
+                    }
+                    catch (ArgumentException)
+                    {
+                        // A stored page that cannot be loaded as a string is dropped and fetched live.
+                        _pageCache.TryRemove(url, out _);
+                    }
                 }
 
                 if (webView2 != null)
