@@ -83,7 +83,7 @@ namespace CommonUI.Components
                         Location = new Point(12 + 18, currentY),
                         AutoSize = true,
                         MaximumSize = new Size(500, 0),
-                        TabIndex = -1
+                        TabStop = false
                     };
                     
                     groupBox.Panel.Controls.Add(descLabel);
