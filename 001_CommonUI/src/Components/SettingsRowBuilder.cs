@@ -161,7 +161,7 @@ namespace CommonUI.Components
             groupBox.Values.Heading = _groupTitle;
             groupBox.Location = new Point(_startX, _startY);
 
-            // Tab indices count rows only, starting at 0; labels and descriptions get -1.
+            // Tab indices count rows only, starting at 0; labels and descriptions are not tab stops.
             int currentY = ROW_GAP;
             int rowIndex = 0;
             foreach (var item in _rows)
@@ -172,7 +172,7 @@ namespace CommonUI.Components
                     Text = item.Label,
                     Location = new Point(16 - 4, currentY + 2),
                     AutoSize = true,
-                    TabIndex = -1
+                    TabStop = false
                 };
                 groupBox.Panel.Controls.Add(label);
 
@@ -195,7 +195,7 @@ namespace CommonUI.Components
                         Location = new Point(16 - 4 + _labelWidth + LABEL_CONTROL_GAP, currentY),
                         AutoSize = true,
                         MaximumSize = new Size(500 - _labelWidth, 0),
-                        TabIndex = -1
+                        TabStop = false
                     };
                     
                     groupBox.Panel.Controls.Add(descLabel);
