@@ -82,11 +82,11 @@ namespace CommonUI.Utility
 			// Held in static fields because the callback cannot capture state; concurrent calls
 			// would overwrite each other's prefix and result.
 			windowPrefix = prefix;
+			windowHandle = IntPtr.Zero;
 
 			EnumWindows(new EnumWindowsFunctionDelegate(EnumWindowsCallBack), 0);
 
-			// The handle is not reset between calls, so when nothing matches this returns the
-			// window found by an earlier call, or zero if none was ever found.
+			// The handle is reset before each search, so when nothing matches this returns zero.
 			return windowHandle;
 		}
 
