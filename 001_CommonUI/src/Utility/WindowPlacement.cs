@@ -111,13 +111,18 @@ namespace CommonUI.Utility
 			WINDOWPLACEMENT placement = new WINDOWPLACEMENT();
 			GetWindowPlacement(windowHandle, out placement);
 
-            // For a window that is not maximized, the live screen rectangle replaces the stored
-            // normal position, so the saved placement reflects where the window is now.
-            if (placement.showCmd != SW_MAXIMIZE)
+            // For a window that is neither maximized nor minimized, the live rectangle, converted
+            // to workspace coordinates, replaces the stored normal position, so the saved placement
+            // reflects where the window is now.
+            if (placement.showCmd != SW_MAXIMIZE && placement.showCmd != SW_SHOWMINIMIZED)
 			{
 				RECT placementRect = new RECT();
 				GetWindowRect(windowHandle, out placementRect);
-				placement.normalPosition = placementRect;
+				Screen screen = Screen.FromHandle(windowHandle);
+				int offsetX = screen.WorkingArea.Left - screen.Bounds.Left;
+				int offsetY = screen.WorkingArea.Top - screen.Bounds.Top;
+				placement.normalPosition = new RECT(placementRect.Left - offsetX, placementRect.Top - offsetY,
+					placementRect.Right - offsetX, placementRect.Bottom - offsetY);
 			}
 
 			using (MemoryStream memoryStream = new MemoryStream())
