@@ -29,6 +29,14 @@ namespace CommonUI.Utility
 		[DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW", SetLastError = true)]
 		private static extern IntPtr GetWindowLongPtr(IntPtr hWnd, int nIndex);
 
+		[DllImport("user32.dll", EntryPoint = "GetWindowLongW", SetLastError = true)]
+		private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
+
+		private static long ReadWindowLong(IntPtr hWnd, int nIndex)
+		{
+			return IntPtr.Size == 8 ? (long) GetWindowLongPtr(hWnd, nIndex) : GetWindowLong(hWnd, nIndex);
+		}
+
 		/// <summary>
 		/// Describes the clip, composited and transparent style bits of the
 		/// control's own window.
@@ -46,8 +54,8 @@ namespace CommonUI.Utility
 
 			// The pointer-sized result widens to long, so the bit tests work the same in 32-bit
 			// and 64-bit processes.
-			long style = (long) GetWindowLongPtr(control.Handle, GWL_STYLE);
-			long exStyle = (long) GetWindowLongPtr(control.Handle, GWL_EXSTYLE);
+			long style = ReadWindowLong(control.Handle, GWL_STYLE);
+			long exStyle = ReadWindowLong(control.Handle, GWL_EXSTYLE);
 
 			bool clipChildren = (style & WS_CLIPCHILDREN) != 0;
 			List<string> bits = new List<string>
