@@ -70,10 +70,10 @@ public class AdviseRunnerTaskDatabase : IAdviseRunnerTask
                 if (job.AbortOnError)
                     return err;
                 // When the job continues after an error, the failure is recorded as an error
-                // finding. Its subject and properties action use the instance's tempdb.
-                AdviseReportItemBuilder item = new AdviseReportItemBuilder().WithCheck(step).WithSubject(report.Instance.TempDB)
+                // finding. Its subject and properties action use the database being checked.
+                AdviseReportItemBuilder item = new AdviseReportItemBuilder().WithCheck(step).WithSubject(database)
                     .IsError().WithFinding("There was an error running this check:\r\n" + err)
-                    .WithAction(new AdviseReportActionShowProperties(report.Instance.TempDB, dialogManagerFactory.Create()));
+                    .WithAction(new AdviseReportActionShowProperties(database, dialogManagerFactory.Create()));
                 report.AddFinding(item);
                 // err is cleared so the next check starts without the previous failure. Otherwise
                 // every later check would appear to fail.
