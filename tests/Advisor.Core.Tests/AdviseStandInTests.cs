@@ -1,5 +1,6 @@
 using Advisor.Core.AdvisorProperties;
 using Advisor.Core.Check;
+using Advisor.Core.Reporting;
 using Advisor.Core.Runner;
 using Alvavan.Shared.Cache;
 using Alvavan.Shared.Estate.Resources;
@@ -46,6 +47,9 @@ public class AdviseStandInTests
         Assert.Equal(AdviseSeverity.High, Severity(AdvisorCheck.DB_AUTO_SHRINK, "Sales"));
         Assert.Equal(AdviseSeverity.Pass, Severity(AdvisorCheck.DB_AUTO_SHRINK, "master"));
         Assert.Equal(AdviseSeverity.High, Severity(AdvisorCheck.INSTANCE_XP_CMDSHELL, "SQL01"));
+        // The CLR script ends each batch on its own line and switches advanced options off once.
+        string clr = findings.Single(f => f.Check == AdvisorCheck.INSTANCE_CLR_INTEGRATION).Actions.OfType<AdviseReportActionShowSql>().Single().Script;
+        Assert.Equal((false, 1), (System.Text.RegularExpressions.Regex.IsMatch(clr, "GO(?!\r\n|$)"), clr.Split("@configvalue = N'0'").Length - 1));
         Assert.Contains(findings, f => f.Check == AdvisorCheck.TABLE_DUPLICATE_INDEXES && f.Severity > AdviseSeverity.Pass);
         Assert.Equal(AdviseSeverity.Low, Severity(AdvisorCheck.DB_OWNER_INVALID, "Billing")); // its owner's login is gone
         Assert.Equal(AdviseSeverity.Pass, Severity(AdvisorCheck.TEMP_DB_ON_SHARED_DISK, "tempdb"));

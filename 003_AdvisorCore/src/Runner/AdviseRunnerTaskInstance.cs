@@ -1054,10 +1054,7 @@ namespace Advisor.Core.Runner
 								"GO\r\n" +
 								"EXEC sp_configure '" + configurationName + "', 0;\r\n" +
 								"RECONFIGURE WITH OVERRIDE;\r\n" +
-								"GO\r\n" +
-								"EXEC sys.sp_configure @configname = N'show advanced options', @configvalue = N'0';\r\n" +
-								"RECONFIGURE;\r\n" +
-								"GO";
+								"GO\r\n";
 				string finding = "CLR integration is enabled.";
 				string suggestion = "Disable CLR integration if it is not required to enhance security and performance.";
 				// Medium severity is set first. If strict security is also off, the calls below
@@ -1648,7 +1645,7 @@ namespace Advisor.Core.Runner
 		private void CheckForOrphanedDistributedTransaction(AdvisorCheck check, ConnectionState connection, AdviseReport report, IDialogManagerFactory dialogManagerFactory, ref string err)
 		{
 			// Check if any orphaned distributed transaction instances are present
-			string sql = "SELECT DISTINCT(lcks.request_owner_guid) FROM sys.dm_exec_sessions ses INNER JOIN sys.dm_tran_locks lcks ON ses.session_id = lcks.request_session_id WHERE ses.session_id = -2; ";
+			string sql = "SELECT DISTINCT(lcks.request_owner_guid) FROM sys.dm_tran_locks lcks WHERE lcks.request_session_id = -2; ";
 			DataTable table = SqlUtil.executeQuerySingleResultSet(connection, sql, ref err);
 			if (err != null)
 			{
