@@ -1523,11 +1523,10 @@ public class AdviseRunnerTaskTable : IAdviseRunnerTask
             if (primaryKeyFound)
             {
                 msg += "\n\nConsider converting the existing primary key [" + primaryKey.Name + "] to be clustered.";
-                // The drop script is built before the primary key object is changed below, because
-                // proposedIndex is the same object. Building it afterwards would drop by the newly
-                // generated name.
+                // The drop script is built from the primary key, and proposedIndex is a copy of it,
+                // so the primary key itself keeps its name and type.
                 string scriptText = primaryKey.GetDropSql(table) + "\r\nGO\r\n";
-                Index proposedIndex = primaryKey;
+                Index proposedIndex = (Index) primaryKey.Clone();
                 proposedIndex.Type = Index.Types.CLUSTERED;
                 proposedIndex.TypeDesc = "CLUSTERED";
                 proposedIndex.Missing = true;
@@ -1584,7 +1583,7 @@ public class AdviseRunnerTaskTable : IAdviseRunnerTask
 
                     // Create clustered index from existing unique index
                     string scriptText = biggestUniqueIndex.GetDropSql(table) + "\r\nGO\r\n";
-                    Index proposedIndex = biggestUniqueIndex;
+                    Index proposedIndex = (Index) biggestUniqueIndex.Clone();
                     proposedIndex.Type = Index.Types.CLUSTERED;
                     proposedIndex.TypeDesc = "CLUSTERED";
                     proposedIndex.Missing = true;
@@ -2007,13 +2006,12 @@ public class AdviseRunnerTaskTable : IAdviseRunnerTask
                     "Consider recreating the index [" + index.Name +
                     "] with unique constraint to improve data integrity.";
 
-                // DROP_EXISTING with UNIQUE = ON rebuilds the index as unique, and it fails if
+                // The index is dropped and created again as unique, and the create fails if
                 // duplicate keys exist.
-                string script = "ALTER INDEX " + index.Name + " ON " + table.QualifiedSchemaAndName + " "
-                                + "REBUILD WITH (ALLOW_ROW_LOCKS = ON, ALLOW_PAGE_LOCKS = ON, ONLINE = ON, "
-                                + "FILLFACTOR = " + index.FillFactor 
-                                + ", SORT_IN_TEMPDB = ON, STATISTICS_NORECOMPUTE = OFF, DROP_EXISTING = ON, "
-                                + "DATA_COMPRESSION = PAGE, MAXDOP = 0, PAD_INDEX = OFF, UNIQUE = ON);";
+                Index uniqueIndex = (Index) index.Clone();
+                uniqueIndex.IsUnique = true;
+                string script = index.GetDropSql(table) + "\r\nGO\r\n"
+                                + AdviseReportSqlHelper.GetCreateSql(uniqueIndex, table, report) + "\r\nGO\r\n";
                 
                 IAdviseReportAction scriptAction = new AdviseReportActionShowSql(
                     index, "View Script", script, dialogManagerFactory.Create());
