@@ -79,6 +79,13 @@ public class ComparisonHelperTests
         ComparisonResultRow missing = Row("only on prod", "value");
         Assert.Equal(NullType.MISSING_ROW, missing.Cells[1].NullType);
         Assert.True(missing.Cells[1].Bad);
+        // A server column with no cell in the row leaves a gap that the rules pass over.
+        var columns = snapshot.Servers.Select(s => new ComparisonSnapshotServerWrapper(s, snapshot)).ToList();
+        columns.Insert(0, new ComparisonSnapshotServerWrapper(new ComparisonSnapshotServer("dr", "DR", "dr.local", false), snapshot));
+        ComparisonResultRow gap = ComparisonHelper.ParseComparisonData([snapshot])
+            .Single(r => r.ObjectDesc == "fill factor" && r.PropertyDesc == "limit").CompareAndSortCells(columns);
+        Assert.Null(gap.Cells[0]);
+        Assert.True(gap.Cells[1].Warning);
     }
 
     [Fact]

@@ -89,7 +89,7 @@ namespace Compare.Core.Models
             {
                 foreach (ComparisonResultCell cell in sortedCells)
                 {
-                    if (cell.Tooltip == null)
+                    if (cell != null && cell.Tooltip == null)
                     {
                         cell.Tooltip = ColumnRule.Rationale;
                     }
@@ -202,6 +202,10 @@ namespace Compare.Core.Models
             // A missing result set or a missing column marks the cell not applicable and skips
             // every rule. For a missing read-only availability group, the cell's error text is
             // shown as its tooltip instead.
+            if (cell == null)
+            {
+                return true;
+            }
             if (cell.NullType == NullType.MISSING_RESULT_SET || cell.NullType == NullType.MISSING_COLUMN)
             {
                 cell.NotApplicable = true;
@@ -349,7 +353,7 @@ namespace Compare.Core.Models
 
                     // Two cells clash only when they share the same snapshot object and both hold
                     // non-null values that match ignoring case. Null values never clash.
-                    if (snapshot == cell2.DataServerWrapper.Data && value != null && cell2.Value != null && (value.Equals(cell2.Value, StringComparison.OrdinalIgnoreCase)))
+                    if (cell2 != null && snapshot == cell2.DataServerWrapper.Data && value != null && cell2.Value != null && (value.Equals(cell2.Value, StringComparison.OrdinalIgnoreCase)))
                     {
                         cell.Bad = true;
                         cell.Tooltip = "Value should be unique amongst servers";
