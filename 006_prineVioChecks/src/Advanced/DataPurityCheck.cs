@@ -46,7 +46,7 @@ public sealed class DataPurityCheck : IAdvancedCheck
         // The script only runs the check; the tooltip text ties enabling the flag to a clean run
         // of it.
         result.Script =
-            $"USE [{targetResource.Name}];\r\n" +
+            $"USE [{targetResource.Name.Replace("]", "]]")}];\r\n" +
             "GO\r\n" +
             "DBCC CHECKDB WITH DATA_PURITY;\r\n";
 
