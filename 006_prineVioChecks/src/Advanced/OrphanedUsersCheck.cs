@@ -82,14 +82,15 @@ public sealed class OrphanedUsersCheck : IAdvancedCheck
 
             foreach (var name in userNames)
             {
-                // Brackets are doubled for the identifiers; quotes are doubled as well, although
-                // the name appears only in brackets and in a comment.
-                var safeName = name.Replace("]", "]]").Replace("'", "''");
-                script += $"-- Fix orphaned user '{name}'\r\n";
+                // Brackets are doubled for the identifiers; in the comments, line breaks become
+                // spaces so the name stays on the comment line.
+                var safeName = name.Replace("]", "]]");
+                var commentName = safeName.Replace("\r", " ").Replace("\n", " ");
+                script += $"-- Fix orphaned user '{name.Replace("\r", " ").Replace("\n", " ")}'\r\n";
                 script += $"-- Option 1: Map to existing login (if login exists)\r\n";
                 // Left commented out because ALTER USER fails unless a login of the same name
                 // exists; the DROP below runs as written.
-                script += $"-- ALTER USER [{safeName}] WITH LOGIN = [{safeName}];\r\n";
+                script += $"-- ALTER USER [{commentName}] WITH LOGIN = [{commentName}];\r\n";
                 script += $"-- Option 2: Drop the orphaned user\r\n";
                 script += $"DROP USER [{safeName}];\r\nGO\r\n\r\n";
             }
