@@ -188,12 +188,21 @@ public sealed class OverlappingIndexCheck : IAdvancedCheck
             }
             else
             {
-                // Nothing covers it yet. Fold this index's includes into the widest candidate,
-                // which then becomes a consolidation proposal.
+                // Nothing covers it yet. Fold this index's includes into the widest droppable
+                // candidate, which then becomes a consolidation proposal.
+                var targets = superset
+                    .Where(e => !IndexRedundancy.CanNeverBeDropped(e.Facts) && !IndexRedundancy.EnforcesAConstraint(e.Facts))
+                    .ToList();
+
+                if (targets.Count == 0)
+                {
+                    continue;
+                }
+
                 entry.Available = false;
                 // "Widest" counts absorbed includes as well as keys. Successive folds therefore
                 // tend to pile onto the same candidate.
-                WidestTarget(superset).Absorb(in narrower);
+                WidestTarget(targets).Absorb(in narrower);
             }
         }
 
