@@ -77,8 +77,10 @@ public sealed class QueryStoreConfigCheck : IAdvancedCheck
 
             // A store that is read-only by choice, with desired state also READ_ONLY, is not
             // flagged.
-            if (string.Equals(actualState, "READ_ONLY", StringComparison.OrdinalIgnoreCase)
-                && string.Equals(desiredState, "READ_WRITE", StringComparison.OrdinalIgnoreCase))
+            if ((string.Equals(actualState, "READ_ONLY", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(actualState, "1", StringComparison.OrdinalIgnoreCase))
+                && (string.Equals(desiredState, "READ_WRITE", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(desiredState, "2", StringComparison.OrdinalIgnoreCase)))
             {
                 var result = CreateResult(checkType, database, 20);
                 result.AddOutputText($"Query Store on [{databaseName}] is in READ_ONLY mode.");
