@@ -55,10 +55,10 @@ public static class StatisticsAutoUpdateThreshold
             return true;
         }
 
-        // Compatibility level alone enables it even when the major version is older.
-        if (compatibilityLevel is >= DynamicThresholdCompatLevel)
+        // A known compatibility level decides it regardless of the major version.
+        if (compatibilityLevel is { } level)
         {
-            return true;
+            return level >= DynamicThresholdCompatLevel;
         }
 
         // An unknown major version counts as new enough, so missing data leans towards the smaller
