@@ -81,7 +81,8 @@ public static class CelRootPaths
 
             // The comparison is ordinal, so a reference that differs from a published path only in
             // case is reported.
-            if (!legal.Contains(reference))
+            var path = reference.Length > root.Length ? reference[(root.Length + 1)..] : reference;
+            if (!legal.Contains(path))
             {
                 yield return reference;
             }
