@@ -21,7 +21,7 @@ public class UsageAndMaintenanceTests
           "attributeTypeMappings": [ { "attributeTypeId": 40020, "resourceTypeId": 1 }, { "attributeTypeId": 40030, "resourceTypeId": 1 } ],
           "metricTypeMappings": [ { "metricTypeId": 7, "resourceTypeId": 1, "mappingTypeId": 0 } ],
           "connectorScripts": [ { "connectorScriptId": 5, "scriptId": "mssql.config",
-            "resultMapping": { "attributes": [ { "attributeTypeId": 40030, "column": "flag" }, { "attributeTypeId": 40020, "column": "mem" } ] } } ],
+            "resultMapping": { "attributes": [ { "attributeTypeId": 40030, "column": "flag" }, { "attributeTypeId": 40020, "column": "mem" }, { "metricTypeId": 7, "metricOnly": true, "column": "busy" } ] } } ],
           "checkTypes": [ { "checkTypeId": 1, "checkTypeName": "mem_check", "celExpressions": { "active": "attr.db.mssql.max_server_memory_mb > 1000.0" },
                             "inputAttributeTypeNames": [ "db.mssql.max_server_memory_mb" ] },
                           { "checkTypeId": 2, "checkTypeName": "edition_check", "celExpressions": { "active": "attr.db.mssql.edition == 'x'" } } ],
@@ -54,6 +54,7 @@ public class UsageAndMaintenanceTests
         Assert.Equal((TypeUsage.NotInUse, true, true, false), (oldFlag.Usage, oldFlag.OptedOutOfCompare, oldFlag.IsCollectedButUnused, oldFlag.NameMatchesHierarchy));
         Assert.Equal((TypeUsage.InUse, 1), (Row("db.mssql.cpu_idle").Usage, Row("db.mssql.cpu_idle").AlertTypeCount));
         Assert.Equal(["comparison"], Row("db.mssql.cpu_busy").UsageEvidence);
+        Assert.False(Row("db.mssql.cpu_busy").IsCollectedButUnused);
 
         string[] all = ["db.mssql", "db.mssql.database"];
         Assert.Equal(new HierarchyNameResult(true, null, null), HierarchyName.Compare("db.mssql.database.size", ["db.mssql.database"], all));

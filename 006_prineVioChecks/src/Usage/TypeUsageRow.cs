@@ -220,6 +220,6 @@ public sealed record TypeUsageRow
         IsActive && !IsRetired && !IsSystem
         && !FrequentlyUsed && ResourceDefaultSeedCount == 0 && ResourceDefaultMatchCount == 0
         && CollectingScriptCount > 0 && RequiredByScriptCount == 0 && ConsumerCount == 0
-        && (Kind == TypeUsageKind.Metric || OptedOutOfCompare)
+        && (Kind != TypeUsageKind.Metric || OptedOutOfCompare)
         && Verdict is DeclarationVerdict.Agrees or DeclarationVerdict.NotApplicable;
 }
