@@ -372,7 +372,7 @@ internal static class CollectorCacheDb
                     }
                 }
             }
-            catch
+            catch (CryptographicException)
             {
                 // Key file present but undecryptable (machine move, corrupt file). Fail over to a
                 // fresh key; the DB then fails to open with the wrong key and is set aside.
