@@ -106,9 +106,9 @@ public class ChangeAuditInstaller
                 "mssql", connectionString, ct).ConfigureAwait(false);
 
             var live = await ReadLiveStateAsync(conn, _auditName, _specificationName, ct).ConfigureAwait(false);
-            // Specification missing but the audit present counts as a repair case: ownership is
+            // An audit present with no specification attached at all counts as a repair case: ownership is
             // not checked, so the specification is recreated under the existing audit.
-            var specificationMissing = live.AuditExists && !live.SpecificationExists;
+            var specificationMissing = live.AuditExists && !live.SpecificationExists && live.ActionGroups.Count == 0;
             // Ownership is judged from the action groups of every specification attached to the
             // audit, so a second specification holding any other group makes the audit foreign.
             // With no specification the group set is empty, and IsOwnedDefinition would return
@@ -120,8 +120,12 @@ public class ChangeAuditInstaller
                     _auditName,
                     live.ActionGroups.Count == 0 ? "none" : string.Join(", ", live.ActionGroups.Order(StringComparer.Ordinal)));
                 // A foreign audit is never enabled here. It counts as covering only if it and the
-                // specification are already both on, and otherwise nothing can be done.
+                // specification are already both on and it carries every required action group,
+                // and otherwise nothing can be done.
                 return live.AuditEnabled && live.SpecificationEnabled
+                       && (requiredActionGroups is { Count: > 0 }
+                           ? requiredActionGroups
+                           : ChangeAuditDefinition.DesiredActionGroups).All(live.ActionGroups.Contains)
                     ? AuditInstallOutcome.AlreadyCovered
                     : AuditInstallOutcome.NotPossible;
             }
