@@ -49,5 +49,8 @@ public class LoggingTests
     {
         Assert.Equal("Host=db;Password=***;User=sa Bearer *** api_key=***&x=1",
             LogRedaction.Scrub("Host=db;Password=s3cret;User=sa Bearer abc.def-1 api_key=k123&x=1"));
+        // A kept statement's password literal is masked whole, doubled quotes included.
+        Assert.Equal("ALTER LOGIN [app] WITH PASSWORD = '***';", prineVio.Collector.Core.Change.ChangeSignalNormaliser.ApplySqlTextPolicy(
+            "ALTER LOGIN [app] WITH PASSWORD = 'it''s-s3cret';", prineVio.Collector.Core.Change.SqlTextPolicy.Truncated));
     }
 }

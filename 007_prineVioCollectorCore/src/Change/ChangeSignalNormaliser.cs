@@ -142,7 +142,7 @@ public static class ChangeSignalNormaliser
     /// caught here and leaves FromXeEventXml by exception.
     /// </summary>
     private static readonly Regex SecretPattern = new(
-        @"(?i)\b(IDENTIFIED\s+BY|PASSWORD\s*=|SECRET\s*=|PWD\s*=)\s*N?'[^']*'",
+        @"(?i)\b(IDENTIFIED\s+BY|PASSWORD\s*=|SECRET\s*=|PWD\s*=)\s*N?'(?:[^']|'')*'",
         RegexOptions.Compiled,
         TimeSpan.FromMilliseconds(100));
 
