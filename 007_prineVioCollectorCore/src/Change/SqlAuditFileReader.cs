@@ -82,6 +82,7 @@ public sealed class SqlAuditFileReader : IChangeSourceReader
         LEFT JOIN sys.dm_audit_actions AS a
                ON a.action_id COLLATE DATABASE_DEFAULT = f.action_id COLLATE DATABASE_DEFAULT
               AND a.class_desc COLLATE DATABASE_DEFAULT = m.class_type_desc COLLATE DATABASE_DEFAULT
+        ORDER BY f.file_name, f.audit_file_offset
         """;
 
     // Only selected when the SQL text policy keeps statement text at all; the default policy
@@ -99,6 +100,7 @@ public sealed class SqlAuditFileReader : IChangeSourceReader
         LEFT JOIN sys.dm_audit_actions AS a
                ON a.action_id COLLATE DATABASE_DEFAULT = f.action_id COLLATE DATABASE_DEFAULT
               AND a.class_desc COLLATE DATABASE_DEFAULT = m.class_type_desc COLLATE DATABASE_DEFAULT
+        ORDER BY f.file_name, f.audit_file_offset
         """;
 
     public async Task<ChangeReadResult> ReadAsync(
