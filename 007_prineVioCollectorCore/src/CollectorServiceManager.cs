@@ -314,14 +314,14 @@ public static class CollectorServiceManager
 
     private static ServiceStatus GetStatusLinux(string serviceName)
     {
-        // is-active exits non-zero for inactive units, so "inactive" arrives here as null and
-        // becomes NotInstalled; only "active" is ever seen.
-        var output = RunProcessCapture("systemctl", $"is-active {serviceName}");
-        if (output is null) return ServiceStatus.NotInstalled;
+        // is-active exits non-zero for inactive units, so its output is read regardless of the
+        // exit code; "inactive" counts as stopped only when the unit file is present.
+        var (_, output, _) = RunProcessFull("systemctl", $"is-active {serviceName}");
+        if (string.IsNullOrWhiteSpace(output)) return ServiceStatus.NotInstalled;
 
         var status = output.Trim();
         return status == "active" ? ServiceStatus.Running
-             : status == "inactive" ? ServiceStatus.Stopped
+             : status == "inactive" && File.Exists($"/etc/systemd/system/{serviceName}.service") ? ServiceStatus.Stopped
              : ServiceStatus.NotInstalled;
     }
 
