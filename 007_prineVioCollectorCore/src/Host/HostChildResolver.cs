@@ -65,7 +65,8 @@ public static class HostChildResolver
         var ext = ChildExternalId(hostExternalId, childType, trimmed);
         // Matched ignoring case, so ids differing only in case map to one child and the first
         // spelling is kept.
-        if (!payload.Resources.Any(r => string.Equals(r.ExternalId, ext, StringComparison.OrdinalIgnoreCase)))
+        var existing = payload.Resources.FirstOrDefault(r => string.Equals(r.ExternalId, ext, StringComparison.OrdinalIgnoreCase));
+        if (existing is null)
         {
             payload.Resources.Add(new Resource
             {
@@ -76,6 +77,6 @@ public static class HostChildResolver
                 ParentExternalId = hostExternalId,
             });
         }
-        return ext;
+        return existing?.ExternalId ?? ext;
     }
 }
