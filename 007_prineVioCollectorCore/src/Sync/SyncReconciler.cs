@@ -79,7 +79,7 @@ public static class SyncReconciler
     }
 
     /// <summary>Rounds ticks to whole milliseconds (round-half-up).</summary>
-    private static long RoundTicksToMs(long ticks) => (ticks + TimeSpan.TicksPerMillisecond / 2) / TimeSpan.TicksPerMillisecond * TimeSpan.TicksPerMillisecond;
+    private static long RoundTicksToMs(long ticks) => Math.Min((ticks + TimeSpan.TicksPerMillisecond / 2) / TimeSpan.TicksPerMillisecond * TimeSpan.TicksPerMillisecond, DateTime.MaxValue.Ticks);
 
     /// <summary>Server observation timestamp for an attribute delta (observedUtc, else lastUpdatedAtUtc).</summary>
     public static DateTime ServerObserved(ApiAttributeDto a) => a.ObservedUtc ?? a.LastUpdatedAtUtc ?? default;
