@@ -144,8 +144,8 @@ public class ResourceAttributeEntity : EntityBase
             // Integers in long range come back as long; larger or fractional ones try double.
             if (long.TryParse(trimmed, out var longVal))
                 return longVal;
-            // Parsing uses the current culture, so a decimal separator may differ across machines.
-            if (double.TryParse(trimmed, out var doubleVal))
+            // Parsing uses the invariant culture, so a decimal separator is always a dot.
+            if (double.TryParse(trimmed, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var doubleVal))
                 return doubleVal;
             // Text such as "-abc" or "12x" comes back unchanged.
             return AttributeValue; // Return as-is if parsing fails
