@@ -31,7 +31,7 @@ public abstract class CoalescingTtlCache<T>
     private long _loadStamp;
 
     /// <summary>
-    /// Stamp value at the most recent <see cref="InvalidateAll" />. Loads stamped at or below it discard their result instead of storing, which closes the window where
+    /// Stamp value at the most recent <see cref="InvalidateAll" /> or <see cref="InvalidatePrefix" />. Loads stamped at or below it discard their result instead of storing, which closes the window where
     /// an invalidation lands while that key's load is in flight.
     /// </summary>
     private long _invalidationBar;
@@ -136,6 +136,10 @@ public abstract class CoalescingTtlCache<T>
     public void InvalidatePrefix(string prefix)
     {
         ArgumentException.ThrowIfNullOrEmpty(prefix);
+
+        // The bar is shared by all keys, so raising it here also keeps other running loads from
+        // storing; those keys simply load again on their next access.
+        Interlocked.Exchange(ref _invalidationBar, Interlocked.Increment(ref _loadStamp));
 
         // Enumerating a ConcurrentDictionary while removing from it does not throw. Keys added
         // during the loop may be missed.
