@@ -59,21 +59,22 @@ public class GuardService : IGuardService
             return new List<WebGuardServer>();
         }
 
-        // Single read of the auditing attribute across every resource
+        // Paged read of the auditing attribute across every resource
         // (resourceGuid=null); matching by ResourceGuid in memory.
         var auditByResource = new Dictionary<Guid, bool>();
         var auditType = _refCache.GetAttributeTypeByName(AuditingAttributeName);
         if (auditType is not null)
         {
-            // Only the first page of 1000 rows is read, so in an estate with more audited servers
-            // than that, the rest show auditing as null.
-            var auditRows = await _client.GetAttributesAsync(
-                resourceGuid: null,
-                attributeTypeId: auditType.Id,
-                snapshot: null,
-                pageIndex: 0,
-                pageSize: 1000,
-                ct: ct);
+            // Pages of 1000 rows are read until a short page comes back.
+            var auditRows = await PagedReads.DrainAsync(
+                offset => _client.GetAttributesAsync(
+                    resourceGuid: null,
+                    attributeTypeId: auditType.Id,
+                    snapshot: null,
+                    pageIndex: offset,
+                    pageSize: 1000,
+                    ct: ct),
+                1000);
             foreach (var row in auditRows)
             {
                 // A typed bit value wins; only when it is null is the string value parsed, and
@@ -189,7 +190,7 @@ public class GuardService : IGuardService
 
     /// <summary>
     /// Estate-wide read of one string attribute type keyed by resource
-    /// guid (first 1000 rows).
+    /// guid (read in pages of 1000 rows).
     /// </summary>
     private async Task<Dictionary<Guid, string>> GetAttributeMapAsync(string attributeName, CancellationToken ct)
     {
@@ -200,13 +201,15 @@ public class GuardService : IGuardService
             return map;
         }
 
-        var rows = await _client.GetAttributesAsync(
-            resourceGuid: null,
-            attributeTypeId: attrType.Id,
-            snapshot: null,
-            pageIndex: 0,
-            pageSize: 1000,
-            ct: ct);
+        var rows = await PagedReads.DrainAsync(
+            offset => _client.GetAttributesAsync(
+                resourceGuid: null,
+                attributeTypeId: attrType.Id,
+                snapshot: null,
+                pageIndex: offset,
+                pageSize: 1000,
+                ct: ct),
+            1000);
 
         foreach (var row in rows)
         {
