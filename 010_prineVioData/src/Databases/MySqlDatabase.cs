@@ -98,13 +98,17 @@ public class MySqlDatabase : DatabaseBase
 
         // Set reasonable pool size limits if not specified
         if (!connectionString.Contains("Maximum Pool Size", StringComparison.OrdinalIgnoreCase) &&
-            !connectionString.Contains("MaximumPoolSize", StringComparison.OrdinalIgnoreCase))
+            !connectionString.Contains("MaximumPoolSize", StringComparison.OrdinalIgnoreCase) &&
+            !connectionString.Contains("Max Pool Size", StringComparison.OrdinalIgnoreCase) &&
+            !connectionString.Contains("MaxPoolSize", StringComparison.OrdinalIgnoreCase))
         {
             builder.MaximumPoolSize = 100;
         }
 
         if (!connectionString.Contains("Minimum Pool Size", StringComparison.OrdinalIgnoreCase) &&
-            !connectionString.Contains("MinimumPoolSize", StringComparison.OrdinalIgnoreCase))
+            !connectionString.Contains("MinimumPoolSize", StringComparison.OrdinalIgnoreCase) &&
+            !connectionString.Contains("Min Pool Size", StringComparison.OrdinalIgnoreCase) &&
+            !connectionString.Contains("MinPoolSize", StringComparison.OrdinalIgnoreCase))
         {
             builder.MinimumPoolSize = 0;
         }
