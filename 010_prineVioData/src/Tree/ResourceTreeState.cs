@@ -757,6 +757,8 @@ public sealed class ResourceTreeState
         ResetSearch();
         KnownResourceCount = 0;
         _knownByGuid.Clear();
+        _filterResources.Clear();
+        RowRenderVersion++; // the working-set snapshot changed
         ExpandedGuids = null;
         Current = null;
         Selected = null;
