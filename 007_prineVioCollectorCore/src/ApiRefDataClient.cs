@@ -27,14 +27,14 @@ public class ApiRefDataClient : IDisposable
     private string? _lastSavedSnapshotHash;
 
     /// <summary>The last successfully loaded catalogue, persisted so a restart can run on it
-    /// while the API (and therefore the database) is unavailable. #0160.</summary>
+    /// while the API (and therefore the database) is unavailable.</summary>
     private sealed record CatalogueSnapshot(
         DateTime SavedUtc,
         List<ConnectorScript> Scripts,
         List<ResourceDefaultDto> ResourceDefaults);
 
     /// <summary>Rows of the API's two reference list endpoints; <c>DefaultRefreshIntervalSeconds</c>
-    /// is the per-type ceiling applied to a script mapping's own <c>RefreshIntervalSeconds</c>. #0160.</summary>
+    /// is the per-type ceiling applied to a script mapping's own <c>RefreshIntervalSeconds</c>.</summary>
     private sealed record AttributeTypeTtlDto(int AttributeTypeId, int DefaultRefreshIntervalSeconds);
     private sealed record MetricTypeTtlDto(int MetricTypeId, int DefaultRefreshIntervalSeconds);
 
@@ -51,7 +51,7 @@ public class ApiRefDataClient : IDisposable
         _snapshotPath = snapshotPath;
         _logger = logger;
         // Every instance flow hits the Control API through here — CollectorHttp sizes the pool
-        // for real concurrency rather than HttpClient's 2-conn/server default. #0198.
+        // for real concurrency rather than HttpClient's 2-conn/server default.
         _http = !string.IsNullOrEmpty(baseUrl)
             ? CollectorHttp.Create(baseUrl, TimeSpan.FromSeconds(timeoutSeconds))
             : new HttpClient { Timeout = TimeSpan.FromSeconds(timeoutSeconds) };
@@ -62,7 +62,7 @@ public class ApiRefDataClient : IDisposable
         _http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
     }
 
-    /// <summary>True when there's a source to read from — the Control API base URL (#0190).
+    /// <summary>True when there's a source to read from — the Control API base URL.
     /// Without it, the client is inert.</summary>
     public bool IsConfigured => !string.IsNullOrEmpty(_baseUrl);
 
@@ -119,7 +119,7 @@ public class ApiRefDataClient : IDisposable
         // refresh.
         await FetchResourceDefaultsAsync(ct);
 
-        // #0160: the attribute-type and metric-type TTL endpoints are independent, so both are
+        // The attribute-type and metric-type TTL endpoints are independent, so both are
         // read concurrently. A missing map only means that enrichment is skipped for this run.
         var attrTtlsTask = FetchIdToIntMapAsync<AttributeTypeTtlDto>(
             "/api/reference/attribute-types", a => a.AttributeTypeId,
@@ -149,7 +149,7 @@ public class ApiRefDataClient : IDisposable
     /// <summary>Persists the current catalogue to <see cref="_snapshotPath"/>, atomically. Called after every
     /// successful refresh so the snapshot is always at least as fresh as the last API read.
     /// Suppressed while the API keeps returning the byte-identical catalogue — most cycles once
-    /// the set stops changing — so this isn't a needless SSD rewrite every few minutes. #0160.</summary>
+    /// the set stops changing — so this isn't a needless SSD rewrite every few minutes.</summary>
     private void SaveSnapshot()
     {
         // An empty catalogue is never written, so a transient empty response cannot overwrite a
@@ -175,7 +175,7 @@ public class ApiRefDataClient : IDisposable
     }
 
     /// <summary>Loads the persisted catalogue into memory — only when nothing is loaded yet, so a
-    /// fresh successful fetch always wins over a stale file. #0160.</summary>
+    /// fresh successful fetch always wins over a stale file.</summary>
     private void TryLoadSnapshot()
     {
         // The guard on a non-empty in-memory list means a snapshot only ever fills an empty
@@ -214,7 +214,7 @@ public class ApiRefDataClient : IDisposable
 
     /// <summary>Fetches a Control-API list endpoint and maps it to an id→value dictionary
     /// (e.g. AttributeTypeId→DefaultRefreshIntervalSeconds TTL ceilings). Returns the shared empty
-    /// map on any failure, so enrichment simply no-ops for that run. #0160.</summary>
+    /// map on any failure, so enrichment simply no-ops for that run.</summary>
     private async Task<IReadOnlyDictionary<int, int>> FetchIdToIntMapAsync<T>(
         string path, Func<T, int> id, Func<T, int> value, string label, CancellationToken ct)
     {
@@ -254,7 +254,7 @@ public class ApiRefDataClient : IDisposable
         }
     }
 
-    /// <summary>Metric-side counterpart to <see cref="EnrichScriptsWithTtls"/> (#0233). For each
+    /// <summary>Metric-side counterpart to <see cref="EnrichScriptsWithTtls"/>. For each
     /// mapping with a MetricTypeId whose ceiling is positive, applies that ceiling — keeping an
     /// already-set, tighter (smaller) RefreshIntervalSeconds, so a metric ceiling never relaxes
     /// an existing one.</summary>

@@ -1,7 +1,7 @@
 namespace prineVio.Collector.Core;
 
 /// <summary>
-/// Pure transition tracking for the 401/403-dormancy feature (#0194). Kept as a standalone
+/// Pure transition tracking for the 401/403-dormancy feature. Kept as a standalone
 /// object, free of all MQTT/logging/worker dependencies, so the consecutive-rejection-count and
 /// transition logic is directly unit-testable. The owner drives it with RecordHeartbeat and acts
 /// on whatever transition it reports.

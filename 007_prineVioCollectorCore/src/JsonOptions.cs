@@ -27,7 +27,7 @@ public static class JsonOptions
     };
 
     /// <summary>
-    /// Area-standard JSON defaults (#5518): camelCase property names on both
+    /// Area-standard JSON defaults: camelCase property names on both
     /// sides, case-insensitive binding. Use for anything consumed as wire
     /// data; PascalCase/underscore naming is only ever a rendering concern.
     /// </summary>

@@ -73,7 +73,7 @@ public class ScriptRunStore
             cmd.ExecuteNonQuery();
         }
 
-        // RFC-0209 shipped a narrower table (#1893/#1905). Bring an old one up to date
+        // RFC-0209 shipped a narrower table. Bring an old one up to date
         // before anything touches the new columns, so opening the collector upgrades it
         // rather than erroring.
         if (_legacyMigrationsChecked.ContainsKey(_dbPath))
@@ -93,8 +93,8 @@ public class ScriptRunStore
         // nothing is missing.
         if (CollectorCacheDb.TableExists(conn, "script_runs", null) && !CollectorCacheDb.ColumnExists(conn, "script_runs", "last_evaluated_utc"))
         {
-            // The legacy table was never populated (#1893 shipped the schema, #1905 moved the
-            // write into the execution engine, removing it), so it holds nothing worth keeping
+            // The legacy table was never populated (a later change moved the write into the
+            // execution engine, removing it), so it holds nothing worth keeping
             // but has the wrong primary key. Recreate rather than add the columns one by one.
             using (var drop = conn.CreateCommand())
             {

@@ -2,7 +2,7 @@ using prineVio.Core.Models;
 
 namespace prineVio.Core.Interfaces;
 
-/// <summary>Cross-entity activity stream; see #664.</summary>
+/// <summary>Cross-entity activity stream.</summary>
 public interface IActivityService
 {
     /// <summary>

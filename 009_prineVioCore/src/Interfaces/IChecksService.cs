@@ -26,7 +26,7 @@ public interface IChecksService
     Task<WebCheckType?> GetCheckTypeAsync(int checkTypeId, CancellationToken ct = default);
 
     /// <summary>
-    /// Latest persisted result per (resource, check_type), tenant-wide (#521). Backed by
+    /// Latest persisted result per (resource, check_type), tenant-wide. Backed by
     /// the ListCheckResultSummaries RPC and cached through <see cref="ICheckReadService"/>.
     /// </summary>
     Task<List<CheckResultSummary>> GetCheckResultSummariesAsync(
@@ -35,7 +35,7 @@ public interface IChecksService
         IReadOnlyCollection<int>? resourceIds = null,
         CancellationToken ct = default);
 
-    /// <summary>Per-resource evaluation watermarks for the narrow-poll bridge (#521).</summary>
+    /// <summary>Per-resource evaluation watermarks for the narrow-poll bridge.</summary>
     Task<CheckWatermarks> GetWatermarksAsync(
         string? tenantCacheKey = null,
         bool forceRefresh = false,
@@ -84,7 +84,7 @@ public interface IChecksService
     /// </summary>
     Task<List<WebCheckOverride>> GetResourceOverridesAsync(Guid resourceGuid, CancellationToken ct = default);
 
-    // ----- Index naming policy (tenant preference, saas#146) -----
+    // ----- Index naming policy (tenant preference) -----
 
     /// <summary>Fetch the current index naming policy with pre-formatted preview labels.</summary>
     Task<ApiIndexNamingPolicyDto> GetIndexNamingPolicyAsync(CancellationToken ct = default);

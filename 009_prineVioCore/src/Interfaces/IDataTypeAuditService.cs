@@ -3,7 +3,7 @@ using prineVio.Contracts;
 namespace prineVio.Core.Interfaces;
 
 /// <summary>
-/// Client seam for the data-type anomaly sweep (issue #179). Backed by the
+/// Client seam for the data-type anomaly sweep. Backed by the
 /// GetDataTypeAuditCandidates / RunDataTypeAudit RPCs; the sweep is event-driven
 /// server-side — the panel lists candidates and POSTs a guid, it never sweeps.
 /// </summary>

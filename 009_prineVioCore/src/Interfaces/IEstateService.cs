@@ -38,7 +38,7 @@ public interface IEstateService
     /// <summary>
     /// Whole-estate issue severity from one unfiltered <c>GetTreeCheckSummary</c> call
     /// (a tree rooted at the server's top-level resources, expanded across all types) —
-    /// the header badge's "worst across the estate" read (issue #679).
+    /// the header badge's "worst across the estate" read.
     /// </summary>
     Task<EstateIssueSummary?> GetEstateIssueSummaryAsync(
         string tenantCacheKey,
@@ -49,7 +49,7 @@ public interface IEstateService
     /// "Highest instance" leaders for a scope type (databases/agents over instance-backed
     /// metrics): the top <paramref name="topN"/> databases/agents ranked by one metric,
     /// as one metrics query. Leader board only — not a global top-N (see proto). Null
-    /// when the call fails or any request in the fan-out failed (issue #688).
+    /// when the call fails or any request in the fan-out failed.
     /// </summary>
     Task<IReadOnlyList<SignalRow>?> GetSignalLeadersAsync(
         IReadOnlyList<int> scopeTypeIds,
@@ -62,7 +62,7 @@ public interface IEstateService
     /// <summary>
     /// Top-N resources of one type ranked by a metric's latest reading — the generic
     /// signal-row query for later tracks (performance leaders, error leaders) beyond the
-    /// health-first leader board (issue #688).
+    /// health-first leader board.
     /// </summary>
     Task<IReadOnlyList<SignalRow>?> GetMetricLeadersAsync(
         int resourceTypeId,
@@ -81,7 +81,7 @@ public interface IEstateService
         CancellationToken ct = default);
 
     /// <summary>
-    /// Resource page for the Resources grid (issue #590). Matching and counting happen
+    /// Resource page for the Resources grid. Matching and counting happen
     /// server-side; spares-only (the unowned view) is applied client-side because SPARE
     /// rows sit outside the containment tree the RPC resolves the filter from.
     /// HasNext is unreliable under spares-only — the caller trusts the unfiltered
@@ -99,7 +99,7 @@ public interface IEstateService
 
     /// <summary>
     /// Total and spare counts across every containable type, for the Resources toolbar
-    /// (issue #590); (0, 0) on failure (swallowed).
+    /// (0, 0) on failure (swallowed).
     /// </summary>
     Task<(long Total, long UnmappedLeaves)> GetResourceCountsAsync(
         IReadOnlyCollection<int> containableTypeIds,
@@ -112,7 +112,7 @@ public interface IEstateService
         IReadOnlyList<int> resourceTypeIds,
         CancellationToken ct = default);
 
-    /// <summary>One page of top-level resources for the server-tree pager (issue #587).</summary>
+    /// <summary>One page of top-level resources for the server-tree pager.</summary>
     Task<PagedList<Resource>?> GetTreeRootsAsync(
         IReadOnlyList<int> scopeTypeIds,
         string tenantCacheKey,
@@ -194,12 +194,12 @@ public interface IEstateService
 
     /// <summary>
     /// Cross-resource triage list of open or in-progress events as a uniform
-    /// ProblemRow shape (issue #320). Carries the effective severity, the
+    /// ProblemRow shape. Carries the effective severity, the
     /// overlay-vs-native source discriminator, and the source object name parsed
     /// from the event.name format ("<class>: <object> metric is <value>") so
     /// "what's on fire" can show the source without one GetResource per row.
-    /// Ordered by effective severity then first-seen. Suppressed issues (#602
-    /// decision 3) are withheld unless <paramref name="includeSuppressed"/> is true.
+    /// Ordered by effective severity then first-seen. Suppressed issues are
+    /// withheld unless <paramref name="includeSuppressed"/> is true.
     /// </summary>
     Task<IReadOnlyList<ProblemRow>?> GetProblemRowsAsync(
         IReadOnlyCollection<int>? resourceScopeIds = null,
@@ -248,7 +248,7 @@ public interface IEstateService
         CancellationToken ct = default);
 
     /// <summary>
-    /// Suppresses an issue (false positive — "is this real?" → no, issue #602 phase 2).
+    /// Suppresses an issue (false positive — "is this real?" → no).
     /// Keeps the event open; the Operator severity falls to Info. Returns false when the
     /// call failed (the toast layer surfaces the failure consistently with the other calls).
     /// </summary>
@@ -258,8 +258,8 @@ public interface IEstateService
         CancellationToken ct = default);
 
     /// <summary>
-    /// Clears the suppression on an issue (the action is reversible, #602 phase 2
-    /// design check) — the Operator severity returns to Warning (acknowledged) or
+    /// Clears the suppression on an issue (the action is reversible) — the Operator
+    /// severity returns to Warning (acknowledged) or
     /// Critical (otherwise). Returns false when the call failed.
     /// </summary>
     Task<bool> RestoreEventAsync(

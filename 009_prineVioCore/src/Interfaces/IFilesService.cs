@@ -30,7 +30,7 @@ public interface IFilesService
     Task<Stream?> DownloadAsync(Guid fileGuid, CancellationToken ct = default);
 
     /// <summary>
-    /// Uploads a telemetry CSV for server-side ingestion (issue #442 P2). The server parses
+    /// Uploads a telemetry CSV for server-side ingestion. The server parses
     /// it into metrics at the resolved car's snapshot timestamp; returns counts + the context
     /// guid (workspace deep link). carGuid may be a car GUID, an ECU (car child) GUID, or
     /// null to resolve from the filename/folder. 404/empty on an unrecognised hierarchy.

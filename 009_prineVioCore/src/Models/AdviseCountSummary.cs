@@ -17,14 +17,14 @@ public sealed record AdviseCountCell(
 
 /// <summary>
 /// The <b>single source of truth</b> for advisory occurrence counts in a session
-/// (issue #25). Every "how many" in the UI—per-severity groups, the grid's
+/// Every "how many" in the UI—per-severity groups, the grid's
 /// columns, the filter bar's per-Category chips, the filter-panel Severity box,
 /// the selected/visible footers—must answer from this one aggregate, so
 /// a number can never disagree with a sibling number on the same page.
 /// <para>
 /// Client-side LINQ after an enumerated query could never answer faithfully under
 /// truncation, and counting only the loaded page produces a self-consistent but
-/// wrong panel (issue #24).
+/// wrong panel.
 /// </para>
 /// <para>
 /// It is read-only: the counts are derived from the <see cref="Cells"/>.
@@ -54,7 +54,7 @@ public sealed record AdviseCountSummary(
         TotalByBand.TryGetValue(band, out var c) ? c : 0;
 
     /// <summary>
-    /// Occurrences on a set of references—the page-scope count (issue #25).
+    /// Occurrences on a set of references—the page-scope count.
     /// Selection is page-scoped, so this is how a page's count is stated without
     /// asking the server for the page.
     /// </summary>
@@ -72,7 +72,7 @@ public sealed record AdviseCountSummary(
     /// <summary>
     /// Total occurrences for a combination of predicates, summed from the cells
     /// that satisfy <b>every</b> one of them. Summing from the cells keeps the
-    /// Severity box and the per-Category bands agreeing (issue #25).
+    /// Severity box and the per-Category bands agreeing.
     /// </summary>
     /// <param name="bands">Null or empty matches every band.</param>
     /// <param name="category">
@@ -122,7 +122,7 @@ public sealed record AdviseCountSummary(
 
     /// <summary>
     /// Category × band for a page of references, most critical first then volume—the
-    /// per-Category chips (issue #25). Derived from the matrix restricted to
+    /// per-Category chips. Derived from the matrix restricted to
     /// <paramref name="referenceIds"/>: the same cells serve the session totals and
     /// a page's, so there is still one query.
     /// </summary>
@@ -179,7 +179,7 @@ public sealed record AdviseCountSummary(
     /// </summary>
     /// <remarks>
     /// Not used to colour the per-severity columns any more: doing so kept a column
-    /// visible for a reference no group claims, which is issue #27's bug. The columns
+    /// visible for a reference no group claims. The columns
     /// are derived from the group <i>order</i> instead, so a reference's column is in
     /// its Pareto group by construction.
     /// </remarks>

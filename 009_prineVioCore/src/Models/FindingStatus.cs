@@ -1,6 +1,6 @@
 namespace prineVio.Core.Models;
 
-/// <summary>Rollup hero status for the finding panel; see issue #191.</summary>
+/// <summary>Rollup hero status for the finding panel.</summary>
 public enum FindingStatus
 {
     /// <summary>

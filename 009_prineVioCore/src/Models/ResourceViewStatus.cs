@@ -1,7 +1,7 @@
 namespace prineVio.Core.Models;
 
 /// <summary>
-/// A ResourceView's health-posture badge (renamed from issue #14's enum —
+/// A ResourceView's health-posture badge (renamed —
 /// semantics unchanged, was formerly <c>ObjectViewStatus</c>).
 ///
 /// Semantic gap (verdict 5): every count query (object_count, audit_entry_count,

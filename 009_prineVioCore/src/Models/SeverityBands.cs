@@ -8,7 +8,7 @@ namespace prineVio.Core.Models;
 /// that is the <i>capture</i> vocabulary written into persisted advise rows.
 /// This is the <i>user-facing</i> one: every persisted severity needs a bucket to
 /// fall into, and anything unrecognised lands in <see cref="Other"/> rather than
-/// being silently dropped (issue #25 findings).
+/// being silently dropped.
 /// </para>
 /// </summary>
 public static class SeverityBands
@@ -64,7 +64,7 @@ public static class SeverityBands
 
     /// <summary>
     /// The bands shown by default: everything except <see cref="Info"/>, which is
-    /// overwhelmingly most of a session (issue #25) and makes a count read as if
+    /// overwhelmingly most of a session and makes a count read as if
     /// nothing else had been found.
     /// </summary>
     public static readonly string[] DefaultActive =

@@ -1,8 +1,7 @@
 namespace prineVio.Core.Models;
 
 /// <summary>
-/// The issue-count pill drawn on a resource tree row, one per resource, resolved in ONE place
-/// (#237 review follow-up F10).
+/// The issue-count pill drawn on a resource tree row, one per resource, resolved in ONE place.
 ///
 /// <para>Before this the same resolution was written twice — once for the desktop tree adapter
 /// (<c>ResourceTreeNode.ApplyServerDerived</c>) and once for the web tree (<c>ResourceTreeBlazor</c>) —

@@ -56,7 +56,7 @@ public static class WatchPresenter
 
     /// <summary>
     /// A warning, shaped as a finding — through the same <see cref="WarningPresenter.StatusOf"/> the
-    /// Vat uses, so it never disagrees with a pill next to it (#245 review, F4).
+    /// Vat uses, so it never disagrees with a pill next to it.
     /// </summary>
     public static FindingListRow FromWarning(ExpiryWarning warning, string? verb = null)
     {

@@ -63,7 +63,7 @@ public class WebAlert : IEntitySummary
     [MaxLength(50)]
     public string? Severity { get; set; }
 
-    /// <summary>Whether this per-reference alert is ignored (muted‑silent) - issue #16.</summary>
+    /// <summary>Whether this per-reference alert is ignored (muted‑silent).</summary>
     public bool IsSilenced { get; set; }
 
     public bool IsEnabled { get; set; } = true;

@@ -4,7 +4,7 @@ using prineVio.Core.Interfaces;
 
 namespace prineVio.Data.Api;
 
-/// <summary>Read-only projection of the estate-wide data-type audit outliers (issue #85).
+/// <summary>Read-only projection of the estate-wide data-type audit outliers.
 /// Injected via MauiProgram; the IDataTypeAuditService seam is the client-WASM twin (step 10).</summary>
 public class DataTypeAuditService : IDataTypeAuditService
 {
@@ -30,7 +30,7 @@ public class DataTypeAuditService : IDataTypeAuditService
 
     // POST fire-and-forget: the dispatcher job does the scan; no conflict/return shape beyond
     // 200/202. UI fires, then watches candidates/history clear | new-Failed appear. Surface a
-    // non-dispatch to the caller (toast) rather than a hidden swallow (#128).
+    // non-dispatch to the caller (toast) rather than a hidden swallow.
     public async Task<bool> RunNowAsync(Guid resourceGuid, CancellationToken ct = default)
     {
         // A false result means the run was not queued; it is logged and returned so the caller can
@@ -41,7 +41,7 @@ public class DataTypeAuditService : IDataTypeAuditService
         return dispatched;
     }
 
-    // Estate-wide QUICK run (#145): same POST shape, the light depth set (#142 — incl PK, so
+    // Estate-wide QUICK run: same POST shape, the light depth set (incl PK, so
     // the quick-only DataEstimate class surfaces) is server-baked.
     public async Task<bool> RunQuickAsync(CancellationToken ct = default)
     {

@@ -3,7 +3,7 @@ using prineVio.Contracts;
 
 namespace prineVio.Data.Api;
 
-/// <summary>Per-session cached estate roots (#150 F35). Every page that resolves the estate
+/// <summary>Per-session cached estate roots. Every page that resolves the estate
 /// system root (Resources.razor, DataType.razor, DatabaseConnectionEditor.razor) repeated the
 /// same unscoped GET /api/roots — under per-page HttpClient churn each navigation was a fresh
 /// TCP+TLS handshake, which is what intermittently stranded a page with a faded spinner

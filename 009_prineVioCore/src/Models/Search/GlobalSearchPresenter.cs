@@ -2,7 +2,7 @@ namespace prineVio.Core.Models.Search;
 
 /// <summary>
 /// How the popup search reads and where its sections point — in one place so the wording is decided
-/// once rather than per caller (proven-subject #256, guard clause (c): every reader sees the same word
+/// once rather than per caller (every reader sees the same word
 /// — a specific surface, exact).
 /// </summary>
 public static class GlobalSearchPresenter
@@ -23,8 +23,8 @@ public static class GlobalSearchPresenter
 
     /// <summary>
     /// The order the two kinds are displayed in, independent of their enum integers — those are a bit
-    /// mask, so reordering the enum (or adding a kind) would silently reorder every popup (proven-subject
-    /// #256, guard clause (c): a displayed choice not the enumerator itself).
+    /// mask, so reordering the enum (or adding a kind) would silently reorder every popup (a
+    /// displayed choice, not the enumerator itself).
     /// </summary>
     public static int DisplayOrder(SearchKinds kind) => kind switch
     {

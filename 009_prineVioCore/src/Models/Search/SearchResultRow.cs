@@ -5,7 +5,7 @@ namespace prineVio.Core.Models.Search;
 /// lines instead of doing the lookups the desktop macros perform inside their SELECTs.
 ///
 /// <para>One shape for both kinds is deliberate: the popup draws them the same way and is kept quiet
-/// rather than gaining a third — proven-subject #256, guard clause (c).</para>
+/// rather than gaining a third.</para>
 /// </summary>
 /// <param name="Kind">Which kind of row this is, so a section never mixes the two.</param>
 /// <param name="Title">The line a person reads and picks on.</param>
@@ -15,7 +15,7 @@ namespace prineVio.Core.Models.Search;
 /// <param name="Guid">The row's own identity, so the caller can tell two results apart without
 /// comparing titles.</param>
 /// <param name="TypeId">A resource's <c>DbResourceType.Id</c> — kept so the pack button can be shown
-/// without a second query (#562). <see langword="null"/> for work items, and for the row a search hand
+/// without a second query. <see langword="null"/> for work items, and for the row a search hand
 /// to the inline editor, which is built from text the server does not return.</param>
 public sealed record SearchResultRow(
     SearchKinds Kind,

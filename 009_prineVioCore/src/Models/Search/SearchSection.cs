@@ -10,7 +10,7 @@ namespace prineVio.Core.Models.Search;
 /// whether there are more that did not fit.</param>
 /// <param name="Truncated">True when one higher than the cap came back — the popup's "See all".</param>
 /// <param name="Incomplete">Set when one kind could not be searched at all — the popup's "timed out"
-/// notice (proven-subject #284, guard clause (a)): a row that could not be checked must not render as
+/// notice: a row that could not be checked must not render as
 /// a row that was.</param>
 public sealed record SearchSection(
     SearchKinds Kind,
