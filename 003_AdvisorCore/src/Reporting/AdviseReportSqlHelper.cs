@@ -17,70 +17,70 @@ namespace Advisor.Core.Reporting
         /// </summary>
         public static string GetCreateSql(Index index, Table table, AdviseReport report)
         {
-            string string1 = table.UseDatabaseStatement;
+            string createSql = table.UseDatabaseStatement;
 
             if (index.IsPrimaryKey)
             {
-                string1 = string1 + "ALTER TABLE " + table.QualifiedSchemaAndName;
-                string1 = string1 + " ADD CONSTRAINT [" + index.Name + "] PRIMARY KEY " + index.TypeDesc;
+                createSql = createSql + "ALTER TABLE " + table.QualifiedSchemaAndName;
+                createSql = createSql + " ADD CONSTRAINT [" + index.Name + "] PRIMARY KEY " + index.TypeDesc;
             }
             else if (index.IsUniqueConstraint)
             {
-                string1 = string1 + "ALTER TABLE " + table.QualifiedSchemaAndName;
-                string1 = string1 + " ADD CONSTRAINT [" + index.Name + "] UNIQUE " + index.TypeDesc;
+                createSql = createSql + "ALTER TABLE " + table.QualifiedSchemaAndName;
+                createSql = createSql + " ADD CONSTRAINT [" + index.Name + "] UNIQUE " + index.TypeDesc;
             }
             else
             {
-                string1 = string1 + "CREATE ";
+                createSql = createSql + "CREATE ";
                 if (index.IsUnique)
                 {
-                    string1 = string1 + "UNIQUE ";
+                    createSql = createSql + "UNIQUE ";
                 }
 
                 if (index.Type == Index.Types.Clustered)
                 {
-                    string1 = string1 + "CLUSTERED ";
+                    createSql = createSql + "CLUSTERED ";
                 }
                 else if (index.Type == Index.Types.Nonclustered)
                 {
-                    string1 = string1 + "NONCLUSTERED ";
+                    createSql = createSql + "NONCLUSTERED ";
                 }
                 else
                 {
                     throw new Exception("Unsupported index type " + index.Type);
                 }
 
-                string1 = string1 + "INDEX [" + index.Name + "] ON " + table.QualifiedSchemaAndName;
+                createSql = createSql + "INDEX [" + index.Name + "] ON " + table.QualifiedSchemaAndName;
             }
 
-            string1 = string1 + " (\r\n\t[";
-            string1 = string1 + string.Join("],\r\n\t[", index.ColumnNames);
-            string1 = string1 + "]\r\n)";
+            createSql = createSql + " (\r\n\t[";
+            createSql = createSql + string.Join("],\r\n\t[", index.ColumnNames);
+            createSql = createSql + "]\r\n)";
 
             // INCLUDE is only written for nonclustered indexes; included columns on other types
             // are left out.
             if (index.IncludedColumns.Count > 0 && index.Type == Index.Types.Nonclustered)
             {
-                string1 = string1 + " INCLUDE (\r\n\t[";
-                string1 = string1 + string.Join("],\r\n\t[", index.IncludedColumns);
-                string1 = string1 + "]\r\n)";
+                createSql = createSql + " INCLUDE (\r\n\t[";
+                createSql = createSql + string.Join("],\r\n\t[", index.IncludedColumns);
+                createSql = createSql + "]\r\n)";
             }
 
             if (index.HasFilter)
             {
-                string1 = string1 + " WHERE " + index.FilterDefinition + "\r\n";
+                createSql = createSql + " WHERE " + index.FilterDefinition + "\r\n";
             }
 
             List<string> options = GetIndexCreateOptions(index, report);
             if (options.Count > 0)
             {
-                string1 = string1 + " WITH (";
-                string1 += string.Join(", ", options);
-                string1 = string1 + ")";
+                createSql = createSql + " WITH (";
+                createSql += string.Join(", ", options);
+                createSql = createSql + ")";
             }
 
-            string1 = string1 + ";";
-            return string1;
+            createSql = createSql + ";";
+            return createSql;
         }
 
         /// <summary>
