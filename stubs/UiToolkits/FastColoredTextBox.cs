@@ -1,7 +1,7 @@
 // Stand-in for FastColoredTextBox (namespace FastColoredTextBoxNS), a code editor control, which no
 // package registry serves. A plain RichTextBox that colours SQL and C# keywords, strings, comments
 // and numbers, applies styles to ranges of lines and characters, asks for hover tool tips and shows
-// an autocomplete menu; only the members that 001_CommonUI calls.
+// an autocomplete menu; only the members that CommonUI calls.
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;

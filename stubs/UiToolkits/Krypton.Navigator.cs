@@ -1,5 +1,5 @@
 // Stand-in for the Krypton.Navigator library (Krypton's tabbed page control), which no package
-// registry serves. A plain TabControl with the members that 001_CommonUI's AfNavigator sets; a
+// registry serves. A plain TabControl with the members that CommonUI's AfNavigator sets; a
 // TabControl has no close or context buttons and no page dragging, so the settings are kept only.
 namespace Krypton.Navigator
 {

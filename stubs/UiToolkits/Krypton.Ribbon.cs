@@ -1,5 +1,5 @@
 // Stand-in for the Krypton.Ribbon library (the ribbon bar of Krypton), which no package registry
-// serves. Only the members that 001_CommonUI's AfRibbon* wrappers call; nothing here draws a ribbon.
+// serves. Only the members that CommonUI's AfRibbon* wrappers call; nothing here draws a ribbon.
 using System.ComponentModel;
 using Krypton.Toolkit;
 

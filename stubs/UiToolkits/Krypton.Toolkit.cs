@@ -1,6 +1,6 @@
 // Stand-in for the Krypton.Toolkit library (themed Windows Forms controls), which no package
 // registry serves. Each type derives from the plain Windows Forms control and has only the members
-// that 001_CommonUI calls; there is no palette, so the controls draw as the plain ones do.
+// that CommonUI calls; there is no palette, so the controls draw as the plain ones do.
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 

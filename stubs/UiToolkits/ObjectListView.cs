@@ -1,7 +1,7 @@
 // Stand-in for ObjectListView (namespace BrightIdeasSoftware), a ListView that shows a list of
 // objects, which no package registry serves. A plain ListView in details mode whose rows are built
 // from each column's AspectName, read from the row object by reflection; only the members that
-// 001_CommonUI calls.
+// CommonUI calls.
 using System.Collections;
 using System.Reflection;
 

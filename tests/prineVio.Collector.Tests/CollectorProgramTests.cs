@@ -33,7 +33,7 @@ public class CollectorProgramTests
         var output = new DirectoryInfo(AppContext.BaseDirectory);
         var configuration = output.Parent!.Name;
         start.ArgumentList.Add(Path.Combine(output.Parent.Parent!.Parent!.Parent!.Parent!.FullName,
-            "014_prineVioCollector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
+            "prineVio.Collector", "bin", configuration, "net10.0", "prinevio-collector.dll"));
         start.ArgumentList.Add("run");
         start.Environment[CollectorSettings.PathVariable] = settingsPath;
         var process = Process.Start(start)!;
