@@ -1187,11 +1187,7 @@ namespace CommonUI.Components
                 // In tri-state modes CheckBoxes is false, so the standard AfterCheck event is not
                 // raised for this change and the handler is called directly.
                 SelectedNode.Checked = !SelectedNode.Checked;
-
-                if (CheckBoxesTriState || CheckBoxesTriStateAuto)
-                {
-                    OnAfterCheck(new TreeViewEventArgs(SelectedNode, TreeViewAction.ByKeyboard));
-                }
+                OnAfterCheck(new TreeViewEventArgs(SelectedNode, TreeViewAction.ByKeyboard));
             }
         }
 
