@@ -4,7 +4,7 @@ using prineVio.Core.Enums;
 namespace prineVio.Core.Models;
 
 /// <summary>
-/// The shared timeline currency (planning/activity-view-plan.md §1) — one row of the
+/// The shared timeline currency — one row of the
 /// merged Activity stream. Every feed projects into this same shape so the merge is
 /// pure (<see cref="ActivityStreamMerger"/>), the RSS projection needs no special case,
 /// and the web renders one shape with a per-<see cref="Source"/> glyph and deep-link.

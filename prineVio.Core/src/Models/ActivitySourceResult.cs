@@ -3,7 +3,7 @@ using prineVio.Core.Enums;
 namespace prineVio.Core.Models;
 
 /// <summary>
-/// One feed's answer for a merged-stream window (planning/activity-view-plan.md §2):
+/// One feed's answer for a merged-stream window:
 /// its rows in its own native order, whether it could contribute more rows past what
 /// was asked for, and whether it was readable at all. <see cref="Failed"/> is the
 /// partial-data flag the Activity view surfaces per source — one unreadable feed

@@ -4,7 +4,7 @@ namespace prineVio.Core.Models;
 
 /// <summary>
 /// The pure merge of per-feed parts into one timeline
-/// (planning/activity-view-plan.md §2) — no storage, no I/O, so the ordering and
+/// — no storage, no I/O, so the ordering and
 /// pagination rules across all four feeds are unit-testable once instead of per seam.
 ///
 /// The merge contract: each part arrives already filtered, ordered newest-first by its

@@ -2,7 +2,7 @@ namespace prineVio.Core.Models;
 
 /// <summary>
 /// How many <see cref="DeviceCategoryResult"/> rows in the current category set sit on a
-/// confidence band for one category (docs/control-pane-plan.md §6.2.5) — the ground-truth
+/// confidence band for one category — the ground-truth
 /// facts behind the Categorize launch banner ("94 at 0.95+, …"). <see cref="Total"/> is
 /// every resource with a judgment in one <see cref="DeviceCategoryResult.CategorySetVersion"/>,
 /// categorised or not; <see cref="ByBand"/> buckets those that are categorised with a score,

@@ -7,10 +7,10 @@ using prineVio.Contracts;
 
 /// <summary>
 /// Frontend-agnostic decisions for the Resources drawer's Components
-/// section (<c>plans/plan-21-resource-side-panel.md</c> §4). That section
+/// section. That section
 /// shows a resource's <b>containment</b> children (Server, Firewall,
 /// Server app, …), but only for the types routed to their own full screens
-/// — since Plan 21 usually just Web app.
+/// — usually just Web app.
 ///
 /// <para>This type holds every headline the section can show, all of them
 /// the pure halves of the component's switch logic, with no Blazor/MAUI

@@ -6,7 +6,7 @@ namespace prineVio.Core.Models;
 
 /// <summary>
 /// Client-facing view of one open finding, for a resource drawer's Findings
-/// section. A concern (plan 20 §0), so whole-record Model-1 shaped and NOT
+/// section. A concern, so whole-record Model-1 shaped and NOT
 /// the diff-apply pipeline — hence this thin display subset rather than the
 /// shared <see cref="Finding"/> entity, which carries every server column.
 /// Namespace-aligned to the sibling records (<see cref="ResourcePane{T}"/>,

@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace prineVio.Core.Models;
 
 /// <summary>Open issues + firing alerts for one resource, carried inline so a
-/// refresh never fans out per row (plan 20 §3.3 — one relationship, two
+/// refresh never fans out per row (one relationship, two
 /// surfaces).</summary>
 public sealed record ResourceIssueCount(
     int OwnOpenCount,

@@ -5,11 +5,11 @@ namespace prineVio.Core.Models;
 
 /// <summary>
 /// One pane's view of data that is usually streamed (Model 1, "Web interface
-/// details", plans/plan-19.1-resource-side-panel.md): <see cref="Rows"/> is
+/// details"): <see cref="Rows"/> is
 /// what the pane renders, <see cref="Total"/> is how many the server holds.
 /// The pane derives its "showing N of M" footer and the "load more…"
-/// affordance from the pair — see plan §3. NOT the tenant listing's keyset
-/// cursor (plan-19.1 resolved §4.3, "what was deferred"): these streams are
+/// affordance from the pair. NOT the tenant listing's keyset
+/// cursor: these streams are
 /// bounded and read oldest-first, so the server's truncation flag is the whole
 /// contract and the count-only call can come free with the bound.
 /// </summary>

@@ -5,7 +5,7 @@ using prineVio.Core.Interfaces;
 namespace prineVio.Data.Api;
 
 /// <summary>Read-only projection of the estate-wide data-type audit outliers.
-/// Injected via MauiProgram; the IDataTypeAuditService seam is the client-WASM twin (step 10).</summary>
+/// Injected via MauiProgram; the IDataTypeAuditService seam is the client-WASM twin.</summary>
 public class DataTypeAuditService : IDataTypeAuditService
 {
     /// <summary>
