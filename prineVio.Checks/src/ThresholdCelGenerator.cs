@@ -48,8 +48,8 @@ public static class ThresholdCelGenerator
     // recognised when classifying grades.
     internal static readonly (double Critical, double Warning) InformationalGrades = (10, 6);
     /// <summary>
-    /// Scanned before InformationalGrades, so a grade of 10 classifies as the critical arm of this
-    /// pair and never as the critical arm of (10, 6). Both pairs carry the "Info" label, so the
+    /// Scanned after InformationalGrades, so a grade of 10 classifies as the critical arm of
+    /// (10, 6) and never as the warning arm of this pair. Both pairs carry the "Info" label, so the
     /// returned severity is the same either way.
     /// </summary>
     internal static readonly (double Critical, double Warning) LegacyInformationalGrades = (13, 10);
@@ -61,8 +61,8 @@ public static class ThresholdCelGenerator
     internal static readonly (string? Severity, double Critical, double Warning)[] KnownGradePairs =
     [
         (null, ThresholdCelGenerator.ActionableGrades.Critical, ThresholdCelGenerator.ActionableGrades.Warning),
-        ("Info", ThresholdCelGenerator.LegacyInformationalGrades.Critical, ThresholdCelGenerator.LegacyInformationalGrades.Warning),
         ("Info", ThresholdCelGenerator.InformationalGrades.Critical, ThresholdCelGenerator.InformationalGrades.Warning),
+        ("Info", ThresholdCelGenerator.LegacyInformationalGrades.Critical, ThresholdCelGenerator.LegacyInformationalGrades.Warning),
         ("Low", ThresholdCelGenerator.LowGrades.Critical, ThresholdCelGenerator.LowGrades.Warning),
         ("Medium", ThresholdCelGenerator.MediumGrades.Critical, ThresholdCelGenerator.MediumGrades.Warning),
         ("High", ThresholdCelGenerator.HighGrades.Critical, ThresholdCelGenerator.HighGrades.Warning),

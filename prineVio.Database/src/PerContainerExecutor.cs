@@ -51,7 +51,6 @@ public static class PerContainerExecutor
 
         var engine = DatabaseEngine.For(dbType);
         if (engine is null) return;
-        var isMssql = string.Equals(DatabaseConnectionFactory.Normalize(dbType), "mssql", StringComparison.OrdinalIgnoreCase);
 
         IReadOnlyList<string> containers = await engine.ListContainersAsync(connectionString, ct);
         // A null or empty filter means every container; matching ignores case, and names not found
@@ -82,11 +81,9 @@ public static class PerContainerExecutor
                 {
                     try
                     {
-                        // MSSQL is database-scoped: redirect the open with the Initial Catalog
-                        // strategy.
-                        var scopedCs = isMssql
-                            ? ConnectionStringHelper.WithDatabase(dbType, connectionString, captured)
-                            : connectionString;
+                        // Each open is scoped to its container by the engine: Initial Catalog for
+                        // MSSQL, the pluggable database's service for Oracle.
+                        var scopedCs = ConnectionStringHelper.WithDatabase(dbType, connectionString, captured);
 
                         // A scoped table name replaces the caller's sql entirely for every
                         // container.

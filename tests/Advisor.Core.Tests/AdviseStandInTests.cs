@@ -53,6 +53,8 @@ public class AdviseStandInTests
         Assert.Contains(findings, f => f.Check == AdvisorCheck.TABLE_DUPLICATE_INDEXES && f.Severity > AdviseSeverity.Pass);
         Assert.Equal(AdviseSeverity.Low, Severity(AdvisorCheck.DB_OWNER_INVALID, "Billing")); // its owner's login is gone
         Assert.Equal(AdviseSeverity.Pass, Severity(AdvisorCheck.TEMP_DB_ON_SHARED_DISK, "tempdb"));
+        // tempdb's one data file grows by 8192 pages, which the added files repeat in KB.
+        Assert.Contains("FILEGROWTH = 65536KB", findings.Single(f => f.Check == AdvisorCheck.TEMP_DB_FILE_COUNT).Actions.OfType<AdviseReportActionShowSql>().Single().Script);
         // One worker runs Sales, Billing, then Orders: Orders' missing-index query runs in Sales again.
         Assert.Equal(AdviseSeverity.Medium, Severity(AdvisorCheck.TABLE_SUGGESTED_INDEX, "[Sales].[dbo].[Orders]"));
         var heap = findings.Single(f => f.Check == AdvisorCheck.TABLE_SUGGESTED_INDEX && f.ObjectDesc == "[Billing].[dbo].[Payments]");
@@ -62,5 +64,9 @@ public class AdviseStandInTests
         var agentJobs = findings.Single(f => f.Check == AdvisorCheck.INSTANCE_AGENT_JOBS_NON_VALID_OWNERS);
         Assert.Equal(AdviseSeverity.Error, agentJobs.Severity);
         Assert.Contains("The SELECT permission was denied on the object 'sysjobs'", string.Join(" ", agentJobs.Findings));
+
+        // A second run on the same runner checks everything again.
+        await runner.RunAsync(instance, new AdviseJob(server, false), canAccessAdvisor: true);
+        Assert.Equal(findings.Count, runner.Report.FindingsList.Count);
     }
 }

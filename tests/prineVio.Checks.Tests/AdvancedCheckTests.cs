@@ -75,6 +75,9 @@ public class AdvancedCheckTests
         Assert.True(enterprise.OnlineIndexRebuild.Supported);
         Assert.False(SqlServerCapabilities.For(Tree(bad: true, serverExtra: """, "db.mssql.edition": "Standard Edition" """)).OnlineIndexRebuild.Supported);
         Assert.Contains("ONLINE = ON", AdvancedSqlContext.RebuildIndex(index, IndexOptionBuilder.ForRebuild(index, enterprise)));
+        // A single-partition rebuild writes no FILLFACTOR or PAD_INDEX, and its explanation does not claim them.
+        var partitioned = IndexOptionBuilder.ForRebuild(index, enterprise) with { PartitionNumber = 3, FillFactor = 80, PadIndex = true };
+        Assert.DoesNotContain(IndexRebuildExplainer.Explain(index, enterprise, partitioned), e => e.Applied && e.Option is "FILLFACTOR" or "PAD_INDEX");
 
         Assert.Equal(IndexAction.Rebuild, IndexMaintenanceDecision.Decide(85, 5000).Action);
         Assert.Equal(IndexAction.Reorganize, IndexMaintenanceDecision.Decide(40, 5000).Action);

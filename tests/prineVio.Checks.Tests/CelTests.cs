@@ -41,6 +41,10 @@ public class CelTests
         BasicCheckSpec lowerIsWorse = ThresholdCelParser.TryParse(ThresholdCelGenerator.Generate(
             new SimpleCheckConfig { AttributePath = "mem.percentage", HigherIsWorse = false, WarningThreshold = 20 }), null)!;
         Assert.Equal((false, 20d, (double?)null), (lowerIsWorse.HigherIsWorse, lowerIsWorse.WarningThreshold, lowerIsWorse.CriticalThreshold));
+        // An Info check's critical grade 10 is read back as its critical threshold.
+        BasicCheckSpec infoCritical = ThresholdCelParser.TryParse(ThresholdCelGenerator.Generate(
+            new SimpleCheckConfig { AttributePath = "mem.percentage", HigherIsWorse = true, CriticalThreshold = 90, DeclaredSeverity = "Info" }), null)!;
+        Assert.Equal(((double?)null, 90d, "Info"), (infoCritical.WarningThreshold, infoCritical.CriticalThreshold, infoCritical.DeclaredSeverity));
         Assert.Null(ThresholdCelParser.TryParse(new Dictionary<string, string> { ["active"] = "size(attr.x) > 1" }, null));
     }
 

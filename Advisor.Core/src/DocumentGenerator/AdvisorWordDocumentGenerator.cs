@@ -55,10 +55,10 @@ namespace Advisor.Core.DocumentGenerator
 				}
 
 				mainPart.Document.Save ();
-				// Runs only after Save and while the package is still open; the shell picks the
-				// default viewer for the file's extension rather than trying to execute the path.
-				ProcessUtil.StartUsingShell (filePath);
 			}
+			// Runs only once the package is disposed and the file written and released; the shell picks
+			// the default viewer for the file's extension rather than trying to execute the path.
+			ProcessUtil.StartUsingShell (filePath);
 		}
 
 		private static void AddTitle (Body body, string titleText)

@@ -80,6 +80,11 @@ public class AdviseRunner
 
         this.instance = instance;
         this.job = job;
+        // Each run builds its own task list and keeps only its own workers' exception.
+        tasks = null;
+        nextTaskIndex = 0;
+        failedToCreateTasks = false;
+        _exception = null;
 
         // Unique per call so repeated runs against the same server get distinct view names.
         string nameNo = CreateName();
@@ -153,6 +158,11 @@ public class AdviseRunner
 
         this.instance = instance;
         this.job = job;
+        // Each run builds its own task list and keeps only its own workers' exception.
+        tasks = null;
+        nextTaskIndex = 0;
+        failedToCreateTasks = false;
+        _exception = null;
 
         string resourceName = CreateName();
         Report = new AdviseReport(instance, job, resourceName);

@@ -326,7 +326,7 @@ namespace Advisor.Core.Runner
                 }
                 else
                 {
-                    autoGrowthSql = (sampleFile.GrowthBytes / 8192L) + "KB"; // one page is 8KB
+                    autoGrowthSql = (sampleFile.GrowthBytes / 1024L) + "KB";
                 }
 
                 string script = "USE [master];\r\nGO\r\n";

@@ -99,8 +99,8 @@ public static class IndexRebuildExplainer
          "SORT_IN_TEMPDB" => options.SortInTempDb,
          "MAXDOP" => options.MaxDop.HasValue,
          "WAIT_AT_LOW_PRIORITY" => options.LockWaitMinutes.HasValue,
-         "FILLFACTOR" => options.FillFactor.HasValue,
-         "PAD_INDEX" => options.PadIndex,
+         "FILLFACTOR" => options.FillFactor.HasValue && options.PartitionNumber is null,
+         "PAD_INDEX" => options.PadIndex && options.PartitionNumber is null,
          "DATA_COMPRESSION" => !string.IsNullOrEmpty(options.DataCompression),
          _ => false,
       };

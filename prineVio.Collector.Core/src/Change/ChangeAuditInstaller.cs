@@ -58,7 +58,8 @@ public class ChangeAuditInstaller
     /// <summary>
     /// Brings this collector's own audit + specification to the desired state
     /// (<see cref="ChangeAuditDefinition.DesiredActionGroups"/>): creates whatever
-    /// is missing and enables whatever is disabled. An enabled audit that already
+    /// is missing (a specification that lacks a desired group is created again) and
+    /// enables whatever is disabled. An enabled audit that already
     /// covers the required action groups is used as it is, and a same-named audit
     /// this collector did not author is left untouched.
     /// </summary>
@@ -130,9 +131,11 @@ public class ChangeAuditInstaller
                     : AuditInstallOutcome.NotPossible;
             }
 
-            // Only the state is compared, not the group list, so an owned audit that is enabled
-            // but still carries dropped groups such as DBCC_GROUP is left as it is.
-            if (live.AuditExists && live.AuditEnabled && live.SpecificationEnabled)
+            // Besides the state only missing groups count, not extra ones, so an owned audit that is
+            // enabled but still carries dropped groups such as DBCC_GROUP is left as it is.
+            var specificationCurrent = live.SpecificationExists
+                && ChangeAuditDefinition.DesiredActionGroups.All(live.ActionGroups.Contains);
+            if (live.AuditExists && live.AuditEnabled && live.SpecificationEnabled && specificationCurrent)
             {
                 return AuditInstallOutcome.AlreadyCurrent;
             }
@@ -161,8 +164,14 @@ public class ChangeAuditInstaller
                 await ExecuteAsync(conn, ChangeAuditDefinition.BuildEnableAuditSql(_auditName), ct).ConfigureAwait(false);
             }
 
-            // A new specification is created with STATE = ON, so it needs no separate enable step.
-            if (!live.SpecificationExists)
+            // A specification that lacks a desired group is dropped and created again with all of
+            // them. A new specification is created with STATE = ON, so it needs no separate enable step.
+            if (live.SpecificationExists && !specificationCurrent)
+            {
+                await ExecuteAsync(conn, ChangeAuditDefinition.BuildDropSpecificationSql(_specificationName), ct)
+                    .ConfigureAwait(false);
+            }
+            if (!specificationCurrent)
             {
                 await ExecuteAsync(conn,
                     ChangeAuditDefinition.BuildCreateSpecificationSql(
