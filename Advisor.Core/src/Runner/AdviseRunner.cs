@@ -80,11 +80,7 @@ public class AdviseRunner
 
         this.instance = instance;
         this.job = job;
-        // Each run builds its own task list and keeps only its own workers' exception.
-        tasks = null;
-        nextTaskIndex = 0;
-        failedToCreateTasks = false;
-        _exception = null;
+        ResetRunState();
 
         // Unique per call so repeated runs against the same server get distinct view names.
         string nameNo = CreateName();
@@ -158,11 +154,7 @@ public class AdviseRunner
 
         this.instance = instance;
         this.job = job;
-        // Each run builds its own task list and keeps only its own workers' exception.
-        tasks = null;
-        nextTaskIndex = 0;
-        failedToCreateTasks = false;
-        _exception = null;
+        ResetRunState();
 
         string resourceName = CreateName();
         Report = new AdviseReport(instance, job, resourceName);
@@ -223,6 +215,15 @@ public class AdviseRunner
         }
 
         return serverResults;
+    }
+
+    /// <summary>Each run builds its own task list and keeps only its own workers' exception.</summary>
+    private void ResetRunState()
+    {
+        tasks = null;
+        nextTaskIndex = 0;
+        failedToCreateTasks = false;
+        _exception = null;
     }
 
     private string CreateName()
